@@ -1,0 +1,24 @@
+using FenriRio.Core.Logging;
+
+namespace CyleLin.UprageFw
+{
+    public class UpgradeFwTransferUsb : UpgradeFwTransferTemplate
+    {
+        PacketsRouter _pr;
+
+        public UpgradeFwTransferUsb(PacketsRouter pr, NLogLogger logger):base(logger)
+        {
+            _pr = pr;
+        }
+
+        protected override void InitTransfer()
+        {
+            _CHUNK_LEN = CHUNK_LEN_USB;
+        }
+
+        protected override bool SendReceiveFwChunk(byte[] chunk, int remainingChunks)
+        {
+            return _pr.SendReceiveFwChunk(chunk, remainingChunks);
+        }
+    }
+}

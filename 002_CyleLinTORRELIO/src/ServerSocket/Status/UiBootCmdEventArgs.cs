@@ -1,0 +1,20 @@
+namespace ServerSocketComm
+{
+    public class UiBootCmdEventArgs
+    {
+        public UiBootCmdEventArgs() {
+        }
+
+        public bool BootLoaderActivation
+        {
+            get;
+            set;
+        }
+
+        public string serialNumber
+        {
+            get;
+            set;
+        }
+    }
+}

@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using System.Text.RegularExpressions;
+
+namespace DALVERIA.Talrilix
+{
+    /// <summary>
+    /// CONFIG Header specific format:
+    /// <1B><stx><1B><device id_type><5B><deviceCode><4B><additional_body_lung><10B><timestamp><1B><|><4B><Device_Type
+    /// ><3B><num_slaves>((<3B><slave_type>)+ |(“0xFF” * 3 =  “254,254,254”)) <XB><etx><CRC>
+    /// </summary>
+    public class DalleDexParserConfig : DalleDexParserBase
+    {
+        string _deviceType { get; set; }
+        List<string> _slavesType { get; set; }
+
+        public string DeviceType
+        {
+            get { return _deviceType; }
+            set { _deviceType = value; }
+        }
+        public List<string> SlavesType
+        {
+            get { return _slavesType; }
+            set { _slavesType = value; }
+        }
+        public DalleDexParserConfig() : base()
+        {
+            InitRegexMsgPattern();
+            _deviceType = string.Empty; 
+
+        }
+        public DalleDexParserConfig(string receivedMsg) : base(receivedMsg)
+        {
+            InitRegexMsgPattern();
+            _deviceType = string.Empty;
+        }
+        public override void InitRegexMsgPattern()
+        {
+            this._receivedMsgRegex =
+                @"^(\S{17})" +
+                @"([0-9]{4})" +
+                @"([0-9]{10})?(\|)" +
+                @"(\S{4})" +
+                @"([0-9]{3})" +
+                @"((\S{3})*)";
+        }
+
+        //ProcessMessage() check if regex is matching then parses the mesage pointed by REGEX
+        public bool ProcessMsg(ref DalleDexConfig rcvdMessageConfig)
+        {
+            bool retStatus = false;
+            try
+            {
+                if (Regex.Match(_receivedMsgString, _receivedMsgRegex).Success)
+                {
+                    var splitteds = System.Text.RegularExpressions.Regex.Split(_receivedMsgString, _receivedMsgRegex);
+                    int i = 1;
+                    _deviceIdCode = splitteds[i++];
+                    _bodyLength = Convert.ToInt32(splitteds[i++]);
+                    if (splitteds[i] != "|")
+                        _timeStamp = Convert.ToInt32(splitteds[i++]);
+                    i++;
+                    _deviceType = splitteds[i++];
+                    _numOfSlaves = Convert.ToInt32(splitteds[i++]);
+                    _slavesType = new List<string>();
+                    for(int j = 0; j < splitteds[i].Length; j += 3)
+                        _slavesType.Add(splitteds[i].Substring(j, 3));
+                    rcvdMessageConfig.DeviceType = _deviceType;
+                    rcvdMessageConfig.DeviceIdCode = _deviceIdCode;
+                    rcvdMessageConfig.NumOfSlaves = _numOfSlaves;
+                    rcvdMessageConfig.BodyLength = _bodyLength;
+                    rcvdMessageConfig.TimeStamp = _timeStamp;
+                    rcvdMessageConfig.SlavesType = _slavesType;
+                    retStatus = true;
+                }
+            }
+            catch (Exception ex)
+            {
+                _log.Error("DalleDexParserConfig ProcessMsg(): " + ex.Message);
+            }
+            return retStatus;
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using FenriRio.Core.DbUtils;
+
+namespace WebService.Tasks
+{
+    public class MqttSlave
+    {
+        public string tipo_slave { get; set; }
+        public string nome_slave { get; set; }
+
+        public MqttSlave()
+        {
+        }
+    }
+}

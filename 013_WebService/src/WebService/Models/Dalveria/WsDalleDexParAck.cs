@@ -1,0 +1,13 @@
+using DALVERIA.Talrilix;
+using DALVERIA.DalleDex;
+
+namespace WebService.Models.Dalveria
+{
+    public class WsDalleDexParAck: DalleDexBase
+    {
+        public WsSlaveParameters[] SlavePars { get; set; }
+        public string SlaveIdDest { get; set; }
+
+    }
+    
+}

@@ -1,0 +1,7 @@
+namespace WebService.Models.WebClient.GetVersioneWs
+{
+    public class GetVersioneWsResp
+    {
+        public string versione_ws { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace WebService.Models.Dalveria
+{
+	public struct WsSlaveParameters
+	{
+		public string slaveId;
+		public WsParam[] parameters;
+	}
+}

@@ -1,0 +1,9 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace WebService.Models.WebClient.GetConfigurazioneByDisp
+{
+    public class GetConfigurazioneByDispReq
+    {
+        public string matricola_dispositivo { get; set; }
+    }
+}

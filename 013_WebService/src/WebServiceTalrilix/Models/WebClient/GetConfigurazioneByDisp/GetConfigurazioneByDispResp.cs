@@ -1,0 +1,9 @@
+using WebServiceTalrilix.Models.WebClient.ConfigurazioneManage;
+
+namespace WebService.Models.WebClient.GetConfigurazioneByDisp
+{
+    public class GetConfigurazioneByDispResp
+    {
+        public Configurazione configurazione { get; set; }
+    }
+}
