@@ -46,7 +46,7 @@ namespace FenriRio.Core.Logging {
 				};
 				LogManager.Configuration.AddTarget(newTarget);
 				LogManager.Configuration.AddRule(logLevel.ToNLogLevel(), global::NLog.LogLevel.Fatal, newTarget, name);
-				LogManager.Configuration.Reload();
+				LogManager.ReconfigExistingLoggers();
 			}
 
 			return new NLogLogger(name);
