@@ -23,7 +23,7 @@ namespace FenriRio.DataAccess.Sqlite
 			result.Size = p.Size;
 			result.SourceColumn = p.SourceColumn;
 			result.SourceColumnNullMapping = p.SourceColumnNullMapping;
-			result.Value = p.Value;
+			result.Value = p.Value ?? DBNull.Value;
 
 			return result;
 		}

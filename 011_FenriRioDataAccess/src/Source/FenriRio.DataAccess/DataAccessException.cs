@@ -1,0 +1,11 @@
+using System;
+
+namespace FenriRio.DataAccess
+{
+    public class DataAccessException : Exception
+    {
+        public DataAccessException(string message) : base(message)
+        {
+        }
+    }
+}
