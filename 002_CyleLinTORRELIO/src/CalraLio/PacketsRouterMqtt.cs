@@ -1,7 +1,4 @@
 using MQTTnet;
-using MQTTnet.Client;
-using MQTTnet.Client.Connecting;
-using MQTTnet.Client.Options;
 using Newtonsoft.Json;
 using FenriRio.Core.Logging;
 using System;
@@ -65,7 +62,7 @@ namespace CalraLio
 
         private PacketsRouterMqtt()
         {
-            _mqttClient = new MqttFactory().CreateMqttClient();
+            _mqttClient = new MqttClientFactory().CreateMqttClient();
             _logger = new NLogLogger(LOGGER);
             _logger.Warn($"PacketsRouterMqtt constructor: _queuePublisher hashcode = {_queuePublisher.GetHashCode()}");
             ReadConfigParams();
@@ -189,7 +186,7 @@ namespace CalraLio
                     var message = new MqttApplicationMessageBuilder()
                     .WithTopic(dynamicTopic)
                     .WithPayload(jsonMsg)
-                    .WithAtMostOnceQoS()
+                    .WithQualityOfServiceLevel(MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce)
                     .Build();
 
                     // Since 3.0.5 with CancellationToken
@@ -301,7 +298,7 @@ namespace CalraLio
             // create a temp client
             bool testResult = false;
             _logger.Info($"Test Mqtt Started: address={brokerAddress}, port={brokerPort}, topic={PUBLISH_TOPIC_PREFIX}");
-            var testClient = new MqttFactory().CreateMqttClient();
+            var testClient = new MqttClientFactory().CreateMqttClient();
             try
             {
                 var options = new MqttClientOptionsBuilder()
@@ -317,13 +314,13 @@ namespace CalraLio
                     var message = new MqttApplicationMessageBuilder()
                         .WithTopic(PUBLISH_TOPIC_PREFIX)
                         .WithPayload($"TEST FROM " + _clientId)
-                        .WithAtMostOnceQoS()
+                        .WithQualityOfServiceLevel(MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce)
                         .Build();
 
 
                     // Since 3.0.5 with CancellationToken
                     var pr = await testClient.PublishAsync(message, CancellationToken.None);
-                    if (pr.ReasonCode == MQTTnet.Client.Publishing.MqttClientPublishReasonCode.Success)
+                    if (pr.ReasonCode == MqttClientPublishReasonCode.Success)
                     {
                         testResult = true;
                         _logger.Info($"Test: Publish OK".ToString());

@@ -288,7 +288,7 @@ namespace EthernetConfig
                 List<UdpDevice> items = _fbusUdpDevices.ToList();
                 foreach (var item in items.Where(item =>
 
-                        (DateTime.Now.Subtract(item.LastMsgReceived).Seconds > 30)
+                        (DateTime.Now.Subtract(item.LastMsgReceived).TotalSeconds > 30)
                     ))
                 {
                     _fbusUdpDevices.Remove(item);

@@ -1317,7 +1317,7 @@ namespace CyleLin
                 {
                     string absErrorMessage = string.Empty;
                     UpgradeFwPacketsBuilder upgradeFwPacketsBuilder = new UpgradeFwPacketsBuilder();
-                    if (upgradeFwPacketsBuilder.ParseFwChunkResponse(bytesRead, readMessage, msgType, ref absErrorMessage) == UPGRADE_SW_ERROR.NO_ERROR)
+                    if (upgradeFwPacketsBuilder.ParseFwChunkResponse(bytesRead, readMessage, msgType, ref absErrorMessage) == UpgradeFwPacketsBuilder.FW_UPGRADE_RESULT.FW_UPGRADE_RES_OK)
                     {
                         retVal = true;
                         WriteToLog($"CHUNK ANSWER OK! Msg Type={(UpgradeFwPacketsBuilder.UPGRADE_FW_PACKET_TYPE)msgType}", LogLevel.Info);

@@ -86,7 +86,7 @@ namespace CyleLin {
             try {
                 _mapDevTypes = XDocument.Load("DevsUpgrade.xml").Descendants("devType").ToDictionary(d => (string)d.Attribute("key"), d => (string)d);
             } catch {
-                WriteToLog("InitDevTypesMaps> Errors retrieving list of device types from XML file, default will be used", LogLevel.Warning);
+                WriteToLog("InitDevTypesMaps> Errors retrieving list of device types from XML file, default will be used", LogLevel.Warn);
                 // Loading default device types
                 _mapDevTypes.Clear();
                 _mapDevTypes.Add("0130", "Cx04");
@@ -99,7 +99,7 @@ namespace CyleLin {
             try {
                 _mapDevTypesToShow = XDocument.Load("DevsUpgrade.xml").Descendants("devTypeToShow").ToDictionary(d => (string)d.Attribute("key"), d => (string)d);
             } catch {
-                WriteToLog("InitDevTypesMaps> Errors retrieving list of device types to show from XML file, default will be used", LogLevel.Warning);
+                WriteToLog("InitDevTypesMaps> Errors retrieving list of device types to show from XML file, default will be used", LogLevel.Warn);
                 // Loading default device types to show
                 _mapDevTypesToShow.Clear();
                 _mapDevTypesToShow.Add("RegP", "Series PRE");
@@ -111,7 +111,7 @@ namespace CyleLin {
             try {
                 _mapfileFilter = XDocument.Load("DevsUpgrade.xml").Descendants("fileFilter").ToDictionary(d => (string)d.Attribute("key"), d => (string)d);
             } catch {
-                WriteToLog("InitDevTypesMaps> Errors retrieving list of update file filters from XML file, default will be used", LogLevel.Warning);
+                WriteToLog("InitDevTypesMaps> Errors retrieving list of update file filters from XML file, default will be used", LogLevel.Warn);
                 // Loading default filter types
                 _mapfileFilter.Clear();
                 _mapfileFilter.Add("Cx04", "Hex files (CX4*.hex)|CX4*.hex");
@@ -275,20 +275,20 @@ namespace CyleLin {
                         } else {
                             string sDbg = string.Format("GetSerNumInfos> Not found element in map of device types to show (for devType '{0}'). Hex serial number: {1}",
                                         _selDevType, serNumber);
-                            WriteToLog(sDbg, LogLevel.Warning);
+                            WriteToLog(sDbg, LogLevel.Warn);
                         }
 
                     } else {
                         string sDbg = string.Format("GetSerNumInfos> Not found element in map of device types (for hex devType '{0}'). Hex serial number: {1}",
                             hexDevType, serNumber);
-                        WriteToLog(sDbg, LogLevel.Warning);
+                        WriteToLog(sDbg, LogLevel.Warn);
                     }
                 } else {
                     string sDbg = string.Format("GetSerNumInfos> Unexpected value of device serial number. Hex serial number: {0}", serNumber);
                     WriteToLog(sDbg, LogLevel.Info);
                 }
             } else {
-                WriteToLog("GetSerNumInfos> Unexpected length of device serial number", LogLevel.Warning);
+                WriteToLog("GetSerNumInfos> Unexpected length of device serial number", LogLevel.Warn);
             }
         }
 
@@ -389,7 +389,7 @@ namespace CyleLin {
                     string selDevice = lboxProgDevices.SelectedItem.ToString();
                     
                     if (SelFwFile(true)) {
-                        if (WrapperDLL.ConnectToDevice(selDevice) == WrapperDLL.DLLError.ERR_OK) {
+                        if (WrapperDLL.ConnectToDevice(selDevice) == WrapperDLL.DLLError.CUBEPROGRAMMER_NO_ERROR) {
                             SetStatusTBox("Connected successfully to " + selDevice);
 
                             // Update the firmware
@@ -401,7 +401,7 @@ namespace CyleLin {
 
                                 StartStopUpdtProgressBar(false);
 
-                                if (_fwUpdateResult == WrapperDLL.DLLError.ERR_OK) {
+                                if (_fwUpdateResult == WrapperDLL.DLLError.CUBEPROGRAMMER_NO_ERROR) {
                                     WriteToLog("btnBootmodeCommand_Click> Firmware update completed successfully", LogLevel.Info);
                                     SetStatusTBox("Firmware update completed successfully", TBoxBackground.TBOX_BG_OK);
                                     CustomMessageBox.Show("Firmware update completed successfully", "Info", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -571,7 +571,7 @@ namespace CyleLin {
                 case LogLevel.Error:
                     if (m_log != null) { m_log.Error(strMsg); }
                     break;
-                case LogLevel.Warning:
+                case LogLevel.Warn:
                     if (m_log != null) { m_log.Warn(strMsg); }
                     break;
                 case LogLevel.Info:

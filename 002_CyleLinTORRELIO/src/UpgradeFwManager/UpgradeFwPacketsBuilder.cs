@@ -1,5 +1,3 @@
-using ModbusMQTTutils;
-using SharedUtils;
 using System;
 using System.IO;
 using System.Text;

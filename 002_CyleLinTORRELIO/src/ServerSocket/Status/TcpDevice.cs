@@ -98,7 +98,7 @@ namespace ServerSocketComm
             }
             set {
                 this.bootLoaderActivation = value;
-                OnPropertyChanged("BootLoaderStatus");
+                OnPropertyChanged("BootLoaderActivation");
             }
         }
     }
