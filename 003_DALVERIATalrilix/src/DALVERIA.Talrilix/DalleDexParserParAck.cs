@@ -48,7 +48,7 @@ namespace DALVERIA.Talrilix
                     {
                         _timeStamp = Convert.ToInt32(splitteds[i++]);
                     }
-                    else//No timestamp?
+                    //No timestamp?
                     {
                         string[] slaveParStrings = splitteds[i].Split('|');
 

@@ -55,7 +55,7 @@ namespace DALVERIA.Talrilix
                     {
                         _timeStamp = Convert.ToInt32(splitteds[i++]);
                     }
-                    else//No timestamp?
+                    //No timestamp?
                     {
                         string[] slaveVarStrings = splitteds[i].Split('|');
 

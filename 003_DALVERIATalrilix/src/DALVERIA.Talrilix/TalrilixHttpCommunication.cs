@@ -1,5 +1,3 @@
-using DALVERIA.LanneTo;
-using DALVERIA.NorleVia;
 using DALVERIA.Engine.Communication;
 using Newtonsoft.Json;
 using FenriRio.Core.Logging;
@@ -8,7 +6,7 @@ using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
-using RestSharp.Deserializers;
+using RestSharp.Serialization.Json;
 using RestSharp;
 using System.Reflection;
 
@@ -37,8 +35,8 @@ namespace DALVERIA.Talrilix
 
             return Task.Run<object>(async () =>
             {
-                    LanneTo.LanneTo cmd = null;
-                    NorleVia.NorleVia prm = null;
+                    LanneTo cmd = null;
+                    NorleVia prm = null;
                  //We want to perform specific actions on URL for Commands and Parameters of the DALVERIA service API
                  //I use here a first intercept of a given URL
                 try
@@ -50,14 +48,14 @@ namespace DALVERIA.Talrilix
                             switch (e.Request.HttpMethod)
                             {
                                 case "POST":
-                                    cmd = new LanneTo.LanneTo();
+                                    cmd = new LanneTo();
                                     RestResponse response = new RestResponse();
                                     using (var sr = new StreamReader(e.Request.InputStream))
                                     {
                                         response.Content = await sr.ReadToEndAsync();
                                     }
                                     _log.Debug("Received JSON string: " + response.Content);
-                                    cmd = _jsonDes.Deserialize<LanneTo.LanneTo>(response);
+                                    cmd = _jsonDes.Deserialize<LanneTo>(response);
                                     if ((cmd.CmdId == null) || (cmd.UserIdCode == null) || (cmd.CmdNum == null) || (cmd.DeviceIdCode == null) ||
                                         (cmd.SlaveIdDest == null) || (cmd.CmdId.Length < 1) || (cmd.CmdId.Length > Convert.ToInt32(DalleDexParserConstants.MAX_VAR_ID_LEN))
                                         || (cmd.CmdNum.Length < 1) || (cmd.CmdNum.Length > Convert.ToInt32(DalleDexParserConstants.LEN_DEV_TYPE)))
@@ -88,7 +86,7 @@ namespace DALVERIA.Talrilix
                             switch (e.Request.HttpMethod)
                             {
                                 case "POST":
-                                    prm = new NorleVia.NorleVia();
+                                    prm = new NorleVia();
                                     RestResponse response = new RestResponse();
                                     using (var sr = new StreamReader(e.Request.InputStream))
                                     {
@@ -97,7 +95,7 @@ namespace DALVERIA.Talrilix
                                     _log.Debug("Received JSON string: " + response.Content);
                                     
                                     response.ContentType = "application/json";
-                                    prm = _jsonDes.Deserialize<NorleVia.NorleVia>(response);
+                                    prm = _jsonDes.Deserialize<NorleVia>(response);
                                     if ((prm.DeviceIdCode == null) || (prm.SlaveIdDest == null))
                                         throw new NotSupportedException();
                                     if (prm.Params != null)

@@ -1,16 +1,13 @@
 using RestSharp;
+using RestSharp.Serialization.Json;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Sockets;
 using System.Text;
 using DALVERIA.Engine;
-using DALVERIA.Engine.Parser;
 using DALVERIA.Engine.Communication;
 using DALVERIA.Engine.Wrappers;
-using DALVERIA.DalleDex;
-using DALVERIA.NorleVia;
-using DALVERIA.LanneTo;
 
 namespace DALVERIA.Talrilix
 {
@@ -678,7 +675,7 @@ namespace DALVERIA.Talrilix
         {
             try
             {
-                var request = new RestRequest(Method.POST);
+                var request = new RestRequest(Method.POST) { JsonSerializer = new JsonSerializer() };
                 request.AddHeader("cache-control", "no-cache");
                 request.AddHeader("content-type", "application/json");
                 request.RequestFormat = DataFormat.Json;
@@ -701,7 +698,7 @@ namespace DALVERIA.Talrilix
         {
             try
             {
-                var request = new RestRequest(Method.POST);
+                var request = new RestRequest(Method.POST) { JsonSerializer = new JsonSerializer() };
                 request.AddHeader("cache-control", "no-cache");
                 request.AddHeader("content-type", "application/json");
                 request.RequestFormat = DataFormat.Json;
@@ -730,7 +727,7 @@ namespace DALVERIA.Talrilix
         {
             try
             {
-                var request = new RestRequest(Method.POST);
+                var request = new RestRequest(Method.POST) { JsonSerializer = new JsonSerializer() };
                 request.AddHeader("cache-control", "no-cache");
                 request.AddHeader("content-type", "application/json");
                 request.RequestFormat = DataFormat.Json;
@@ -753,7 +750,7 @@ namespace DALVERIA.Talrilix
         {
             try
             {
-                var request = new RestRequest(Method.POST);
+                var request = new RestRequest(Method.POST) { JsonSerializer = new JsonSerializer() };
                 request.AddHeader("cache-control", "no-cache");
                 request.AddHeader("content-type", "application/json");
                 request.RequestFormat = DataFormat.Json;
@@ -776,7 +773,7 @@ namespace DALVERIA.Talrilix
         {
             try
             {
-                var request = new RestRequest(Method.POST);
+                var request = new RestRequest(Method.POST) { JsonSerializer = new JsonSerializer() };
                 request.AddHeader("cache-control", "no-cache");
                 request.AddHeader("content-type", "application/json");
                 request.RequestFormat = DataFormat.Json;
@@ -805,7 +802,7 @@ namespace DALVERIA.Talrilix
             {
                 RestRequest request;
 
-                request = new RestRequest(Method.POST);
+                request = new RestRequest(Method.POST) { JsonSerializer = new JsonSerializer() };
                 request.AddHeader("cache-control", "no-cache");
                 request.AddHeader("content-type", "application/json");
                 request.RequestFormat = DataFormat.Json;

@@ -13,7 +13,6 @@ using System.Threading.Tasks;
 using FenriRio.Core.Logging;
 
 using MQTTnet;
-using MQTTnet.Client;
 
 
 namespace DALVERIA.Talrilix
@@ -62,7 +61,7 @@ namespace DALVERIA.Talrilix
         private PacketsRouterMqtt()
         {
             //create MQTT client
-            _mqttClient = new MqttFactory().CreateMqttClient();
+            _mqttClient = new MqttClientFactory().CreateMqttClient();
             _logger = new NLogLogger(PacketsRouterMqtt.LOGGER);
             _logger.Info("--------------------------------------------------");
             _logger.Info("PacketsRouterMqtt constructor");
