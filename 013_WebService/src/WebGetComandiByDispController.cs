@@ -14,7 +14,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using NLog;
 using FenriRio.Core.Logging;
-using FenriRio.Core.Logging.Impl;
 using FenriRio.DataAccess;
 
 using WebService.DbManagement;

@@ -1,4 +1,3 @@
-using FenriRio.Core.DbUtils;
 
 namespace WebService.Tasks
 {

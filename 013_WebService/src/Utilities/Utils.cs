@@ -41,14 +41,7 @@ namespace WebService.Utilities
 
         public static T DeepClone<T>( T inObj_P )
         {
-            using( MemoryStream ms = new MemoryStream() )
-            {
-                BinaryFormatter formatter = new BinaryFormatter();
-                formatter.Serialize( ms, inObj_P );
-                ms.Position = 0;
-
-                return( T )formatter.Deserialize( ms );
-            }
+            return Newtonsoft.Json.JsonConvert.DeserializeObject<T>( Newtonsoft.Json.JsonConvert.SerializeObject( inObj_P ) );
         }
 
         public const int RES_QUERY_ERROR = -1;

@@ -61,7 +61,7 @@ namespace WebService
 			try
 			{
 				_logger.Info("Startup >>> ConfigureServices...");
-				services.AddMvc();
+				services.AddMvc(options => options.EnableEndpointRouting = false).AddNewtonsoftJson();
 				services.AddCors();
 			}
 			catch (Exception ex)

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using FenriRio.Core.Configuration;
-using FenriRio.Core.DevicesCommon.Utilities;
 using FenriRio.Core.Logging;
 
 namespace WebService.Utilities

@@ -1,8 +1,9 @@
 using MQTTnet;
-using MQTTnet.Client;
-using MQTTnet.Extensions.ManagedClient;
+using MQTTnet.Protocol;
 using FenriRio.Core.Logging;
 using System;
+using System.Buffers;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Text;
 using System.Threading.Tasks;
@@ -13,8 +14,10 @@ namespace WebService.Broker
 	{
 		static readonly FenriRio.Core.Logging.NLogLogger _logger = new FenriRio.Core.Logging.NLogLogger("CamMESBrokerClientLogger");
 
-		IManagedMqttClientOptions _options;
-		IManagedMqttClient _mqttClient;
+		MqttClientOptions _options;
+		IMqttClient _mqttClient;
+		List<string> _topics = new List<string>(); //Topic sottoscritti ad ogni connessione
+		BlockingCollection<MqttApplicationMessage> _pendingMessages = new BlockingCollection<MqttApplicationMessage>(); //Messaggi in attesa di invio (coda del client managed)
 
 		public enum ClientMode { Publisher, Subscriber }
 
@@ -75,29 +78,53 @@ namespace WebService.Broker
 			}
 
 			// Start a connection with the MQTT broker
-			Task.Run(async () => await _mqttClient?.StartAsync(_options));
+			Task.Factory.StartNew(MaintainConnection, TaskCreationOptions.LongRunning);
 		}
 
 		private void CreateClient()
 		{
-			_options = new ManagedMqttClientOptionsBuilder()
-				.WithAutoReconnectDelay(TimeSpan.FromSeconds(5))
-				.WithClientOptions(new MqttClientOptionsBuilder()
+			_options = new MqttClientOptionsBuilder()
 					.WithClientId(ClientId)
 					.WithTcpServer(Address, Port)
-					.Build())
-				.Build();
+					.Build();
 
-			_mqttClient = new MqttFactory().CreateManagedMqttClient();
-			_mqttClient.Connected += ClientConnected;
-			_mqttClient.Disconnected += ClienDisconnected;
-			_mqttClient.ApplicationMessageReceived += ClientApplicationMessageReceived;
-			_mqttClient.ApplicationMessageProcessed += ClientApplicationMessageProcessed;
+			_mqttClient = new MqttClientFactory().CreateMqttClient();
+			_mqttClient.ConnectedAsync += ClientConnected;
+			_mqttClient.DisconnectedAsync += ClienDisconnected;
+			_mqttClient.ApplicationMessageReceivedAsync += ClientApplicationMessageReceived;
 		}
 
-		private void ClienDisconnected(object sender, MqttClientDisconnectedEventArgs e)
+		//Mantiene la connessione al broker e invia in ordine i messaggi in coda, come faceva il client "managed" (non in MQTTnet 5)
+		private void MaintainConnection()
+		{
+			MqttApplicationMessage message = null;
+
+			while (true)
+			{
+				try
+				{
+					if (!_mqttClient.IsConnected)
+						_mqttClient.ConnectAsync(_options).GetAwaiter().GetResult();
+
+					if (message != null || _pendingMessages.TryTake(out message, 1000))
+					{
+						_mqttClient.PublishAsync(message).GetAwaiter().GetResult();
+						ClientApplicationMessageProcessed(message);
+						message = null;
+					}
+				}
+				catch (Exception ex)
+				{
+					_logger.Debug("Connessione o invio non riusciti: " + ex.Message);
+					System.Threading.Thread.Sleep(TimeSpan.FromSeconds(5)); //AutoReconnectDelay del client managed
+				}
+			}
+		}
+
+		private Task ClienDisconnected(MqttClientDisconnectedEventArgs e)
 		{
 			_logger.Debug("Client disconnected. ClientWasConnected:" + e.ClientWasConnected);
+			return Task.CompletedTask;
 		}
 
 		/// <summary>
@@ -115,14 +142,14 @@ namespace WebService.Broker
 			var message = new MqttApplicationMessageBuilder()
 				.WithTopic(topic)
 				.WithPayload(payload)
-				.WithExactlyOnceQoS()
+				.WithQualityOfServiceLevel(MqttQualityOfServiceLevel.ExactlyOnce)
 				.WithRetainFlag(true)
 				.Build();
 
 			try
 			{
-				//Invio del messaggio
-				Task.Run(async () => await _mqttClient.PublishAsync(message));
+				//Invio del messaggio (accodato: inviato appena connesso)
+				_pendingMessages.Add(message);
 			}
 			catch (Exception)
 			{
@@ -145,13 +172,8 @@ namespace WebService.Broker
 
 			try
 			{
-				//Sottoscrizione a tutti i topic richiesti
-				Task.Run(async () =>
-				{
-					//Sottoscrizione a tutti i topic
-					foreach (string topicItem in topics)
-						await _mqttClient?.SubscribeAsync(new TopicFilterBuilder().WithTopic(topicItem).Build());
-				});
+				//Sottoscrizione a tutti i topic richiesti, fatta ad ogni connessione (ClientConnected)
+				_topics.AddRange(topics);
 			}
 			catch (Exception)
 			{
@@ -164,12 +186,16 @@ namespace WebService.Broker
 		#endregion
 
 		#region EVENT HANDLER
-		private void ClientConnected(object sender, MqttClientConnectedEventArgs e)
+		private async Task ClientConnected(MqttClientConnectedEventArgs e)
 		{
-			_logger.Debug("Client connected. IsSessionPresent:" + e.IsSessionPresent);
+			_logger.Debug("Client connected. IsSessionPresent:" + e.ConnectResult.IsSessionPresent);
+
+			//Sottoscrizione a tutti i topic
+			foreach (string topicItem in _topics)
+				await _mqttClient.SubscribeAsync(new MqttTopicFilterBuilder().WithTopic(topicItem).Build());
 		}
 
-		private void ClientApplicationMessageReceived(object sender, MqttApplicationMessageReceivedEventArgs e)
+		private Task ClientApplicationMessageReceived(MqttApplicationMessageReceivedEventArgs e)
 		{
 			_logger.Debug("+ Topic = " + e.ApplicationMessage.Topic);
 			_logger.Debug("+ Payload = " + Encoding.UTF8.GetString(e.ApplicationMessage.Payload));
@@ -178,15 +204,16 @@ namespace WebService.Broker
 			_logger.Debug("-----");
 
 			//Segnalo che idicato messaggio è stato ricevuto
-			OnPayloadReceived?.Invoke(e.ApplicationMessage.Topic, e.ApplicationMessage.Payload);
+			OnPayloadReceived?.Invoke(e.ApplicationMessage.Topic, e.ApplicationMessage.Payload.ToArray());
+			return Task.CompletedTask;
 		}
 
-		private void ClientApplicationMessageProcessed(object sender, ApplicationMessageProcessedEventArgs e)
+		private void ClientApplicationMessageProcessed(MqttApplicationMessage message)
 		{
-			_logger.Debug("+ Topic = " + e.ApplicationMessage.ApplicationMessage.Topic);
-			_logger.Debug("+ Payload = " + Encoding.UTF8.GetString(e.ApplicationMessage.ApplicationMessage.Payload));
-			_logger.Debug("+ QoS = " + e.ApplicationMessage.ApplicationMessage.QualityOfServiceLevel);
-			_logger.Debug("+ Retain = " + e.ApplicationMessage.ApplicationMessage.Retain);
+			_logger.Debug("+ Topic = " + message.Topic);
+			_logger.Debug("+ Payload = " + Encoding.UTF8.GetString(message.Payload));
+			_logger.Debug("+ QoS = " + message.QualityOfServiceLevel);
+			_logger.Debug("+ Retain = " + message.Retain);
 			_logger.Debug("-----");
 		}
 		#endregion

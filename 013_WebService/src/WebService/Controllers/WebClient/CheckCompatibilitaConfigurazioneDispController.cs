@@ -4,8 +4,6 @@ using Microsoft.AspNetCore.Mvc;
 using WebServiceTalrilix.Models;
 using WebService.DbManagement;
 using WebService.Utilities;
-using WebServiceTalrilix.Models.WebClient.GetConfigurazioniApprovate;
-using WebServiceTalrilix.Models.WebClient.AddConfigurazione;
 using WebServiceTalrilix.Models.WebClient.CheckCompatibilitaConfigurazione;
 using FenriRio.Core.Logging;
 using FenriRio.DataAccess;

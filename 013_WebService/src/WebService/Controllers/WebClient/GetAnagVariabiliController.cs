@@ -6,15 +6,10 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 
 using FenriRio.Core.Logging;
-using FenriRio.DataAccess.SqlServer;
 
 using WebService.DbManagement;
-using WebService.DbManagement.ArgumentsResults;
 using WebService.DbManagement.SelectResults;
-using WebService.DbManagement.ProcedureSchemas;
 using WebService.Models.WebClient.GetAnagVariabili;
-using WebService.Models.WebClient.Common;
-using WebService.Models.Common;
 
 namespace WebService.Controllers.WebClient
 {

@@ -6,16 +6,11 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 
 using FenriRio.Core.Logging;
-using FenriRio.DataAccess.SqlServer;
 
 using WebService.DbManagement;
-using WebService.DbManagement.ArgumentsResults;
 using WebService.DbManagement.SelectResults;
-using WebService.DbManagement.ProcedureSchemas;
 using WebService.Models.WebClient.GetAssocCategorieUnitaMisura;
 using WebService.Models.WebClient.AssocCategorieUnitaMisura;
-using WebService.Models.WebClient.Common;
-using WebService.Models.Common;
 
 namespace WebService.Controllers.WebClient
 {

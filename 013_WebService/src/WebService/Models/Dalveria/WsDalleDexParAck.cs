@@ -1,5 +1,4 @@
 using DALVERIA.Talrilix;
-using DALVERIA.DalleDex;
 
 namespace WebService.Models.Dalveria
 {

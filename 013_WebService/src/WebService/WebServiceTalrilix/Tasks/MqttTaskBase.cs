@@ -1,4 +1,3 @@
-using DALVERIA.Talrilix.Deserializer;
 using FenriRio.Core.Logging;
 using FenriRio.DataAccess;
 using System.Collections.Generic;
@@ -11,17 +10,13 @@ using System.Data;
 using System.Threading.Tasks;
 using System.Threading;
 using System.Net.Sockets;
-using WebService.DbViews;
 using System.Runtime.InteropServices;
 using System.Collections;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.NetworkInformation;
 using System.Net.Security;
-using MQTTnet.Client.Receiving;
 using WebService.Broker;
-using MQTTnet.Extensions.ManagedClient;
 using MQTTnet;
-using DALVERIA.Talrilix.TalrilixCommands;
 using WebService.DbManagement.SelectResults;
 
 namespace WebService.Tasks

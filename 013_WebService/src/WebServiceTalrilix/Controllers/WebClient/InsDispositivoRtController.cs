@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using DALVERIA.LanneTo;
-using DALVERIA.DalleDex;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;

@@ -1,6 +1,4 @@
 using System;
-using DALVERIA.LanneTo;
-using DALVERIA.DalleDex;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
@@ -16,8 +14,6 @@ using WebService.Utilities;
 using FenriRio.DataAccess;
 using WebService.DbManagement.SelectResults;
 
-using WebService.Models.WebClient.ClonaMacchina;
-using WebService.Models.WebClient.LocalizzaImpianto;
 
 
 namespace WebService.Controllers.WebClient

@@ -1,6 +1,4 @@
 using System;
-using DALVERIA.LanneTo;
-using DALVERIA.DalleDex;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;

@@ -1,6 +1,4 @@
 using System;
-using DALVERIA.LanneTo;
-using DALVERIA.DalleDex;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
@@ -15,7 +13,6 @@ using WebService.Models;
 using WebService.Utilities;
 using FenriRio.DataAccess;
 
-using WebService.Models.WebClient.ClonaMacchina;
 using WebService.Models.WebClient.InsUpdtUnitaMisuraUtente;
 
 

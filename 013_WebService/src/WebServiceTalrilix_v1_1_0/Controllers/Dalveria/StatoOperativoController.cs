@@ -9,7 +9,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using FenriRio.Core;
 using FenriRio.Core.Logging;
-using FenriRio.Core.ServiceBase;
 using FenriRio.DataAccess;
 using WebService.DbManagement;
 using WebService.Tasks;

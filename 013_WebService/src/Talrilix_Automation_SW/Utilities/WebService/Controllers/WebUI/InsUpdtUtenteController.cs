@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Mvc;
 using FenriRio.Core.Logging;
 using System;
 using System.Linq;
-using WebService.Data;
 using WebService.DbManagement;
 using WebService.DbManagement.SelectResults;
 using WebService.Models.WebClient.InsUpdtUtente;
