@@ -279,12 +279,12 @@ namespace WebService.Tests
 			await WriteDevice(device, (int)DateTimeOffset.UtcNow.ToUnixTimeSeconds());
 			await Web("UpdateSlave", new { matricola_dispositivo = device, id_slave = 1, nome = "Bruciatore" });
 			JToken export = await Web("GetDispositivoRt", new { matricola_dispositivo = device });
-			Assert.Equal(device, (string)export["Dispositivo"]["matricola_dispositivo"]);
-			Assert.Equal(2, export["Slaves"].Count());
-			Assert.Equal(2, export["Variabili"].Count());
-			Assert.Equal(3, export["Allarmi"].Count());
-			Assert.Single(export["Parametri"]);
-			Assert.Single(export["StatiOperativiSlaves"]);
+			Assert.Equal(device, (string)export["dispositivo"]["matricola_dispositivo"]);
+			Assert.Equal(2, export["slaves"].Count());
+			Assert.Equal(2, export["variabili"].Count());
+			Assert.Equal(3, export["allarmi"].Count());
+			Assert.Single(export["parametri"]);
+			Assert.Single(export["statiOperativiSlaves"]);
 
 			HttpResponseMessage conn = await ws.PostAsync("/api/web/InsDispositivoRt", new { dispositivo = export, forceInsert = true });
 			Assert.Equal(HttpStatusCode.BadRequest, conn.StatusCode);
@@ -301,12 +301,12 @@ namespace WebService.Tests
 			Assert.True(JToken.DeepEquals(export, await Web("GetDispositivoRt", new { matricola_dispositivo = device })));
 
 			string clone = Unique("W10C");
-			export["Dispositivo"]["matricola_dispositivo"] = clone;
+			export["dispositivo"]["matricola_dispositivo"] = clone;
 			Assert.Equal(HttpStatusCode.OK, (await ws.PostAsync("/api/web/InsDispositivoRt", new { dispositivo = export, forceInsert = false })).StatusCode);
 			JToken cloned = await Web("GetDispositivoRt", new { matricola_dispositivo = clone });
-			Assert.Equal(new[] { "1:Bruciatore", "2:" }, cloned["Slaves"].Select(s => s["id_slave"] + ":" + s["nome_slave"]).ToArray());
-			Assert.Equal(new[] { "5=123", "6=-4" }, cloned["Variabili"].Select(v => v["id_variabile"] + "=" + v["valore_variabile"]).ToArray());
-			Assert.All(cloned["Allarmi"], a => Assert.Equal(clone, (string)a["matricola_dispositivo"]));
+			Assert.Equal(new[] { "1:Bruciatore", "2:" }, cloned["slaves"].Select(s => s["id_slave"] + ":" + s["nome_slave"]).ToArray());
+			Assert.Equal(new[] { "5=123", "6=-4" }, cloned["variabili"].Select(v => v["id_variabile"] + "=" + v["valore_variabile"]).ToArray());
+			Assert.All(cloned["allarmi"], a => Assert.Equal(clone, (string)a["matricola_dispositivo"]));
 		}
 
 		// W11: a configuration is inserted, listed, updated, deleted; deleting it again fails (500, false).
