@@ -306,7 +306,9 @@ namespace WebService.Tests
 			JToken cloned = await Web("GetDispositivoRt", new { matricola_dispositivo = clone });
 			Assert.Equal(new[] { "1:Bruciatore", "2:" }, cloned["slaves"].Select(s => s["id_slave"] + ":" + s["nome_slave"]).ToArray());
 			Assert.Equal(new[] { "5=123", "6=-4" }, cloned["variabili"].Select(v => v["id_variabile"] + "=" + v["valore_variabile"]).ToArray());
-			Assert.All(cloned["allarmi"], a => Assert.Equal(clone, (string)a["matricola_dispositivo"]));
+			JToken slave = await Web("GetDettaglioByDispSlave", new { matricola_dispositivo = clone, id_slave = 1 });
+			Assert.Equal(new[] { 1, 3 }, slave["allarmi"].Select(a => (int)a["id_allarme"]).ToArray());
+			Assert.Equal(3, (int)slave["stato_operativo"]["macrostato"]);
 		}
 
 		// W11: a configuration is inserted, listed, updated, deleted; deleting it again fails (500, false).
