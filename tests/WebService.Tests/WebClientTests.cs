@@ -88,6 +88,13 @@ namespace WebService.Tests
 			ws.WaitForRows(WebServiceFixture.StatoImpiantoDb, $"SELECT 1 FROM RT_ALLARMI WHERE MATRICOLA_DISPOSITIVO = '{device}'", rows => rows.Count == 3);
 		}
 
+		private static DalleDexOpStatus Status(string device, int ts, string deviceAlarms)
+		{
+			return new DalleDexOpStatus { DeviceIdCode = device, TimeStamp = ts, DiagnosticByte = "00", SlavesStatus = new[] {
+				new SlaveStatus { slaveId = "000", slaveOpMacroStatus = 1, slaveOpStatus = "1", slaveAlarms = deviceAlarms },
+				new SlaveStatus { slaveId = "001", slaveOpMacroStatus = 1, slaveOpStatus = "1", slaveAlarms = "00" } } };
+		}
+
 		// W3: admin logs in with the seeded password; a wrong password and a disabled user get no user data; a user row
 		// changed behind the service's back fails the integrity check (err_code 2).
 		[Fact]
@@ -207,6 +214,21 @@ namespace WebService.Tests
 			AssertRecent((DateTime)listed["ts_prima_connessione"]);
 
 			await Web("UpdateDispositivo", new { matricola_dispositivo = Unique("W7X"), nome = "x", id_macchina = 0, flag_disabilitato = 0, flag_dismesso = 0 }, HttpStatusCode.InternalServerError);
+
+			// while the device's status packets are being written (DbTask), the web client's updates answer at once
+			// (no transaction waits for another that waits for it)
+			System.Diagnostics.Stopwatch sw = System.Diagnostics.Stopwatch.StartNew();
+			List<Task<HttpResponseMessage>> posts = new List<Task<HttpResponseMessage>>();
+			for (int i = 1; i <= 60; i++)
+			{
+				posts.Add(ws.PostAsync("/api/dalveria/StatoOperativo", Status(device, ts + i, i % 2 == 0 ? "01" : "02")));
+				posts.Add(ws.PostAsync("/api/web/UpdateDispositivo", new { matricola_dispositivo = device, nome = "Caldaia " + i, id_macchina = machine, flag_disabilitato = 0, flag_dismesso = 0 }));
+				await Task.Delay(i % 3);
+			}
+			Assert.All(await Task.WhenAll(posts), a => Assert.Equal(HttpStatusCode.OK, a.StatusCode));
+			await Gateway("StatoOperativo", Status(device, ts + 100, "04"));
+			Assert.Single(ws.WaitForRows(WebServiceFixture.StatoImpiantoDb, $"SELECT 1 FROM RT_ALLARMI WHERE MATRICOLA_DISPOSITIVO = '{device}' AND ID_ALLARME = 3", rows => rows.Count == 1));
+			Assert.True(sw.Elapsed < TimeSpan.FromSeconds(10), "took " + sw.Elapsed);
 		}
 
 		// W8: a slave is renamed; GetSlaves groups the slaves by device in id order; GetMacrostatiSlaves returns the
