@@ -11,7 +11,6 @@ using System.Text;
 using System.Threading;
 using DALVERIA.Engine;
 using DALVERIA.Talrilix;
-using Microsoft.Data.Sqlite;
 using Newtonsoft.Json;
 using WebService.Tests;
 using Xunit;
@@ -83,24 +82,7 @@ namespace Integration.Tests
 			string[] rows;
 			while (true)
 			{
-				rows = new string[0];
-				using (SqliteConnection conn = new SqliteConnection("Data Source=" + Path.Combine(webDir, WebServiceFixture.StatoImpiantoDb) + ";Pooling=False"))
-				{
-					conn.Open();
-					using (SqliteCommand cmd = conn.CreateCommand())
-					{
-						cmd.CommandText = sql;
-						using (SqliteDataReader reader = cmd.ExecuteReader())
-						{
-							while (reader.Read())
-							{
-								object[] values = new object[reader.FieldCount];
-								reader.GetValues(values);
-								rows = rows.Append(string.Join(":", values)).ToArray();
-							}
-						}
-					}
-				}
+				rows = WebServiceFixture.Query(webDir, WebServiceFixture.StatoImpiantoDb, sql).Select(values => string.Join(":", values)).ToArray();
 				if (rows.SequenceEqual(expected) || DateTime.UtcNow > end)
 				{
 					return rows;

@@ -157,8 +157,14 @@ namespace WebService.Tests
 		// Rows of a query on one of the service's databases (SetupDb / StatoImpiantoDb), values as SQLite gives them.
 		public List<object[]> Query(string db, string sql)
 		{
+			return Query(WorkDir, db, sql);
+		}
+
+		// The same on the databases of a service working in dir.
+		public static List<object[]> Query(string dir, string db, string sql)
+		{
 			List<object[]> rows = new List<object[]>();
-			using (SqliteConnection conn = new SqliteConnection("Data Source=" + Path.Combine(WorkDir, db) + ";Pooling=False"))
+			using (SqliteConnection conn = new SqliteConnection("Data Source=" + Path.Combine(dir, db) + ";Pooling=False"))
 			{
 				conn.Open();
 				using (SqliteCommand cmd = conn.CreateCommand())
