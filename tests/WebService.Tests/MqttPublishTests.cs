@@ -161,19 +161,7 @@ namespace WebService.Tests
 			}
 			subscriber.Dispose();
 			client?.Dispose();
-			if (service != null && !service.HasExited)
-			{
-				service.Kill();
-				service.WaitForExit(5000);
-			}
-			service?.Dispose();
-			try
-			{
-				Directory.Delete(dir, true);
-			}
-			catch (IOException)
-			{
-			}
+			ServiceHostTests.StopAndDelete(service, dir);
 		}
 	}
 }

@@ -77,6 +77,12 @@ namespace WebService.Tests
 
 		public void Dispose()
 		{
+			StopAndDelete(service, dir);
+		}
+
+		// Stops a service started from a copy of the built program and deletes that copy.
+		internal static void StopAndDelete(Process service, string dir)
+		{
 			if (service != null && !service.HasExited)
 			{
 				service.Kill();
