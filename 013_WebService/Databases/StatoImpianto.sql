@@ -165,12 +165,6 @@ CREATE TABLE CONFIGURAZIONI (
 	JSON_CONFIGURAZIONE             TEXT    NOT NULL
 );
 
-CREATE TABLE VERSIONI_DB (
-	VERSIONE_DB  TEXT NOT NULL PRIMARY KEY,
-	TS           TEXT,
-	DESCRIZIONE  TEXT
-);
-
 -- ---------------------------------------------------------------------------------------------------------------
 -- Seed
 -- ---------------------------------------------------------------------------------------------------------------
@@ -187,12 +181,5 @@ INSERT INTO UTENTI (ID, USERNAME, PASSWORD, NOME, COGNOME, EMAIL, ID_LIVELLO_PRO
 -- Machine 0: where every device is placed when it first connects (Utils.DEF_ID_MACCHINA)
 INSERT INTO MACCHINE (ID, DESCRIZIONE, PROGRESSIVO, ID_IMPIANTO, FLAG_DISMESSO) VALUES
 	(0, 'Default', 0, 0, 0);
-
--- Schema versions (Utils.STATOIMPIANTO_DB_VERSIONS): this schema is the latest one
-INSERT INTO VERSIONI_DB (VERSIONE_DB, TS, DESCRIZIONE) VALUES
-	('2.0.0.0', NULL, 'Schema StatoImpianto 2.0.0.0'),
-	('2.1.0.0', NULL, 'Schema StatoImpianto 2.1.0.0'),
-	('3.0.0.0', NULL, 'Schema StatoImpianto 3.0.0.0'),
-	('4.0.0.0', NULL, 'Schema StatoImpianto 4.0.0.0');
 
 COMMIT;

@@ -4,8 +4,6 @@ namespace FenriRio.Core.Logging {
 
 	// Base of FenriRio's loggers: a message without arguments is logged as written, never formatted.
 	public abstract class Logger {
-		private static readonly object[] NoArguments = new object[0];
-
 		protected abstract void _Debug(string message, params object[] arguments);
 		protected abstract void _Info(string message, params object[] arguments);
 		protected abstract void _Warn(string message, params object[] arguments);
