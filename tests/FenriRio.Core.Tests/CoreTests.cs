@@ -24,6 +24,16 @@ namespace FenriRio.Core.Tests {
 			File.Delete(file);
 		}
 
+		[Theory]
+		[InlineData("<root><port>1555</port></root>")]
+		[InlineData("<?xml version=\"1.0\"?>\n<!-- settings -->\n<root><port>1555</port></root>")]
+		public void XmlConfigurationRootIsTheDocumentElement(string xml) {
+			string file = Path.GetTempFileName();
+			File.WriteAllText(file, xml);
+			Assert.Equal(1555, new FileConfiguration(file)["port"].ValueAs<int>());
+			File.Delete(file);
+		}
+
 		[Fact]
 		public void XmlConfigurationMissingFileThrowsFenriRioException() {
 			var e = Assert.Throws<FenriRioException>(() => new FileConfiguration("/nonexistent/missing.config"));

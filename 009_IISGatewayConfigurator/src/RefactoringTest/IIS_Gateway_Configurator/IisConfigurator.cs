@@ -191,7 +191,7 @@ namespace IIS_Gateway
                     {
                         WriteLine("Insert port number to assing to web app, then press enter:");
                         string insertedSitePort = ReadLine();
-                        isParsableValue = TryParse(insertedSitePort, out port);
+                        isParsableValue = TryParse(insertedSitePort, out port) && port > 0 && port <= 65535;
                         if (!isParsableValue)
                         {
                             WriteLine("Inserted port is not valid, please insert a valid port number.");

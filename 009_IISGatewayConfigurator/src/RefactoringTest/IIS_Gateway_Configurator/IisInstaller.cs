@@ -83,7 +83,7 @@ namespace IIS_Gateway
             processStartInfo.UseShellExecute = false;
             processStartInfo.CreateNoWindow = true;
 
-            Process process = new Process();
+            using Process process = new Process();
             process.StartInfo = processStartInfo;
 
             process.ErrorDataReceived += cmd_Error;

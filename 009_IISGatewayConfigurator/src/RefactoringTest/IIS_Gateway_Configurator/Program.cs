@@ -51,8 +51,6 @@ namespace IIS_Gateway
                 {
                     ConsoleHelper.AskToContinue();
                 }
-
-                Exit(0);
             }
             else
             {

@@ -33,7 +33,7 @@ namespace FenriRio.Core.Configuration {
 				XmlDocument xmlDoc = new XmlDocument();
 				xmlDoc.XmlResolver = null;
 				xmlDoc.Load(XmlFile);
-				XmlNode rootNode = xmlDoc.FirstChild.NextSibling;
+				XmlNode rootNode = xmlDoc.DocumentElement;
 				Root = ReadNode(rootNode);
 			} catch (Exception e) {
 				throw new FenriRioException(string.Format("Errore durante la lettura del file di configurazione {0}", XmlFile), e);
@@ -54,7 +54,10 @@ namespace FenriRio.Core.Configuration {
 
 			if (xNode.ChildNodes != null) {
 				foreach (XmlNode childNode in xNode.ChildNodes) {
-					element.Children.Add(ReadNode(childNode));
+					ConfigurationElement child = ReadNode(childNode);
+					if (child != null) {
+						element.Children.Add(child);
+					}
 				}
 			}
 

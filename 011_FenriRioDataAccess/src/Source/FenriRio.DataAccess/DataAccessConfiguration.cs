@@ -63,7 +63,7 @@ namespace FenriRio.DataAccess
             }
         }
 
-        // Text nodes are read as null children and comments as "#comment": only elements of the given name count.
+        // Comments are read as "#comment" children: only elements of the given name count.
         private static IEnumerable<ConfigurationElement> ChildrenNamed(ConfigurationElement parent, string name)
         {
             if (parent == null)

@@ -68,7 +68,16 @@ namespace FenriRio.DataAccess
         public void OpenConnection()
         {
             IDbConnection connection = NewConnection;
-            connection.Open();
+            try
+            {
+                connection.Open();
+            }
+            catch
+            {
+                connection.Dispose();
+                throw;
+            }
+            CloseConnection();
             _connection = connection;
         }
 
@@ -120,13 +129,23 @@ namespace FenriRio.DataAccess
         // The command is left to the reader: disposing it would close the reader.
         internal IDataReader GetDataReader(CommandType commandType, string query, Parameter[] parameters)
         {
-            return CreateCommand(commandType, query, parameters).ExecuteReader();
+            IDbCommand command = CreateCommand(commandType, query, parameters);
+            try
+            {
+                return command.ExecuteReader();
+            }
+            catch
+            {
+                command.Dispose();
+                throw;
+            }
         }
 
         internal IEnumerable<T> GetData<T>(CommandType commandType, string query, Parameter[] parameters) where T : DataObject
         {
             List<T> result = new List<T>();
-            using (IDataReader reader = GetDataReader(commandType, query, parameters))
+            using (IDbCommand command = CreateCommand(commandType, query, parameters))
+            using (IDataReader reader = command.ExecuteReader())
             {
                 Dictionary<string, int> columns = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
                 for (int i = 0; i < reader.FieldCount; i++)
@@ -169,7 +188,8 @@ namespace FenriRio.DataAccess
         internal IEnumerable<T> GetScalarList<T>(CommandType commandType, string query, Parameter[] parameters)
         {
             List<T> result = new List<T>();
-            using (IDataReader reader = GetDataReader(commandType, query, parameters))
+            using (IDbCommand command = CreateCommand(commandType, query, parameters))
+            using (IDataReader reader = command.ExecuteReader())
             {
                 while (reader.Read())
                 {

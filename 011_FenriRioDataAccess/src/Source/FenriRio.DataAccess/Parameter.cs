@@ -6,7 +6,7 @@ namespace FenriRio.DataAccess
     {
         public DbType DbType { get; set; }
 
-        public ParameterDirection Direction { get; set; }
+        public ParameterDirection Direction { get; set; } = ParameterDirection.Input;
 
         public string ParameterName { get; set; }
 
