@@ -80,7 +80,7 @@ namespace Gateway.Tests {
 		[Fact]
 		public void MalformedFrameIsNotPostedAndTheConnectionStaysUsable() {
 			using var dev = new Device();
-			// refused by the parser, then a bare "$" the processor throws on: both logged
+			// refused by the parser (logged), then a bare "$" the processor skips
 			dev.Send(GatewayFixture.Frame('V', dev.Id, "|001;1") + "$#");
 			System.Threading.Thread.Sleep(300);
 			dev.Send(GatewayFixture.Frame('A', dev.Id, "|001;12;34;1"));

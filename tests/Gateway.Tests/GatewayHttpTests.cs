@@ -4,7 +4,9 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
+using DALVERIA.Engine.Communication;
 using DALVERIA.Talrilix;
 using MQTTnet;
 using Newtonsoft.Json;
@@ -51,7 +53,8 @@ namespace Gateway.Tests {
 			byte[] body = { 0x04, 0x03, 0x02, 0x01, 0x05, 0x07, 0x2A, 0x00, 0x00, 0x00, (byte)'#' };
 			dev.Send(Encoding.ASCII.GetBytes("$F" + dev.Id + "0010").Concat(body).ToArray());
 
-			JObject fm = JObject.Parse(await received.Task.WaitAsync(TimeSpan.FromSeconds(15)));
+			string published = await received.Task.WaitAsync(TimeSpan.FromSeconds(15));
+			JObject fm = JObject.Parse(published);
 			Assert.Equal(dev.Id, (string)fm["DeviceNumber"]);
 			Assert.Equal(0x01020304u, (uint)fm["SystemTick"]);
 			Assert.Equal(5, (int)fm["SlaveID"]);
@@ -61,6 +64,13 @@ namespace Gateway.Tests {
 			// the $F frame named the device: a command now reaches it
 			await Post("/dalveria/comandi", Command(dev.Id, "3"));
 			Assert.Equal(GatewayFixture.Frame('I', dev.Id, "|001;12;3"), dev.ReadFrame());
+
+			// stopped and started again, the publisher sends the next fast-mode frame
+			received = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+			PacketsRouterMqtt.GetInstance().Stop();
+			PacketsRouterMqtt.GetInstance().ManageFmMessages("$F" + dev.Id + "0010" + Encoding.ASCII.GetString(body));
+			PacketsRouterMqtt.GetInstance().Start();
+			Assert.Equal(published, await received.Task.WaitAsync(TimeSpan.FromSeconds(15)));
 		}
 
 		[Fact]
@@ -94,6 +104,40 @@ namespace Gateway.Tests {
 		}
 
 		[Fact]
+		public async Task G9_ParametersSplitIntoTwoFramesArePostedToSetParametriSetupOnce() {
+			using Device dev = ConnectedDevice();
+			var pars = Enumerable.Range(10, 12).Select(k => new { parId = k.ToString(), parValue = "1" }).ToArray();
+			await Post("/dalveria/parametri", new { DeviceIdCode = dev.Id, TimeStamp = 0, SlaveIdDest = "1", Params = pars });
+
+			Assert.EndsWith("|001;10=1;11=1;12=1;13=1;14=1;15=1;16=1;17=1;18=1;19=1#", dev.ReadFrame());
+			Assert.Equal(GatewayFixture.Frame('S', dev.Id, "|001;20=1;21=1"), dev.ReadFrame());
+			Assert.Equal(12, _gw.WaitPost("SetParametriSetup", dev.Id)["Params"].Count());
+			Thread.Sleep(500);
+			Assert.Single(_gw.Posts("SetParametriSetup", dev.Id));
+		}
+
+		/// <summary>An HTTP channel whose request handler fails.</summary>
+		private sealed class FailingHttpCommunication : HttpCommunication {
+			public FailingHttpCommunication(int port) : base(port) { }
+			protected override Task<object> ManageRequest(HttpListenerRequestEventArgs context) => throw new InvalidOperationException("handler failure");
+		}
+
+		[Fact]
+		public async Task HttpChannelClosesTheResponseWhenTheRequestHandlerThrows() {
+			var channel = new FailingHttpCommunication(22346);
+			channel.Start();
+			try {
+				HttpResponseMessage response = null;
+				for (int i = 0; response == null; i++)
+					try { response = await Http.PostAsync("http://127.0.0.1:22346/dalveria/comandi", new StringContent("")); }
+					catch (HttpRequestException) when (i < 50) { await Task.Delay(100); }
+				Assert.Equal("", await response.Content.ReadAsStringAsync());
+			} finally {
+				channel.Stop();
+			}
+		}
+
+		[Fact]
 		public async Task G10_VersionCorsAndUnknownPath() {
 			HttpResponseMessage version = await Http.PostAsync(GatewayFixture.HttpBase + "/dalveria/versione", new StringContent(""));
 			Assert.Equal(HttpStatusCode.OK, version.StatusCode);
@@ -121,11 +165,11 @@ namespace Gateway.Tests {
 			Assert.Equal(HttpStatusCode.InternalServerError, tooLong.StatusCode);
 			await Post("/dalveria/comandi", Command(dev.Id, "1", "A#B"));
 			await Post("/dalveria/comandi", Command(absent, "1"));
-			await Post("/dalveria/comandi", Command(dev.Id, "2"));
+			await Post("/dalveria/comandi", Command(dev.Id, "4321"));
 
 			// the device gets only the last command, and only that one reaches the web service
-			Assert.Equal(GatewayFixture.Frame('I', dev.Id, "|001;12;2"), dev.ReadFrame());
-			_gw.WaitPost("InsComando", dev.Id);
+			Assert.Equal(GatewayFixture.Frame('I', dev.Id, "|001;12;4321"), dev.ReadFrame());
+			Assert.Equal("4321", (string)_gw.WaitPost("InsComando", dev.Id)["CmdNum"]);
 			Assert.Single(_gw.Posts("InsComando", dev.Id));
 			Assert.Empty(_gw.Posts("InsComando", absent));
 		}

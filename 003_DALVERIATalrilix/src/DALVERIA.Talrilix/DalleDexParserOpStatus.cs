@@ -59,6 +59,7 @@ namespace DALVERIA.Talrilix
                     _diagnosticByte = splitteds[i++];
                     _slaveStatusStrings = splitteds[i].Split('|');
                     _slavesStatus = new SlaveStatus[_slaveStatusStrings.Length - 1];
+                    _numOfSlaves = _slavesStatus.Length;
                     for (int j = 1; j < _slaveStatusStrings.Length; j++)
                     {
                         _slavesStatus[j - 1].slaveId = _slaveStatusStrings[j].Substring(0, 3);

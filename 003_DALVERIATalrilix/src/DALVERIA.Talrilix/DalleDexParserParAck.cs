@@ -72,6 +72,7 @@ namespace DALVERIA.Talrilix
                             catch (Exception ex)
                             {
                                 _log.Error("ProcessMsg() for cile: " + ex.Message);
+                                return false;
                             }
                         }
                     }

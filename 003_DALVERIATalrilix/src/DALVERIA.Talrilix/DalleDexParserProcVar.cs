@@ -60,6 +60,7 @@ namespace DALVERIA.Talrilix
                         string[] slaveVarStrings = splitteds[i].Split('|');
 
                         slaveVars = new SlaveVariables[slaveVarStrings.Length - 1];
+                        _numOfSlaves = slaveVars.Length;
                         for (int j = 1; j < slaveVarStrings.Length; j++)
                         {
                             try

@@ -322,7 +322,6 @@ namespace DALVERIA.Talrilix
                     else
                     {
                         messageContent += httpRequestCmd.CmdNum;
-                        httpRequestCmd.CmdNum = Convert.ToString(_msgIncrNum);
                     }
 
                     if (httpRequestCmd.CmdParams != null)
@@ -438,8 +437,8 @@ namespace DALVERIA.Talrilix
 
                         byte[] data = Encoding.ASCII.GetBytes(messageString);
                         client.GetStream().Write(data, 0, data.Length);
-                        SendMessageToWebService(httpRequestPar);
                     }
+                    SendMessageToWebService(httpRequestPar);
                 }
             }
             catch (Exception ex)
@@ -463,7 +462,7 @@ namespace DALVERIA.Talrilix
 
             foreach (string message in messages)
             {
-                if(message.Length > 0 && message[0] == '$')
+                if(message.Length > 1 && message[0] == '$')
                 {
                     if(message[1] != 'F')
                     {
@@ -715,7 +714,7 @@ namespace DALVERIA.Talrilix
 
                 DateTime endTime = DateTime.Now;
 
-                _log.Debug("TalrilixProcessor: SendOpStatusMsg req time {0}", (endTime - startTime).Milliseconds);
+                _log.Debug("TalrilixProcessor: SendOpStatusMsg req time {0}", (endTime - startTime).TotalMilliseconds);
             }
             catch (Exception ex)
             {
@@ -833,7 +832,7 @@ namespace DALVERIA.Talrilix
 
                 DateTime endTime = DateTime.Now;
 
-                _log.Debug("TalrilixProcessor: SendMessageToWebService req time {0}", (endTime - startTime).Milliseconds);
+                _log.Debug("TalrilixProcessor: SendMessageToWebService req time {0}", (endTime - startTime).TotalMilliseconds);
             }
             catch (Exception ex)
             {

@@ -101,7 +101,8 @@ namespace DALVERIA.Talrilix
                 if (this._taskMqtt == null)
                 {
                     _ctsTokenSource = new CancellationTokenSource();
-                    this._taskMqtt = Task.Factory.StartNew(() => MsgPublisher(), TaskCreationOptions.LongRunning);
+                    CancellationToken token = _ctsTokenSource.Token;
+                    this._taskMqtt = Task.Factory.StartNew(() => MsgPublisher(token), TaskCreationOptions.LongRunning).Unwrap();
                     this._started = true;
                     _logger.Info("***********************");
                     _logger.Info("Publisher Task started");
@@ -127,7 +128,7 @@ namespace DALVERIA.Talrilix
                     this._taskMqtt.Wait(2000);  // Task will stopped because the cancellation signal has been sent 
 
                     //disconnect MQTT client
-                    _mqttClient.DisconnectAsync();
+                    _mqttClient.DisconnectAsync().Wait();
                 }
             }
             catch (Exception e)
@@ -142,14 +143,14 @@ namespace DALVERIA.Talrilix
                 _logger.Info("Publisher Task stopped");
             }
         }
-        private async void MsgPublisher()
+        private async Task MsgPublisher(CancellationToken token)
         {
             try
             {
                 while (true)
                 {
                     // check if a cancellation is received to stop operation
-                    if (_ctsTokenSource.Token.IsCancellationRequested)
+                    if (token.IsCancellationRequested)
                     {
                         break;
                     }
@@ -233,7 +234,10 @@ namespace DALVERIA.Talrilix
                     content = content.Substring(2); //remove $F 
                     deviceNumber = content.Substring(0, 17); // DEVICE_NUMBER_LENGTH
                     string jsonMsg = ConvertFastModeMsgToJson(content);
-                    _queuePublisher.Enqueue(new Tuple<string, string>(jsonMsg, deviceNumber));
+                    if (jsonMsg.Length > 0)
+                    {
+                        _queuePublisher.Enqueue(new Tuple<string, string>(jsonMsg, deviceNumber));
+                    }
 
                     SetLatestDeviceId(deviceNumber);
 

@@ -33,15 +33,24 @@ namespace DALVERIA.Engine.Communication;
 
 			_listener.Request += async(sender, context) =>
 			{
-				object result = await ManageRequest(context);
-				if (result != null)
+				try
 				{
-					var connection = new HttpConnection(context.Request.RemoteEndpoint);
-					var item = new InputData(connection, result);
-                    _buffer.Enqueue(item);
-                }
-
-                context.Response.Close();
+					object result = await ManageRequest(context);
+					if (result != null)
+					{
+						var connection = new HttpConnection(context.Request.RemoteEndpoint);
+						var item = new InputData(connection, result);
+						_buffer.Enqueue(item);
+					}
+				}
+				catch (Exception ex)
+				{
+					_log.Error("HttpCommunication: request error " + ex.Message);
+				}
+				finally
+				{
+					context.Response.Close();
+				}
 			};
 
 			_cTokenSource = new CancellationTokenSource();
