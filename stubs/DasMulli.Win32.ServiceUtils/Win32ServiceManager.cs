@@ -2,8 +2,9 @@
 // The services' registry is one JSON file per service, <ServiceName>.service.json, in the folder
 // Win32Services under the user's local application data (on Linux $XDG_DATA_HOME or ~/.local/share).
 // CreateOrUpdateService writes the definition and, when asked to start, launches the binary path's command
-// line as a process without console (its id is kept in the file); DeleteService removes the file and asks
-// that process to stop with SIGTERM, as the service control manager is the only one that can stop it here.
+// line (its first token, quoted or not, is the program) as a process without console (its id is kept in the
+// file); DeleteService removes the file and asks that process to stop with SIGTERM, as the service control
+// manager is the only one that can stop it here.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -38,8 +39,9 @@ namespace DasMulli.Win32.ServiceUtils
 			if (start)
 			{
 				string commandLine = serviceDefinition.BinaryPath.Trim();
-				int split = commandLine.IndexOf(' ');
-				ProcessStartInfo startInfo = new ProcessStartInfo(split < 0 ? commandLine : commandLine.Substring(0, split), split < 0 ? "" : commandLine.Substring(split + 1))
+				// the program is the first token, in quotes when its path holds spaces (as Windows reads it)
+				int split = commandLine.StartsWith('"') ? commandLine.IndexOf('"', 1) + 1 : commandLine.IndexOf(' ');
+				ProcessStartInfo startInfo = new ProcessStartInfo((split <= 0 ? commandLine : commandLine.Substring(0, split)).Trim('"'), split <= 0 ? "" : commandLine.Substring(split).TrimStart())
 				{
 					UseShellExecute = false,
 					RedirectStandardInput = true,

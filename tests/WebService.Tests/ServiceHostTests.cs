@@ -9,12 +9,13 @@ using Xunit;
 namespace WebService.Tests
 {
 	// W2 through the Windows service host stand-in (stubs/DasMulli.Win32.ServiceUtils), as a user runs it: the built
-	// program, copied with a config on port 15000, registers itself (--register-service); the stand-in's service
-	// manager records it and starts "<program> --run-as-service", which answers; --unregister-service removes the
-	// record and stops it. Own collection: the web collection's host uses the same port (AssemblyInfo.cs).
+	// program, copied with a config on port 15000 into a folder whose name has spaces, registers itself
+	// (--register-service); the stand-in's service manager records it and starts "\"<program>\" --run-as-service",
+	// which answers; --unregister-service removes the record and stops it. Own collection: the web collection's host
+	// uses the same port (AssemblyInfo.cs).
 	public class ServiceHostTests : IDisposable
 	{
-		private readonly string dir = Directory.CreateTempSubdirectory("WebService.ServiceHost.").FullName;
+		private readonly string dir = Directory.CreateTempSubdirectory("WebService Service Host.").FullName;
 		private Process service;
 
 		internal static void CopyBuiltProgram(string dir)
@@ -60,7 +61,7 @@ namespace WebService.Tests
 
 			Assert.Equal(0, RunProgram("--register-service"));
 			JObject registered = JObject.Parse(File.ReadAllText(record));
-			Assert.Equal(Path.Combine(dir, "WebService") + " --run-as-service", (string)registered["Definition"]["BinaryPath"]);
+			Assert.Equal("\"" + Path.Combine(dir, "WebService") + "\" --run-as-service", (string)registered["Definition"]["BinaryPath"]);
 			Assert.Equal("Talrilix Web Service", (string)registered["Definition"]["DisplayName"]);
 			Assert.True((bool)registered["Definition"]["AutoStart"]);
 			service = Process.GetProcessById((int)registered["ProcessId"]);

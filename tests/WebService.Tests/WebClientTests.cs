@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using DALVERIA.Talrilix;
+using Microsoft.Data.Sqlite;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -126,7 +128,7 @@ namespace WebService.Tests
 
 		// W4: a new user is listed with valid integrity; an update without password keeps the old one, an update with
 		// password replaces it; a username already taken is refused with err_code 1 on insert and on update;
-		// UpdatePasswordUtente changes the password only with the right old one.
+		// UpdatePasswordUtente changes the password only with the right old one (a wrong one: err_code 1).
 		[Fact]
 		public async Task W4_UsersInsertUpdateDuplicateAndPassword()
 		{
@@ -161,7 +163,7 @@ namespace WebService.Tests
 			Assert.Null((int?)changed["err_code"]);
 			Assert.Equal(id, (long)(await Login(user, "terzo"))["id"]);
 			Assert.Equal(0L, (long)(await Login(user, "secondo"))["id"]);
-			await Web("UpdatePasswordUtente", new { id, password = "sbagliata", nuova_password = "quarto" }, HttpStatusCode.InternalServerError);
+			Assert.Equal(1, (int)(await Web("UpdatePasswordUtente", new { id, password = "sbagliata", nuova_password = "quarto" }, HttpStatusCode.InternalServerError))["err_code"]);
 			Assert.Equal(id, (long)(await Login(user, "terzo"))["id"]);
 		}
 
@@ -374,6 +376,30 @@ namespace WebService.Tests
 			Assert.Null((DateTime?)cleaned["ts_setup"]);
 			JToken kept = (await Web("GetParametriSetupByDispSlave", new { matricola_dispositivo = device, id_slave = 2 }))["parametri"].Single();
 			Assert.Equal("20", (string)kept["valore_setup"]);
+		}
+
+		// W13: while the plant database cannot be used (an empty one without tables, then its folder missing, as the
+		// service finds them from its working directory) the clean request answers 500, not as done.
+		[Fact]
+		public async Task W13_CleanFailsWhilePlantDatabaseCannotBeUsed()
+		{
+			await Web("CleanParametriSetup", new { DeviceIdCode = "W13X", SlaveIdDest = "001" }); // nothing to clean: done
+			string cwd = Directory.GetCurrentDirectory();
+			string empty = Directory.CreateDirectory(Path.Combine(ws.WorkDir, "vuota", "Databases", "StatoImpianto")).Parent.Parent.FullName;
+			try
+			{
+				foreach (string dir in new[] { empty, Path.Combine(empty, "Databases") })
+				{
+					SqliteConnection.ClearAllPools();
+					Directory.SetCurrentDirectory(dir);
+					await Web("CleanParametriSetup", new { DeviceIdCode = "W13X", SlaveIdDest = "001" }, HttpStatusCode.InternalServerError);
+				}
+			}
+			finally
+			{
+				Directory.SetCurrentDirectory(cwd);
+				SqliteConnection.ClearAllPools();
+			}
 		}
 
 		// W17: a user takes and refreshes a device lock; another user finds it held (with the holder's name) and cannot

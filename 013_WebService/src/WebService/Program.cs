@@ -77,7 +77,7 @@ namespace WebService
 
 			string currentExe = Process.GetCurrentProcess().MainModule.FileName;
 
-			string binPath = currentExe + " " + RunAsServiceFlag;
+			string binPath = "\"" + currentExe + "\" " + RunAsServiceFlag;
 
 			var service = new ServiceDefinitionBuilder(ServiceName)
 										   .WithDisplayName(ServiceDisplayName)

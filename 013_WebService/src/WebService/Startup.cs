@@ -50,6 +50,7 @@ namespace WebService
 			catch (Exception ex)
 			{
 				_logger.Fatal("Startup >>> ECCEZIONE in Startup: " + ex);
+				throw;
 			}
 		}
 
@@ -67,6 +68,7 @@ namespace WebService
 			catch (Exception ex)
 			{
 				_logger.Fatal("Startup >>> ECCEZIONE in ConfigureServices: " + ex);
+				throw;
 			}
 		}
 
@@ -88,6 +90,7 @@ namespace WebService
 			catch (Exception ex)
 			{
 				_logger.Fatal("Startup >>> ECCEZIONE in Configure: " + ex);
+				throw;
 			}
 		}
 

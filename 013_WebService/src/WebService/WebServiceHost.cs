@@ -52,6 +52,7 @@ namespace WebService
 			catch (Exception ex)
 			{
 				_logger.Fatal("WebServiceHost >>> ECCEZIONE lanciando WebHost: " + ex);
+				throw;
 			}
 		}
 

@@ -33,10 +33,9 @@ namespace WebService.DbManagement
             bool bRet = false;
             try
             {
-                if (_bIsFirstConnection)
+                if (System.Threading.Interlocked.Exchange(ref _bIsFirstConnection, false))
                 {
                     m_dataAccess = DataAccessManager.Default.Providers[_provider];
-                    _bIsFirstConnection = false;
                 }
                 else
                 {

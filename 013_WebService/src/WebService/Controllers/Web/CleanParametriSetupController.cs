@@ -114,6 +114,7 @@ namespace WebService.Controllers.Web
                     else
                     {
                         dbManagerS.RollbackTransaction();
+                        base.HttpContext.Response.StatusCode = 500;
                     }
                 }
                 else
@@ -121,6 +122,7 @@ namespace WebService.Controllers.Web
                     // Log
                     strOut = String.Format(" > Problemi di connessione al DB");
                     _logger.Warn("CleanParametriSetup" + strOut);
+                    base.HttpContext.Response.StatusCode = 500;
                 }
 
                 // Log

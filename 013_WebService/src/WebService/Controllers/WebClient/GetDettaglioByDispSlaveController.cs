@@ -97,7 +97,11 @@ namespace WebService.Controllers.WebClient
                                     resp.stato_operativo = stato;
                                 }
                             }
-                            else _logger.Error(nameof(PostGetDettaglioByDispSlave) + " > Errore in esecuzione query stato operativo");
+                            else
+                            {
+                                _logger.Error(nameof(PostGetDettaglioByDispSlave) + " > Errore in esecuzione query stato operativo");
+                                HttpContext.Response.StatusCode = StatusCodes.Status500InternalServerError;
+                            }
                         }
                         else
                         {
@@ -124,7 +128,11 @@ namespace WebService.Controllers.WebClient
                                     resp.stato_operativo = stato;
                                 }
                             }
-                            else _logger.Error(nameof(PostGetDettaglioByDispSlave) + " > Errore in esecuzione query stato operativo");
+                            else
+                            {
+                                _logger.Error(nameof(PostGetDettaglioByDispSlave) + " > Errore in esecuzione query stato operativo");
+                                HttpContext.Response.StatusCode = StatusCodes.Status500InternalServerError;
+                            }
                         }
 
                         rows_var = _db.SelRtVariabiliQuery("SelRtVariabiliByDispSlave", sps);
@@ -151,7 +159,11 @@ namespace WebService.Controllers.WebClient
                                 resp.variabili = variabili.ToArray();
                             }
                         }
-                        else _logger.Error(nameof(PostGetDettaglioByDispSlave) + " > Errore in esecuzione query variabili");
+                        else
+                        {
+                            _logger.Error(nameof(PostGetDettaglioByDispSlave) + " > Errore in esecuzione query variabili");
+                            HttpContext.Response.StatusCode = StatusCodes.Status500InternalServerError;
+                        }
 
                         rows_all = _db.SelRtAllarmiQuery("SelRtAllarmiByDispSlave", sps);
                         if (rows_all != null)
@@ -176,7 +188,11 @@ namespace WebService.Controllers.WebClient
                                 resp.allarmi = allarmi.ToArray();
                             }
                         }
-                        else _logger.Error(nameof(PostGetDettaglioByDispSlave) + " > Errore in esecuzione query allarmi");
+                        else
+                        {
+                            _logger.Error(nameof(PostGetDettaglioByDispSlave) + " > Errore in esecuzione query allarmi");
+                            HttpContext.Response.StatusCode = StatusCodes.Status500InternalServerError;
+                        }
                     }
                     else
                     {

@@ -171,6 +171,8 @@ namespace WebService.Controllers.WebClient
                         else
                         {
                             _logger.Error(nameof(PostGetVariabiliSlaves) + " > Errore in esecuzione query variabili");
+                            HttpContext.Response.StatusCode = 500;
+                            return null;
                         }
 
                         slaves.Add(rtSlave);

@@ -142,6 +142,7 @@ namespace WebService.Controllers.WebClient
                                 { 
                                     logMsg = String.Format(" > Errata vecchia password inviata per utente {0}", resultUtente.username);
                                     _logger.Warn("PostUpdatePasswordUtente" + logMsg);
+                                    jsonResp.err_code = 1;
                                 }
                             }
                             else

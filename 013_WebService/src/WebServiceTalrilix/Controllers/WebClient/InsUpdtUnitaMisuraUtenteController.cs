@@ -112,7 +112,7 @@ namespace WebService.Controllers.WebClient
                         }
                     }
 
-                    if (qRet>0)
+                    if (qRet>0 || jsonReq.preferenze.Length == 0)
                     {
                         db.CommitTransaction();
                     }
