@@ -159,47 +159,53 @@ namespace CyleLin
 
                 PacketsRouter pr = new PacketsRouter();
                 pr.Init(deviceName, portName, "", 0);
-                pr.StartUsbFwUpgrade();
-                _log.Info("pr.StartUsbFwUpgrade() called: deviceName=" + deviceName + ", portName=" + portName);
-
-                StartStopUpgradeFwProgressBar(true);
-
-                await Task.Delay(20);
-
-                if (await pr.WaitForDriveReadyAsync() == true)
+                try
                 {
-                    UpgradeFwTransferUsb transfer = new UpgradeFwTransferUsb(pr, _log);
-                    transfer.UpdateUIFwProgress += Transfer_UpdateUIFwProgress;
+                    pr.StartUsbFwUpgrade();
+                    _log.Info("pr.StartUsbFwUpgrade() called: deviceName=" + deviceName + ", portName=" + portName);
 
-                    if (await transfer.TransferFirmwareAsync(_firmwareUpdateFilename) == true)
+                    StartStopUpgradeFwProgressBar(true);
+
+                    await Task.Delay(20);
+
+                    if (await pr.WaitForDriveReadyAsync() == true)
                     {
-                        if (CustomMessageBox.Show($@"Firmware update completed successfully. Would you like to restart the device?", "Info",
-                                    MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
-                        {
-                            pr.SendDeviceReboot();
+                        UpgradeFwTransferUsb transfer = new UpgradeFwTransferUsb(pr, _log);
+                        transfer.UpdateUIFwProgress += Transfer_UpdateUIFwProgress;
 
-                            CustomMessageBox.Show($@"Restart sent to the device", "Info",
-                                MessageBoxButton.OK, MessageBoxImage.Information);
+                        if (await transfer.TransferFirmwareAsync(_firmwareUpdateFilename) == true)
+                        {
+                            if (CustomMessageBox.Show($@"Firmware update completed successfully. Would you like to restart the device?", "Info",
+                                        MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
+                            {
+                                pr.SendDeviceReboot();
+
+                                CustomMessageBox.Show($@"Restart sent to the device", "Info",
+                                    MessageBoxButton.OK, MessageBoxImage.Information);
+                            }
+                        }
+                        else
+                        {
+                            CustomMessageBox.Show($@"Firmware update failed. See logs for details", "Error",
+                                    MessageBoxButton.OK, MessageBoxImage.Error);
                         }
                     }
                     else
                     {
-                        CustomMessageBox.Show($@"Firmware update failed. See logs for details", "Error",
-                                MessageBoxButton.OK, MessageBoxImage.Error);
+                        CustomMessageBox.Show($@"Device not ready", "Error",
+                                        MessageBoxButton.OK, MessageBoxImage.Error);
                     }
                 }
-                else
+                finally
                 {
-                    CustomMessageBox.Show($@"Device not ready", "Error",
-                                    MessageBoxButton.OK, MessageBoxImage.Error);
+                    pr.StopUsbFwUpgrade();
+
+                    StartStopUpgradeFwProgressBar(false);
+
+                    ClearFwFile();
+
+                    _mainForm.SetDriveFwUpgradeRunning(false);
                 }
-                pr.StopUsbFwUpgrade();
-
-                StartStopUpgradeFwProgressBar(false);
-
-                ClearFwFile();
-
-                _mainForm.SetDriveFwUpgradeRunning(false);
             }
 
             return result;
@@ -311,6 +317,10 @@ namespace CyleLin
                 CustomMessageBox.Show(
                     "Firmware update is running, please wait for the end of the operation",
                     "Info", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            else
+            {
+                _timerRefreshOpenComs.Stop();
             }
         }
 

@@ -118,6 +118,7 @@ namespace STMCubeProgrammer
 
             int size = Marshal.SizeOf(typeof (DLLApi.dfuDeviceInfo));
             IntPtr ptr = Marshal.AllocHGlobal(size * 10);
+            IntPtr buffer = ptr;   // getDfuDeviceList takes ptr by reference
             int nbrDevConnected = DLLApi.getDfuDeviceList(ptr);
 
             if (nbrDevConnected > 0)
@@ -131,6 +132,7 @@ namespace STMCubeProgrammer
                 }
             }
 
+            Marshal.FreeHGlobal(buffer);
             return listDevInfos;
         }
 
@@ -147,7 +149,10 @@ namespace STMCubeProgrammer
                 str.Append(charMachine[i]);
             }
 
-            return (DLLError)DLLApi.connectDfuBootloader(Marshal.StringToHGlobalAnsi(str.ToString()));
+            IntPtr usbIndexPtr = Marshal.StringToHGlobalAnsi(str.ToString());
+            DLLError result = (DLLError)DLLApi.connectDfuBootloader(usbIndexPtr);
+            Marshal.FreeHGlobal(usbIndexPtr);
+            return result;
         }
 
     

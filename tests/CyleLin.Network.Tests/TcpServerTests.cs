@@ -157,6 +157,31 @@ namespace CyleLin.Network.Tests
             }
         }
 
+        // T5: a frame split across two reads still fills serial number and firmware version, and is no command answer
+        [Fact]
+        public void FrameSplitAcrossTwoReads_FillsSerialNumberAndFirmwareVersion()
+        {
+            using (TcpServer server = new TcpServer(24013, LOOPBACK))
+            {
+                server.StartListener();
+
+                TcpClient device = new TcpClient();
+                device.Connect(LOOPBACK, 24013);
+                Assert.True(TestWait.Until(() => server.ObsListOfTcpClient.Count == 1));
+                TcpDevice listed = server.ObsListOfTcpClient[0];
+
+                string frame = "$V" + DEVICE_ID + "0011|000;1=2.06#";
+                Write(device, frame.Substring(0, 12));
+                Thread.Sleep(300);
+                Write(device, frame.Substring(12));
+
+                Assert.True(TestWait.Until(() => listed.FwVersion == "2.06"));
+                Assert.Equal(DEVICE_ID, listed.SerialNumber);
+                Assert.Null(listed.CmdAnswer);
+                device.Close();
+            }
+        }
+
         private static void Write(TcpClient device, string text)
         {
             byte[] data = Encoding.ASCII.GetBytes(text);

@@ -44,5 +44,27 @@ namespace CyleLin.Tests
                 Directory.Delete(root, true);
             }
         }
+
+        // T8: a log file held exclusively by another program stays out of the zip, the others are in it
+        [Fact]
+        public void LogFileThatCannotBeReadGivesSuccessWithErrors()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "cylelin-logs-" + Guid.NewGuid().ToString("N"));
+            string dalveria = Path.Combine(root, "DALVERIA", "log");
+            string ws = Path.Combine(root, "WebService", "log");
+            Directory.CreateDirectory(dalveria);
+            Directory.CreateDirectory(ws);
+            File.WriteAllText(Path.Combine(dalveria, "engine.log"), "engine");
+            File.WriteAllText(Path.Combine(ws, "ws.log"), "ws");
+            try
+            {
+                using (new FileStream(Path.Combine(ws, "ws.log"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                    Assert.Equal(LogSearchResult.SuccessWithErrors, new UtilityGetLogs(ws, dalveria).GetLogsUVIX(DateTime.Today, DateTime.Today, out byte[] zip));
+            }
+            finally
+            {
+                Directory.Delete(root, true);
+            }
+        }
     }
 }

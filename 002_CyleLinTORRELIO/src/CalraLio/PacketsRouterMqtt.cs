@@ -89,7 +89,7 @@ namespace CalraLio
                 if (_taskMqtt == null)
                 {
                     _ctsTokenSource = new CancellationTokenSource();
-                    _taskMqtt = System.Threading.Tasks.Task.Factory.StartNew(() => { MsgPublisher(); }, TaskCreationOptions.LongRunning);
+                    _taskMqtt = System.Threading.Tasks.Task.Factory.StartNew(() => MsgPublisher(), TaskCreationOptions.LongRunning).Unwrap();
 
                     _started = true;
                     _logger.Info($"Publisher Task started");
@@ -114,7 +114,7 @@ namespace CalraLio
                 {
                     _ctsTokenSource.Cancel();
                     _taskMqtt.Wait(2000);
-                    _mqttClient.DisconnectAsync();
+                    _mqttClient.DisconnectAsync().Wait();
                 }
             }
             catch (Exception ex)
@@ -129,14 +129,15 @@ namespace CalraLio
             }
         }
 
-        private async void MsgPublisher()
+        private async Task MsgPublisher()
         {
+            CancellationToken token = _ctsTokenSource.Token;
             try
             {
                 while (true)
                 {
 
-                    if (_ctsTokenSource.Token.IsCancellationRequested)
+                    if (token.IsCancellationRequested)
                     {
                         break;
                     }
@@ -255,6 +256,8 @@ namespace CalraLio
 
                     // json builder
                     var payload = ConvertFastModeMsgToJson(p);
+                    if (payload.Length == 0)
+                        return; // not converted: nothing to publish
 
                     _queuePublisher.Enqueue(new Tuple<string, string>(payload, uvixDeviceNumber));
 
@@ -298,7 +301,7 @@ namespace CalraLio
             // create a temp client
             bool testResult = false;
             _logger.Info($"Test Mqtt Started: address={brokerAddress}, port={brokerPort}, topic={PUBLISH_TOPIC_PREFIX}");
-            var testClient = new MqttClientFactory().CreateMqttClient();
+            using var testClient = new MqttClientFactory().CreateMqttClient();
             try
             {
                 var options = new MqttClientOptionsBuilder()
@@ -348,7 +351,7 @@ namespace CalraLio
             var startIndex = 0;
             var cycle = 0;
 
-            _logger.Debug($"Rcv Packet (complete): " + GetAsciiAndHexString(uvixMsg));
+            _logger.Debug($"Rcv Packet (complete): " + GetAsciiAndHexString(CyleLin.PacketsRouter.MaskWifiPwd(uvixMsg)));
 
             while (!continueManageMultipacket)
             {

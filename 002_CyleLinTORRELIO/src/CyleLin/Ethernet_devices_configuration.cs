@@ -352,7 +352,7 @@ namespace EthernetConfig
                 {
                     FieldbusDevice fbusDevice = newItem as FieldbusDevice;
                     if(fbusDevice != null)
-                        message = string.Format(((((fbusDevice.DeviceName + " " + fbusDevice.IpAddress))))); 
+                        message = fbusDevice.DeviceName + " " + fbusDevice.IpAddress;
                 }
             }
         }
@@ -603,7 +603,7 @@ namespace EthernetConfig
         {
             ReceivedReplyNetIdentSetIp = true;
 
-            StopNetIdentMaster();
+            Application.Current.Dispatcher.Invoke(new Action(StopNetIdentMaster));
 
 
             if (d_NetIdent.dData.MagicCookie.Equals("HINI"))
@@ -1011,7 +1011,7 @@ namespace EthernetConfig
                     {
                         _log.Info("UDP DALVERIA ADDRESS packet received from " + remoteAddrStr + ". Dalveria address=" + parameters[2] + ", Dalveria port=" + parameters[3]);
 
-                        Update_UdpDevicesList_FromBroadcast(remoteAddrStr, parameters[2], parameters[3]);
+                        Application.Current.Dispatcher.Invoke(new Action(() => Update_UdpDevicesList_FromBroadcast(remoteAddrStr, parameters[2], parameters[3])));
 
                     }
 
@@ -1019,7 +1019,7 @@ namespace EthernetConfig
                     {
                         _log.Info("UDP ACK packet received from " + remoteAddrStr);
 
-                        Update_UdpDevicesList_FromUnicast(remoteAddrStr);
+                        Application.Current.Dispatcher.Invoke(new Action(() => Update_UdpDevicesList_FromUnicast(remoteAddrStr)));
                     }
                 }
 
@@ -1290,7 +1290,7 @@ namespace EthernetConfig
                 scanRes = DEVICE_SCAN_RESULT.SCAN_ERR_DEVICE_WITH_WRONG_IP;
                 foreach (var item in _fbusDevices)
                 {
-                    if (item.IpAddress.Contains(network))
+                    if (item.IpAddress.StartsWith(network + "."))
                     {
                         scanRes = DEVICE_SCAN_RESULT.SCAN_OK;
                         rv = true;
@@ -1456,7 +1456,7 @@ namespace EthernetConfig
             {
                 foreach (var item in _fbusUdpDevices)
                 {
-                    if (item.IpAddress.Contains(network))
+                    if (item.IpAddress.StartsWith(network + "."))
                     {
                         item.DalveriaIpAddress = string.Empty;
                         item.DalveriaPort = string.Empty;
@@ -1627,7 +1627,7 @@ namespace EthernetConfig
                     {
                         if (!string.IsNullOrEmpty(_firmwareUpdateFilename))
                         {
-                            if (CustomMessageBox.Show(string.Format("Would you like to update the selected device (SN=" + clientTcp.SerialNumber + ") with firmware " + _firmwareUpdateFilename + "?"), "Question", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+                            if (CustomMessageBox.Show("Would you like to update the selected device (SN=" + clientTcp.SerialNumber + ") with firmware " + _firmwareUpdateFilename + "?", "Question", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                             {
                                 clientTcp.FwUpgradeResult = "...";
 
@@ -1708,6 +1708,10 @@ namespace EthernetConfig
             catch (Exception exp)
             {
                 TraceMethodException(MethodBase.GetCurrentMethod().ToString(), exp);
+
+                if (dgridTcpConnectionsForUpgrade.SelectedItem is ServerSocketComm.TcpDevice clientTcp)
+                    _tcpServer.StopFwUpgrade(clientTcp.EndPoint);
+                StartStopUpgradeFwProgressBar(false);
             }
 
             _fwUpgradeRunning = false;

@@ -67,8 +67,8 @@ namespace GetLogsUVIX
                 {
                     FileInfo infoFileDalveria = new FileInfo(file);
 
-                    using (Stream destinationStream = zipArchive.CreateEntry(Path.Combine(nameFolder, infoFileDalveria.FullName.Remove(0, Path.GetFullPath(baseFolderPath).Length + 1))).Open())
                     using (var sourceStream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    using (Stream destinationStream = zipArchive.CreateEntry(Path.Combine(nameFolder, infoFileDalveria.FullName.Remove(0, Path.GetFullPath(baseFolderPath).Length + 1))).Open())
                     {
                         sourceStream.CopyTo(destinationStream);
                         sequentialErr++;
@@ -122,10 +122,11 @@ namespace GetLogsUVIX
                                 nFilesZipped += AddFileZip(zipArchive, logFilesGatewayUSB, "GATEWAYUSB", _folderGatewayUSB);
 
                                 sequentialErrWS = (logFilesDalveria.Count() + logFilesWS.Count() + logFilesGatewayUSB.Count()) - nFilesZipped;
+                                sequentialErr = nFilesZipped;
                             }
                             compressedFileStream.Seek(0, SeekOrigin.Begin);
                             fileZip = compressedFileStream.ToArray();
-                            if ((sequentialErr == 0) && (sequentialErrWS == 0))
+                            if (sequentialErrWS == 0)
                             {
                                 _logger.Info("Operazione terminata con successo");
                                 res = LogSearchResult.Success;

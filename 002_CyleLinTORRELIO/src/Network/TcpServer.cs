@@ -556,6 +556,7 @@ namespace ServerSocketComm
         private void ReceiveFromClient(ClientConnection conn)
         {
             byte[] msgNetRecv = new byte[Const.MAX_DIM_RCV_BUFF];
+            string recvTail = string.Empty;   // a frame begun in the last read, not yet complete
 
             while (!_terminated)
             {
@@ -592,7 +593,11 @@ namespace ServerSocketComm
                 }
                 else if (resCode > 0)
                 {
-                    ManageReceivedData(conn.Device, Encoding.ASCII.GetString(msgNetRecv, 0, resCode));
+                    string tcpRecv = recvTail + Encoding.ASCII.GetString(msgNetRecv, 0, resCode);
+                    int tailStart = tcpRecv.LastIndexOf('$');
+                    recvTail = ((tailStart >= 0) && (tcpRecv.IndexOf('#', tailStart) < 0)) ? tcpRecv.Substring(tailStart) : string.Empty;
+                    if (tcpRecv.Length > recvTail.Length)
+                        ManageReceivedData(conn.Device, tcpRecv.Substring(0, tcpRecv.Length - recvTail.Length));
                 }
             }
 

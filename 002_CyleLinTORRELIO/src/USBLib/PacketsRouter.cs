@@ -35,6 +35,7 @@ namespace CyleLin
         private string _boardId;
         private long _recvUSBTimestamp;
         private bool _skipUsbDisactivation;
+        private string _usbRecvTail = "";   // a frame begun in the last USB read, not yet complete
 
         private string logMsg = "";
 
@@ -117,6 +118,7 @@ namespace CyleLin
                 PacketsRouterMqtt.GetInstance().Start();
                 if (_tcpClient == null)
                 {
+                    Terminated = false;
                     _tcpClient = new TcpClient();
                     _clientReceiveThread = new Thread(new ThreadStart(tcpReceive));
                     _clientReceiveThread.IsBackground = true;
@@ -173,7 +175,7 @@ namespace CyleLin
                     {
                         Terminated = true;
                         _clientReceiveThread.Join();
-                        NetworkStream nStream = _tcpClient.GetStream();
+                        NetworkStream nStream = _tcpClient.Connected ? _tcpClient.GetStream() : null;
                         if (nStream != null)
                             nStream.Close();
                         _tcpClient.Close();
@@ -639,13 +641,14 @@ namespace CyleLin
                     logMsg = string.Format("tcpReceive> Port {0} ===> EXCEPTION:{1}", _devicePort, e);
                     WriteToLog(logMsg, LogLevel.Error);
                 }
-                if ((_tcpClient != null) && (_tcpClient.Connected))
+                TcpClient tcpClient = _tcpClient;   // sp_DataReceived may close and null the field meanwhile
+                if ((tcpClient != null) && (tcpClient.Connected))
                 {
-                    NetworkStream ns = _tcpClient.GetStream();
-                    ns.ReadTimeout = 200;
                     try
                     {
                         resCode = -1;
+                        NetworkStream ns = tcpClient.GetStream();
+                        ns.ReadTimeout = 200;
                         resCode = ns.Read(msgNetRecv, 0, 2048);
                     }
                     catch (IOException)
@@ -661,8 +664,8 @@ namespace CyleLin
 
                     if (resCode == 0)
                     {
-                        _tcpClient.Close();
-                        _tcpClient = null;
+                        tcpClient.Close();
+                        Interlocked.CompareExchange(ref _tcpClient, null, tcpClient);
                     }
                     else if (resCode > 0)
                     {
@@ -711,13 +714,16 @@ namespace CyleLin
 
                 PacketsRouterMqtt.GetInstance().ManageFmMessages(sUsbRecv); // add fm message sent from DCO board over rs232
 
-                logMsg = string.Format("sp_DataReceived> Port {0} ===> Message received from USB: {1}", _devicePort, sUsbRecv);
+                logMsg = string.Format("sp_DataReceived> Port {0} ===> Message received from USB: {1}", _devicePort, MaskWifiPwd(sUsbRecv));
                 WriteToLog(logMsg, LogLevel.Debug);
 
                 // Isolate single frame in message received. It can happens that more than one frame is in the single message!
                 const string UVIX_FRAME_PATTERN = @"\$(?<Cmd>[A-EG-Z])(?<Content>[^#]+)#";
                 Regex regUvixFrame = new Regex(UVIX_FRAME_PATTERN);
-                MatchCollection mc = regUvixFrame.Matches(sUsbRecv);
+                string sUsbFrames = _usbRecvTail + sUsbRecv;
+                MatchCollection mc = regUvixFrame.Matches(sUsbFrames);
+                int tailStart = sUsbFrames.LastIndexOf('$');
+                _usbRecvTail = ((tailStart >= 0) && (sUsbFrames.IndexOf('#', tailStart) < 0)) ? sUsbFrames.Substring(tailStart) : "";
                 if ((mc == null) || (mc.Count == 0))
                 {
                     // it doesn't consider that sUsbRecv can contain an "F" msg
@@ -917,11 +923,25 @@ namespace CyleLin
                                         case TestCommVar.TCV_WIFI_PWD:
                                             _boardWifiParams.pwd = parsedArg[1];
                                             break;
+                                        // codes 5 and 6: MAC address and message rate in a Wi-Fi answer (it has the SSID first),
+                                        // else sensor pressure and ADC output
                                         case TestCommVar.TCV_WIFI_MAC_ADDRESS:
-                                            _boardWifiParams.macAddress = parsedArg[1].Replace("#", String.Empty);
+                                            if (result == BoardMsgType.WIFI_NETW_PARAMS)
+                                                _boardWifiParams.macAddress = parsedArg[1].Replace("#", String.Empty);
+                                            else
+                                            {
+                                                _boardTestingCommands.sensorPressure = parsedArg[1].Replace("#", String.Empty);
+                                                _boardTestingCommands.gotAnswerFromBoard = true;
+                                            }
                                             break;
                                         case TestCommVar.TCV_WIFI_MESSAGE_RATE:
-                                            _boardWifiParams.messageRate = parsedArg[1].Replace("#", String.Empty);
+                                            if (result == BoardMsgType.WIFI_NETW_PARAMS)
+                                                _boardWifiParams.messageRate = parsedArg[1].Replace("#", String.Empty);
+                                            else
+                                            {
+                                                _boardTestingCommands.adcOutput = parsedArg[1].Replace("#", String.Empty);
+                                                _boardTestingCommands.gotAnswerFromBoard = true;
+                                            }
                                             break;
                                         case TestCommVar.TCV_WIFI_HOST_NAME:
                                             _boardWifiParams.hostName = parsedArg[1].Replace("#", "");
@@ -964,6 +984,12 @@ namespace CyleLin
             }
 
             return result;
+        }
+
+        // the Wi-Fi password of a board's answer (variable 2 of a $U frame) is written to the log as ****, as in SendUsbWifiParamsSet
+        internal static string MaskWifiPwd(string usbMsg)
+        {
+            return Regex.Replace(usbMsg, @"(\$U[^#]*;2=)[^;#]*", "$1****");
         }
 
         private long GetCurrentTimestamp()
@@ -1022,6 +1048,7 @@ namespace CyleLin
             try
             {
 
+                _spFwUp?.Dispose();
                 _spFwUp = new SerialPortStream(_devicePort);
                 _spFwUp.ReadTimeout = 10000;
                 var bufferSize = _spFwUp.WriteBufferSize;
@@ -1074,6 +1101,8 @@ namespace CyleLin
                         WriteToLog(logMsg, LogLevel.Error);
                     }
                 }
+                else
+                    _spFwUp?.Dispose();
 
             }
             catch (Exception e)
