@@ -26,10 +26,16 @@ namespace CyleLin.Tests
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         }
 
-        // T9: the main window's PacketsRouter relays a device frame to DALVERIA and DALVERIA's command back to the device
+        // T9: the main window's PacketsRouter relays a device frame to DALVERIA (also when split across two USB reads)
+        // and DALVERIA's command back to the device; the board's answers (Wi-Fi parameters, then sensor pressure, code 5)
+        // are kept apart, and the Wi-Fi password is not logged
         [Fact]
         public async Task RouterRelaysUsbFramesToDalveriaAndCommandsBack()
         {
+            MemoryTarget log = new MemoryTarget("PacketsRouterTests") { Layout = "${message}" };
+            LoggingConfiguration config = LogManager.Configuration ?? new LoggingConfiguration();
+            config.AddRuleForAllLevels(log, "PacketsRouterLogger*");
+            LogManager.Configuration = config;
             using PtyDevice device = new PtyDevice();
             TcpListener dalveria = new TcpListener(IPAddress.Loopback, 24110);
             dalveria.Start();
@@ -54,44 +60,9 @@ namespace CyleLin.Tests
                 Assert.Equal("0168", pr.GetDeviceBoardId());
                 Assert.Equal("2.5", pr.GetDeviceFwVersion());
 
-                string command = "$I016800000000000010011|000;REB;1#";
-                ns.Write(Encoding.ASCII.GetBytes(command));
-                Assert.Equal(command, device.WaitForFrame());
-            }
-            finally
-            {
-                pr.StopRouting();
-                dalveria.Stop();
-            }
-            Assert.Equal("$I000000000000000000012|000;USB;1;0#", device.WaitForFrame());
-        }
-
-        // T9: a frame split across two USB reads still reaches DALVERIA; the board's answers (Wi-Fi parameters, then
-        // sensor pressure and ADC output, codes 5 and 6) are kept apart, and the Wi-Fi password is not logged
-        [Fact]
-        public async Task RouterJoinsSplitFramesAndKeepsBoardAnswersApart()
-        {
-            MemoryTarget log = new MemoryTarget("PacketsRouterTests") { Layout = "${message}" };
-            LoggingConfiguration config = LogManager.Configuration ?? new LoggingConfiguration();
-            config.AddRuleForAllLevels(log, "PacketsRouterLogger*");
-            LogManager.Configuration = config;
-            using PtyDevice device = new PtyDevice();
-            TcpListener dalveria = new TcpListener(IPAddress.Loopback, 24112);
-            dalveria.Start();
-            PacketsRouter pr = new PacketsRouter();
-            pr.Init("STMicroelectronics Virtual COM Port", device.PortName, "127.0.0.1", 24112);
-            try
-            {
-                pr.StartRouting();
-                using TcpClient gateway = await dalveria.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(10));
-                NetworkStream ns = gateway.GetStream();
-                ns.ReadTimeout = 5000;
-
-                string procVars = "$V016800000000000010014|000;1=2.5;2=7#";
                 device.Write(procVars.Substring(0, 20));
                 Thread.Sleep(300);
                 device.Write(procVars.Substring(20));
-                byte[] buffer = new byte[1024];
                 Assert.Equal(procVars, Encoding.ASCII.GetString(buffer, 0, ns.Read(buffer, 0, buffer.Length)));
 
                 device.Write("$U016800000000000010054|000;1=Plant;2=Secret77;3=10.0.0.5;4=1555;5=AA:BB;6=10#");
@@ -103,6 +74,10 @@ namespace CyleLin.Tests
                 Assert.Equal(("Secret77", "AA:BB", "10"), (pwd, mac, rate));
                 Assert.Contains(log.Logs, line => line.Contains("2=****;3=10.0.0.5"));
                 Assert.DoesNotContain(log.Logs, line => line.Contains("Secret77"));
+
+                string command = "$I016800000000000010011|000;REB;1#";
+                ns.Write(Encoding.ASCII.GetBytes(command));
+                Assert.Equal(command, device.WaitForFrame());
             }
             finally
             {
@@ -111,6 +86,7 @@ namespace CyleLin.Tests
                 config.RemoveTarget(log.Name);
                 LogManager.Configuration = config;
             }
+            Assert.Equal("$I000000000000000000012|000;USB;1;0#", device.WaitForFrame());
         }
 
         // T9: stopped while DALVERIA is down, the router connects to it when started again
