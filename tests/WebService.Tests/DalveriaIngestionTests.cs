@@ -115,6 +115,20 @@ namespace WebService.Tests
 			Assert.Single(ws.Query(Db, $"SELECT 1 FROM DISPOSITIVI WHERE MATRICOLA_DISPOSITIVO = '{device}'"));
 		}
 
+		// A device removed from DISPOSITIVI while its slaves stayed: its next configuration cannot insert slave 1 again
+		// (SLAVES' key), so none of it is stored and the gateway is answered 500.
+		[Fact]
+		public async Task ConfDispositivoWithASlaveInsertFailingStoresNothingAndAnswers500()
+		{
+			string device = NewDevice();
+			await Post("ConfDispositivo", Config(device, "SLA"));
+			ws.Execute(Db, $"DELETE FROM DISPOSITIVI WHERE MATRICOLA_DISPOSITIVO = '{device}'");
+
+			await Post("ConfDispositivo", Config(device, "SLB", "SLC"), HttpStatusCode.InternalServerError);
+			Assert.Empty(ws.Query(Db, $"SELECT 1 FROM DISPOSITIVI WHERE MATRICOLA_DISPOSITIVO = '{device}'"));
+			Assert.Equal(new[] { "1:SLA:" }, Slaves(device));
+		}
+
 		// W15 InsComando: the command sent through the gateway is recorded with its number, slave, the five parameters
 		// (missing ones empty), the user and the send time, and no result yet.
 		[Fact]
@@ -127,6 +141,17 @@ namespace WebService.Tests
 			Assert.Equal(new object[] { 12L, "RST", 2L, "a", "b", "", "", "", 1L, DBNull.Value }, cmd.Take(10).ToArray());
 			AssertRecent(cmd[10]);
 			Assert.Equal(DBNull.Value, cmd[11]);
+		}
+
+		// A command the database refuses (no command id: RT_COMANDI.ID_COMANDO is NOT NULL) is not stored and answers 500.
+		[Fact]
+		public async Task InsComandoNotStoredAnswers500()
+		{
+			string device = NewDevice();
+			LanneTo cmd = Command(device, "12");
+			cmd.CmdId = null;
+			await Post("InsComando", cmd, HttpStatusCode.InternalServerError);
+			Assert.Empty(ws.Query(Db, $"SELECT 1 FROM RT_COMANDI WHERE MATRICOLA_DISPOSITIVO = '{device}'"));
 		}
 
 		// W15 AckComando: the device's result goes to the latest command of that device with that (wrapping) number;
@@ -175,6 +200,15 @@ namespace WebService.Tests
 
 			Assert.Equal(new[] { "7:70:75", "9::90" }, Parameters(device));
 			AssertRecent(ws.Query(Db, $"SELECT TS_SETUP FROM RT_PARAMETRI_SETUP WHERE MATRICOLA_DISPOSITIVO = '{device}' AND ID_PARAMETRO = 9").Single()[0]);
+		}
+
+		// Values the database refuses (no device: RT_PARAMETRI_SETUP.MATRICOLA_DISPOSITIVO is NOT NULL) answer 500.
+		[Fact]
+		public async Task SetParametriSetupNotStoredAnswers500()
+		{
+			await Post("SetParametriSetup", new NorleVia { DeviceIdCode = null, TimeStamp = 0, SlaveIdDest = "001",
+				Params = new List<Param> { new Param { parId = "7", parValue = "75" } } }, HttpStatusCode.InternalServerError);
+			Assert.Empty(ws.Query(Db, "SELECT 1 FROM RT_PARAMETRI_SETUP WHERE MATRICOLA_DISPOSITIVO IS NULL"));
 		}
 
 		// A JSON null instead of the gateway's message is refused with 406 (Not Acceptable) by every ingestion endpoint.

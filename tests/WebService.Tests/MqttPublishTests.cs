@@ -152,6 +152,14 @@ namespace WebService.Tests
 			Read(0);
 		}
 
+		// MqttOn 0: starting and stopping the MQTT task (as Startup and its shutdown would) find none to run, and say so.
+		[Fact]
+		public void MqttOffStartAndStopFindNoTask()
+		{
+			Assert.False(WebService.Tasks.MqttTaskBase.StartMqttTask());
+			Assert.False(WebService.Tasks.MqttTaskBase.StopMqttTask());
+		}
+
 		public void Dispose()
 		{
 			if (subscriber.IsConnected)

@@ -106,6 +106,8 @@ namespace WebService.Controllers.Dalveria
                     {
                         concatMsg = " > Problemi di connessione al DB";
                         _logger.Warn("PostAckComando" + concatMsg);
+                        // Ritorna codice di stato 500 (Internal server error)
+                        this.HttpContext.Response.StatusCode = 500;
                     }
 
                     concatMsg = " > Concluse operazioni per dispositivo " + jsonReq.DeviceIdCode;

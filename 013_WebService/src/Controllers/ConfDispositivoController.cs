@@ -55,8 +55,7 @@ namespace WebService.Controllers.Dalveria
                 else
                 {
                     // Progressivo richiesta
-                    var tmpReqProgrCounter = stReqProgrCounter + 1;
-                    stReqProgrCounter = tmpReqProgrCounter;
+                    var tmpReqProgrCounter = System.Threading.Interlocked.Increment(ref stReqProgrCounter);
 
                     concatMsg = " > JSON DalleDexConfig ricevuto (progr. richiesta: " + tmpReqProgrCounter + "): " +
                                 Utils.ObjectToJsonString(typeof(DalleDexConfig), jsonReq);
@@ -263,6 +262,9 @@ namespace WebService.Controllers.Dalveria
                                 {
                                     concatMsg = " > Problemi nell'esecuzione della INSERT slaves";
                                     _logger.Error("PostConfDispositivo" + concatMsg);
+
+                                    dbResult = -1;
+                                    break;
                                 }
                             }
                         }
@@ -276,12 +278,16 @@ namespace WebService.Controllers.Dalveria
                         {
                             // In caso di problemi da parte di una query, si interrompe l'esecuzione delle query successive
                             dbm.RollbackTransaction();
+                            // Ritorna codice di stato 500 (Internal server error)
+                            this.HttpContext.Response.StatusCode = 500;
                         }
                     }
                     else
                     {
                         concatMsg = " > Problemi di connessione al DB";
                         _logger.Warn("PostConfDispositivo" + concatMsg);
+                        // Ritorna codice di stato 500 (Internal server error)
+                        this.HttpContext.Response.StatusCode = 500;
                     }
 
                     concatMsg = " > Concluse operazioni per dispositivo " + jsonReq.DeviceIdCode + " (progr. richiesta: " + tmpReqProgrCounter + ")";

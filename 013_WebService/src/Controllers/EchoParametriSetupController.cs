@@ -60,12 +60,13 @@ namespace WebService.Controllers.Dalveria
                     if (dbm.Connect())
                     {
                         dbm.BeginTransaction();
+                        dbResult = 0;
 
-                        for (int i = 0; i < jsonReq.SlavePars.Length; i++)
+                        for (int i = 0; i < jsonReq.SlavePars.Length && dbResult >= 0; i++)
                         {
                             int slaveId = int.Parse(jsonReq.SlavePars[i].slaveId, System.Globalization.NumberStyles.Integer);
 
-                            for (int j = 0; j < jsonReq.SlavePars[i].parameters.Length; j++)
+                            for (int j = 0; j < jsonReq.SlavePars[i].parameters.Length && dbResult >= 0; j++)
                             {
                                 int parId = int.Parse(jsonReq.SlavePars[i].parameters[j].parId, System.Globalization.NumberStyles.Integer);
                                 
@@ -122,12 +123,16 @@ namespace WebService.Controllers.Dalveria
                         {
                             // In caso di problemi da parte di una query, si interrompe l'esecuzione delle query successive
                             dbm.RollbackTransaction();
+                            // Ritorna codice di stato 500 (Internal server error)
+                            this.HttpContext.Response.StatusCode = 500;
                         }
                     }
                     else
                     {
                         concatMsg = " > Problemi di connessione al DB";
                         _logger.Warn("PostEchoParametriSetup" + concatMsg);
+                        // Ritorna codice di stato 500 (Internal server error)
+                        this.HttpContext.Response.StatusCode = 500;
                     }
 
                     concatMsg = " > Concluse operazioni per dispositivo " + jsonReq.DeviceIdCode;

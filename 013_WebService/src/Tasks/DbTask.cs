@@ -76,10 +76,11 @@ namespace WebService.Tasks
             {
                 _logger.Info("Start > Lancio task");
                 _cancellationToken = new CancellationTokenSource();
+                CancellationToken token = _cancellationToken.Token;
                 _task = new Task(() =>
                 {
-                    Process();
-                }, _cancellationToken.Token, TaskCreationOptions.LongRunning);
+                    Process(token);
+                }, token, TaskCreationOptions.LongRunning);
                 _task.Start();
             }
         }
@@ -103,12 +104,12 @@ namespace WebService.Tasks
             }
         }
 
-        //Processo di lavoro del task
-        private void Process()
+        //Processo di lavoro del task (token: quello del proprio avvio, un nuovo Start dopo Stop non lo sostituisce)
+        private void Process(CancellationToken token)
         {
             _timerTimeout.Start(MSEC_CONTROLLO_TIMEOUT);
 
-            while (!_cancellationToken.Token.IsCancellationRequested)
+            while (!token.IsCancellationRequested)
             {
                 try
                 {
@@ -136,7 +137,7 @@ namespace WebService.Tasks
 
                     if (!bElaborato)
                     {
-                        _cancellationToken.Token.WaitHandle.WaitOne(MSEC_ATTESA_PACCHETTI);
+                        token.WaitHandle.WaitOne(MSEC_ATTESA_PACCHETTI);
                     }
                 }
                 catch (Exception ex)

@@ -26,7 +26,7 @@ namespace WebService.Tasks
         private static string _strMqttLogger = "";
         protected const string KEY_FIELDS_SEPARATOR = "_";
 
-        protected static NLogLogger _logger;
+        protected static NLogLogger _logger = new NLogLogger("MqttTaskBaseLogger");
         static protected int _nMqttOn = 0;
         static protected bool _bMqttOn = false;
         static protected Utils.MQTT_TYPE _mqttType = Utils.MQTT_TYPE.NONE;

@@ -106,12 +106,14 @@ namespace WebService.Controllers.Dalveria
                         else
                         {
                             dbCmnd.RollbackTransaction();
+                            HttpContext.Response.StatusCode = 500;          // return Status Code
                         }
                     }
                     else
                     {
                         sMessage = $" > Problemi di connessione al DB";
                         _logger.Warn($"PostInsComando{sMessage}");
+                        HttpContext.Response.StatusCode = 500;              // return Status Code
                     }
                     sMessage = $" > Concluse operazioni per dispositivo {jsonReq.DeviceIdCode}";        // loggo
                     _logger.Info($"PostInsComando{sMessage}");

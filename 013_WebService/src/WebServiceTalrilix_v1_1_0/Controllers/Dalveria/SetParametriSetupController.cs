@@ -65,6 +65,7 @@ namespace WebService.Controllers.Dalveria
                     if (dbCmnd.Connect())
                     {
                         dbCmnd.BeginTransaction();
+                        lResRq = 0;
                         foreach (Param par in jsonReq.Params)
                         {
                             // parametri x query
@@ -89,6 +90,7 @@ namespace WebService.Controllers.Dalveria
                             {
                                 sMessage = $" > Problemi nell'esecuzione della UPDATE parametro {par.parId} (valore_setup: {par.parValue}) slave {jsonReq.SlaveIdDest} dispositivo {jsonReq.DeviceIdCode}";
                                 _logger.Error($"PostSetParametriSetup{sMessage}");
+                                break;
                             }
                         }
                         if (lResRq >= 0)
@@ -99,12 +101,14 @@ namespace WebService.Controllers.Dalveria
                         else
                         {
                             dbCmnd.RollbackTransaction();
+                            HttpContext.Response.StatusCode = 500;          // return Status Code
                         }
                     }
                     else
                     {
                         sMessage = $" > Problemi di connessione al DB";
                         _logger.Warn($"PostSetParametriSetup{sMessage}");
+                        HttpContext.Response.StatusCode = 500;              // return Status Code
                     }
                     sMessage = $" > Concluse operazioni per dispositivo {jsonReq.DeviceIdCode}";        // loggo
                     _logger.Info($"PostSetParametriSetup{sMessage}");

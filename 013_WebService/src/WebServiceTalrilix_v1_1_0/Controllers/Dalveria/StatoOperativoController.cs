@@ -59,7 +59,7 @@ namespace WebService.Controllers.Dalveria
                 }
                 else
                 {
-                    long lReqProgr = ++stReqProgrCounter;                   // progressivo di chiamata webservice ( x controllo con il progressivo del DALVERIA )
+                    long lReqProgr = System.Threading.Interlocked.Increment(ref stReqProgrCounter);   // progressivo di chiamata webservice ( x controllo con il progressivo del DALVERIA )
                     sMessage = $" > JSON {typeof(DalleDexOpStatus).Name} ricevuto: (progr. richiesta: {lReqProgr}): {Utils.ObjectToJsonString(typeof(DalleDexOpStatus), jsonReq)}";
                     _logger.Info($"PostStatoOperativo{sMessage}");          // log chiamata
                     sMessage = $" > Dati significativi ricevuti: matricola_dispositivo={jsonReq.DeviceIdCode}, diagnostic_byte={jsonReq.DiagnosticByte}" +

@@ -59,7 +59,7 @@ namespace WebService.Controllers.Dalveria
                 }
                 else
                 {
-                    long lReqProgr = ++stReqProgrCounter;                   // progressivo di chiamata webservice ( x controllo con il progressivo del DALVERIA )
+                    long lReqProgr = System.Threading.Interlocked.Increment(ref stReqProgrCounter);   // progressivo di chiamata webservice ( x controllo con il progressivo del DALVERIA )
                     sMessage = $" > JSON {typeof(DalleDexProcVar).Name} ricevuto: (progr. richiesta: {lReqProgr}): {Utils.ObjectToJsonString(typeof(DalleDexProcVar), jsonReq)}";
                     _logger.Info($"PostVariabiliProcesso{sMessage}");      // log chiamata
                     sMessage = $" > Dati significativi ricevuti: matricola_dispositivo={jsonReq.DeviceIdCode}, num_slaves={jsonReq.NumOfSlaves}, ts_invio={jsonReq.TimeStamp} ({DateTimeUtils.TimestampToDateTime((ulong)jsonReq.TimeStamp)})";
