@@ -27,7 +27,7 @@ namespace FenriRio.DataAccess.Sqlite
 			}
 		}
 
-		protected override System.Data.IDbConnection NewConnection
+		protected override IDbConnection NewConnection
 		{
 			get
 			{
