@@ -15,7 +15,7 @@ namespace DALVERIA.Talrilix {
         public String DeviceIdCode { get; set; }
 
         /// <summary>
-        /// Lentgh of msg
+        /// Length of msg
         /// </summary>
         public Int32 BodyLength { get; set; }
 

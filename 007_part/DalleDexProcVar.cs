@@ -30,7 +30,7 @@ namespace DALVERIA.Talrilix {
     }
 
     /// <summary>
-    /// Contains a variables received by msg
+    /// Contains a variable received by msg
     /// </summary>
     public struct Variable {
         public String varId;
