@@ -9,7 +9,7 @@ namespace DALVERIA.Talrilix {
         public string SlaveIdDest {get;set;}
         public string CmdId {get; set;}
         public string CmdNum {get; set;}
-        public List<string> CmdParams { get; set; } = null;
+        public List<string> CmdParams { get; set; }
   
     }
 }
