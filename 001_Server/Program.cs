@@ -10,8 +10,8 @@ namespace DALVERIA.ServiceHost
     {
         static void Main(string[] args)
         {
-            var updir = new FileInfo(Assembly.GetExecutingAssembly().Location);
-            Directory.SetCurrentDirectory(updir.Directory.FullName);
+            var assemblyFile = new FileInfo(Assembly.GetExecutingAssembly().Location);
+            Directory.SetCurrentDirectory(assemblyFile.Directory.FullName);
 
             if (Environment.OSVersion.Platform == PlatformID.Win32NT)
             {

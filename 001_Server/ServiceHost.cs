@@ -15,7 +15,7 @@ namespace DALVERIA.ServiceHost
         protected override void OnStart(string[] args)
         {
             base.OnStart(args);
-            engine = new DALVERIA.Engine.EngineThread(Assembly.GetExecutingAssembly().GetName().Version);
+            engine = new EngineThread(Assembly.GetExecutingAssembly().GetName().Version);
             engine.Start();
         }
 

@@ -11,13 +11,13 @@ namespace DALVERIA.ServiceHost
         {
             var version = Assembly.GetExecutingAssembly().GetName().Version;
             Console.WriteLine("LanviRia v{0} starting...", version);
-            Console.WriteLine("Press Ctrl-C to stop", Assembly.GetExecutingAssembly().GetName().Version);
+            Console.WriteLine("Press Ctrl-C to stop");
             Console.CancelKeyPress += (sender, e) =>
             {
                 engine?.Stop();
             };
 
-            engine = new DALVERIA.Engine.EngineThread(version);
+            engine = new EngineThread(version);
             engine.Start();
         }
 
