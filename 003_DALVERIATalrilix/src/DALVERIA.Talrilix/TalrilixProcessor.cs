@@ -235,7 +235,7 @@ namespace DALVERIA.Talrilix
 
         #region Override Methods
 
-        public override IEnumerable<CommunicationBase> MakeInputChannel()
+        public override IEnumerable<CommunicationBase> MakeInputChannels()
         {
             yield return new TcpCommunication(_tcpPort);
             yield return new TalrilixHttpCommunication(_dalveriaHTTPPort, _dalveriaCommandsEndPoint, _dalveriaParamsEndPoint, _dalveriaVersionEndPoint);

@@ -12,7 +12,7 @@ namespace DALVERIA.Engine;
         /// <summary>
         /// Canale di comunicazione da cui proviene il dato in ingresso (ad es. connessione al client)
         /// </summary>
-        public ConnectionWrapper Channel { get; private set; }
+        public ConnectionWrapper Connection { get; private set; }
 
         /// <summary>
         /// Dati in ingresso
@@ -20,9 +20,9 @@ namespace DALVERIA.Engine;
         public object Data { get; private set; }
 
 
-        public InputData(ConnectionWrapper channel, object data)
+        public InputData(ConnectionWrapper connection, object data)
 		{
-            Channel = channel;
+            Connection = connection;
             Data = data;
 		}
     }

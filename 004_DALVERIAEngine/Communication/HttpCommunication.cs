@@ -80,7 +80,7 @@ namespace DALVERIA.Engine.Communication;
 
 		public override void Start()
 		{
-			Task t = new Task(() =>
+			Task listenerTask = new Task(() =>
 			{
 				_listener.Start();
 
@@ -99,7 +99,7 @@ namespace DALVERIA.Engine.Communication;
 					_listener.Close();
 			}, _cTokenSource.Token, TaskCreationOptions.LongRunning);
 
-			t.Start();
+			listenerTask.Start();
 		}
 
 

@@ -48,7 +48,7 @@ namespace DALVERIA.Engine;
 		/// <summary>
 		/// Ritorna tutti i sottosistemi di comunicazione gestiti da questo processore
 		/// </summary>
-		public abstract IEnumerable<CommunicationBase> MakeInputChannel();
+		public abstract IEnumerable<CommunicationBase> MakeInputChannels();
 
 
 		/// <summary>

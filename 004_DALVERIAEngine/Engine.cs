@@ -73,7 +73,7 @@ namespace DALVERIA.Engine;
 			if (!_processor.OnStart())
 				throw new InvalidOperationException("Engine: processor OnStart failed");
 
-			_channels.AddRange(_processor.MakeInputChannel());
+			_channels.AddRange(_processor.MakeInputChannels());
 			foreach (CommunicationBase channel in _channels)
 			{
 				channel.Start();
@@ -97,11 +97,11 @@ namespace DALVERIA.Engine;
 					{
 						string deviceId = _processor.Process(input.Data);
 						if (deviceId != null)
-							ConnectionsMap.Instance.AddConnection(deviceId, input.Channel);
+							ConnectionsMap.Instance.AddConnection(deviceId, input.Connection);
 					}
 					catch (Exception ex)
 					{
-						_log.Error("Engine: input from {0} not processed", input.Channel);
+						_log.Error("Engine: input from {0} not processed", input.Connection);
 						_log.ErrorException(ex);
 					}
 				}

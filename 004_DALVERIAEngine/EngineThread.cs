@@ -39,9 +39,8 @@ namespace DALVERIA.Engine;
             _log.Info("--------------------------------------------------");
 
 			IsRunning = true;
-			ThreadStart start = new ThreadStart(ServiceMain);
             _shutdownEvent = new ManualResetEvent(false);
-            _thread = new Thread(start);
+            _thread = new Thread(ServiceMain);
             _thread.Start();
         }
 
@@ -71,7 +70,7 @@ namespace DALVERIA.Engine;
             catch (Exception ex)
             {
 				_log.Error(ex.Message);
-				mustExit = true; ;
+				mustExit = true;
             }
 
 			while (!mustExit)
@@ -88,7 +87,7 @@ namespace DALVERIA.Engine;
                 catch (InvalidOperationException ex)
                 {
 					_log.Error(ex.Message);
-					mustExit = true; ;
+					mustExit = true;
 				}
 			}
 
