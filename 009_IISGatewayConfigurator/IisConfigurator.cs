@@ -77,13 +77,13 @@ namespace IIS_Gateway
                 WriteLine(siteCreatedInfo);
                 _log.Debug(siteCreatedInfo);
 
-                ApplicationPool apPool = serverManager.ApplicationPools[appPoolName];
+                ApplicationPool appPool = serverManager.ApplicationPools[appPoolName];
 
-                if (apPool != null)
+                if (appPool != null)
                 {
                     _log.Warn("There's already a pool app configured. Remove it.");
                     WriteLine("There's already a pool app configured, removing it...");
-                    serverManager.ApplicationPools.Remove(apPool);
+                    serverManager.ApplicationPools.Remove(appPool);
                 }
 
 
@@ -104,7 +104,7 @@ namespace IIS_Gateway
                 Configuration config = serverManager.GetWebConfiguration(siteName);
                 ConfigurationSection staticContentSection = config.GetSection("system.webServer/staticContent");
                 ConfigurationElementCollection staticContentCollection = staticContentSection.GetCollection();
-                ConfigurationElement mimeMap = staticContentCollection.Where(a => (string)a.Attributes["fileExtension"].Value == ".json").FirstOrDefault();
+                ConfigurationElement mimeMap = staticContentCollection.Where(element => (string)element.Attributes["fileExtension"].Value == ".json").FirstOrDefault();
 
                 if (mimeMap == null)
                 {

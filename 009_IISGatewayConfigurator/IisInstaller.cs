@@ -32,8 +32,8 @@ namespace IIS_Gateway
 
         public static string InstallIIS()
         {
-            var majorWindowsVersionGreaterThanTen = OSVersion.Version.Major >= 10;
-            string allParameter = majorWindowsVersionGreaterThanTen ? "/all " : "";
+            var windowsTenOrLater = OSVersion.Version.Major >= 10;
+            string allParameter = windowsTenOrLater ? "/all " : "";
             var parameters = string.Format("/NoRestart /Online /Enable-Feature " + allParameter + "{0}", string.Join(" ", featureNames.Select(name => string.Format("/FeatureName:{0}", name))));
 
 

@@ -117,7 +117,7 @@ namespace IIS_Gateway
             else
             {
                 _log.Debug($"Silent mode, default choice on iis install {DefaultChoiceInstallIis}.");
-                installIis = true;
+                installIis = DefaultChoiceInstallIis;
             }
 
             if (installIis)
