@@ -13,7 +13,7 @@ namespace DALVERIA.Talrilix
 {
     public class TalrilixProcessor : ProcessorBase
     {
-        private Dictionary<string, int> _DeviceIdVSNumOfSlaves;
+        private Dictionary<string, int> _deviceIdVsNumOfSlaves;
         private int _loopDelay;
         private int _tcpPort;
         private int _clientTimeout;
@@ -161,7 +161,7 @@ namespace DALVERIA.Talrilix
                 _log.Info(string.Format("  MQTT Port  = {0}", _mqttBrokerPort));
                 _log.Info("-----------------------------------------------------------------");
 
-                _DeviceIdVSNumOfSlaves = new Dictionary<string, int>();
+                _deviceIdVsNumOfSlaves = new Dictionary<string, int>();
 
                 _restClientConf = new RestClient(_webServiceUrlConf);
                 _restClientConf.Timeout = _clientTimeout;
@@ -263,7 +263,7 @@ namespace DALVERIA.Talrilix
             try
             {
                 string messageString = null;
-                string deviceIdCode = null;
+                string messageHeader = null;
 
                 bool invalidField = ContainsFrameDelimiter(httpRequestCmd.DeviceIdCode, httpRequestCmd.SlaveIdDest,
                     httpRequestCmd.CmdId, httpRequestCmd.CmdNum, httpRequestCmd.TimeStamp);
@@ -291,7 +291,7 @@ namespace DALVERIA.Talrilix
                 {
                     _log.Debug("Building COMMAND TCP message for slave!");
                     string messageContent = "|";
-                    messageContent += httpRequestCmd.SlaveIdDest.PadLeft(3, '0');
+                    messageContent += httpRequestCmd.SlaveIdDest.PadLeft(Convert.ToInt32(DalleDexParserConstants.SLAVE_ID_FIELD_LEN), '0');
                     messageContent += ";";
                     messageContent += httpRequestCmd.CmdId; //Command ID
                     messageContent += ";";
@@ -333,19 +333,19 @@ namespace DALVERIA.Talrilix
                         }
                     }
 
-                    deviceIdCode = "$"; //Message header char1
-                    deviceIdCode += "I"; //Message header char2
-                    deviceIdCode += httpRequestCmd.DeviceIdCode; 
-                    deviceIdCode += Convert.ToString(messageContent.Length).PadLeft(
-                        Convert.ToInt32(DalleDexParserConstants.LEN_DEV_TYPE), '0');
+                    messageHeader = "$"; //Message header char1
+                    messageHeader += "I"; //Message header char2
+                    messageHeader += httpRequestCmd.DeviceIdCode; 
+                    messageHeader += Convert.ToString(messageContent.Length).PadLeft(
+                        Convert.ToInt32(DalleDexParserConstants.BODY_LEN_FIELD_LEN), '0');
                     if (String.Compare(Convert.ToString(httpRequestCmd.TimeStamp), "0") != 0)
                     {
-                        deviceIdCode += Convert.ToString(httpRequestCmd.TimeStamp);
+                        messageHeader += Convert.ToString(httpRequestCmd.TimeStamp);
                     }
 
                     string messageTail = "#"; //Message tail char
 
-                    messageString = deviceIdCode + messageContent + messageTail;
+                    messageString = messageHeader + messageContent + messageTail;
 
                     _log.Debug("Built COMMAND TCP message for slave: " + messageString);
 
@@ -366,7 +366,7 @@ namespace DALVERIA.Talrilix
             try
             {
                 string messageString = null;
-                string deviceIdCode = null;
+                string messageHeader = null;
                 int j = 0;
                 bool exitChains = false;
 
@@ -398,7 +398,7 @@ namespace DALVERIA.Talrilix
                     {
                         _log.Debug("Building PARAMETERS TCP message for slave!");
                         string messageContent = "|";
-                        messageContent += httpRequestPar.SlaveIdDest.PadLeft(3, '0');
+                        messageContent += httpRequestPar.SlaveIdDest.PadLeft(Convert.ToInt32(DalleDexParserConstants.SLAVE_ID_FIELD_LEN), '0');
 
                         if (httpRequestPar.Params != null)
                         {
@@ -419,19 +419,19 @@ namespace DALVERIA.Talrilix
                             }
                         }
 
-                        deviceIdCode = "$"; //Message header char1
-                        deviceIdCode += "S"; //Message header char2
-                        deviceIdCode += httpRequestPar.DeviceIdCode;
-                        deviceIdCode += Convert.ToString(messageContent.Length).PadLeft(
-                            Convert.ToInt32(DalleDexParserConstants.LEN_DEV_TYPE), '0');
+                        messageHeader = "$"; //Message header char1
+                        messageHeader += "S"; //Message header char2
+                        messageHeader += httpRequestPar.DeviceIdCode;
+                        messageHeader += Convert.ToString(messageContent.Length).PadLeft(
+                            Convert.ToInt32(DalleDexParserConstants.BODY_LEN_FIELD_LEN), '0');
                         if (String.Compare(Convert.ToString(httpRequestPar.TimeStamp), "0") != 0)
                         {
-                            deviceIdCode += Convert.ToString(httpRequestPar.TimeStamp);
+                            messageHeader += Convert.ToString(httpRequestPar.TimeStamp);
                         }
 
                         string messageTail = "#"; //Message tail char
 
-                        messageString = deviceIdCode + messageContent + messageTail;
+                        messageString = messageHeader + messageContent + messageTail;
 
                         _log.Debug("Built PARAMETERS TCP message for slave: " + messageString);
 
