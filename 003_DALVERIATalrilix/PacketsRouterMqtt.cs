@@ -195,13 +195,13 @@ namespace DALVERIA.Talrilix
                 {
                     dynamicTopic = string.Format(PUBLISH_TOPIC_PREFIX + "/" + deviceNumber);
 
-                    var aMessages = new MqttApplicationMessageBuilder()
+                    var message = new MqttApplicationMessageBuilder()
                     .WithTopic(dynamicTopic)
                     .WithPayload(jsonMsg)
                     .WithQualityOfServiceLevel(MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce)
                     .Build();
 
-                    var result = await _mqttClient.PublishAsync(aMessages);
+                    var result = await _mqttClient.PublishAsync(message);
                     publishResult = (int)result.ReasonCode;
                     _logger.Info("Publishing msg result=" + result.ReasonCode + ", Topic=" + dynamicTopic);
                     _logger.Trace(jsonMsg);
@@ -232,7 +232,7 @@ namespace DALVERIA.Talrilix
                     //it seems to be a Fast Mode msg...
                     string content = msg.Substring(0, msg.Length - 1);
                     content = content.Substring(2); //remove $F 
-                    deviceNumber = content.Substring(0, 17); // DEVICE_NUMBER_LENGTH
+                    deviceNumber = content.Substring(0, DEVICE_NUMBER_LENGTH);
                     string jsonMsg = ConvertFastModeMsgToJson(content);
                     if (jsonMsg.Length > 0)
                     {
@@ -334,7 +334,7 @@ namespace DALVERIA.Talrilix
                 byte[] timestamp = new byte[TIMESTAMP_BYTE_LEN];
                 Array.Copy(buff, PAYLOAD_START_INDEX, timestamp, 0, TIMESTAMP_BYTE_LEN);
                 fmModel.SystemTick = System.BitConverter.ToUInt32(timestamp, 0);
-                fmModel.SlaveID = (byte)timestamp[TIMESTAMP_BYTE_LEN - 1]; //last byte
+                fmModel.SlaveID = timestamp[TIMESTAMP_BYTE_LEN - 1]; //last byte
 
                 //----------------------------------------------------
                 //parse and extract payload buffer                
@@ -345,18 +345,18 @@ namespace DALVERIA.Talrilix
 
                 //extracts pairs VarId->Value
                 UInt16 index = 0; //points to var ID
-                Byte questionType = 0;
+                Byte varId = 0;
                 while (index < cmdContentOnlyBuff.Length)
                 {
-                    questionType = cmdContentOnlyBuff[index++];
+                    varId = cmdContentOnlyBuff[index++];
 
                     try
                     {
-                        uint rawValue = System.BitConverter.ToUInt32(cmdContentOnlyBuff, (int)index);
-                        var fmValue = string.Format(string.Format("{0:X8}", rawValue)); //padding left to 8 chars;
+                        uint rawValue = System.BitConverter.ToUInt32(cmdContentOnlyBuff, index);
+                        var fmValue = string.Format("{0:X8}", rawValue); //padding left to 8 chars;
                         index += 4; // 4 = INTERO lungehzza(2 for SHORT values), bytebase hex string used to transmit ex '0100000000000000'  per avere valore =1
 
-                        fmModel.VariablesList.Add(new FastModeVariables { Id = questionType, Value = fmValue });
+                        fmModel.VariablesList.Add(new FastModeVariables { Id = varId, Value = fmValue });
                     }
                     catch (Exception e)
                     {
@@ -396,15 +396,13 @@ namespace DALVERIA.Talrilix
                 int FASTMODE_METHOD_SCPI_CMD_LEN = 23;//"$F0000000000000000002026F(FW: 1.4.1)"
                 int LEN_LSB_FIELD_CMD = 19; // point to 20° digit of SCPI cmd
 
-                int Cmd_Start_Pos = cmdPos;
-                string cmdHeaderMsg = uvixMsg.Substring(Cmd_Start_Pos - 1, FASTMODE_METHOD_SCPI_CMD_LEN);/*sottrae 1 perchè in do while è meglio indicare assimilazione posizione Index all'interno do loop, non all'esterno*/
+                string cmdHeaderMsg = uvixMsg.Substring(cmdPos - 1, FASTMODE_METHOD_SCPI_CMD_LEN);/*sottrae 1 perchè in do while è meglio indicare assimilazione posizione Index all'interno do loop, non all'esterno*/
 
                 int cmdContentLen = Convert.ToInt32(cmdHeaderMsg.Substring(LEN_LSB_FIELD_CMD, FASTMODE_METHOD_SCPI_CMD_LEN - LEN_LSB_FIELD_CMD));
 
 
-                fastModeContent = uvixMsg.Substring(Cmd_Start_Pos - 1, FASTMODE_METHOD_SCPI_CMD_LEN + cmdContentLen + 1);// +1 for CS field!
+                fastModeContent = uvixMsg.Substring(cmdPos - 1, FASTMODE_METHOD_SCPI_CMD_LEN + cmdContentLen + 1);// +1 for CS field!
 
-                _ = fastModeContent.Length;
                 _logger.Warn("RX FM header: " + cmdHeaderMsg + " ..");
             }
             catch (Exception e)
@@ -492,13 +490,12 @@ namespace DALVERIA.Talrilix
                 int FASTMODE_METHOD_SCPI_CMD_LEN = 23;//"$F0000000000000000002026F(FW: 1.4.1)"
                 int LEN_LSB_FIELD_CMD = 19; // point to 20° digit of SCPI cmd
 
-                int Cmd_Start_Pos = cmdPos;
-                string cmdHeaderMsg = uvixMsg.Substring(Cmd_Start_Pos - 1, FASTMODE_METHOD_SCPI_CMD_LEN);/*sottrae 1 perchè in do while è meglio indicare assimilazione posizione Index all'interno do loop, non all'esterno*/
+                string cmdHeaderMsg = uvixMsg.Substring(cmdPos - 1, FASTMODE_METHOD_SCPI_CMD_LEN);/*sottrae 1 perchè in do while è meglio indicare assimilazione posizione Index all'interno do loop, non all'esterno*/
 
                 int cmdContentLen = Convert.ToInt32(cmdHeaderMsg.Substring(LEN_LSB_FIELD_CMD, FASTMODE_METHOD_SCPI_CMD_LEN - LEN_LSB_FIELD_CMD));
 
                 buff = new byte[FASTMODE_METHOD_SCPI_CMD_LEN + cmdContentLen + 1]; //+1 for checksum
-                Array.Copy(Encoding.GetEncoding(ASCII_EXTENDED_CODE_PAGE).GetBytes(uvixMsg), Cmd_Start_Pos - 1, buff, 0, FASTMODE_METHOD_SCPI_CMD_LEN + cmdContentLen + 1);
+                Array.Copy(Encoding.GetEncoding(ASCII_EXTENDED_CODE_PAGE).GetBytes(uvixMsg), cmdPos - 1, buff, 0, FASTMODE_METHOD_SCPI_CMD_LEN + cmdContentLen + 1);
             }
             catch (Exception e)
             {
