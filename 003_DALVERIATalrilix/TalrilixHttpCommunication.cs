@@ -57,8 +57,8 @@ namespace DALVERIA.Talrilix
                                     _log.Debug("Received JSON string: " + response.Content);
                                     cmd = _jsonDes.Deserialize<LanneTo>(response);
                                     if ((cmd.CmdId == null) || (cmd.UserIdCode == null) || (cmd.CmdNum == null) || (cmd.DeviceIdCode == null) ||
-                                        (cmd.SlaveIdDest == null) || (cmd.CmdId.Length < 1) || (cmd.CmdId.Length > Convert.ToInt32(DalleDexParserConstants.MAX_VAR_ID_LEN))
-                                        || (cmd.CmdNum.Length < 1) || (cmd.CmdNum.Length > Convert.ToInt32(DalleDexParserConstants.LEN_DEV_TYPE)))
+                                        (cmd.SlaveIdDest == null) || (cmd.CmdId.Length < 1) || (cmd.CmdId.Length > Convert.ToInt32(DalleDexParserConstants.MAX_CMD_ID_LEN))
+                                        || (cmd.CmdNum.Length < 1) || (cmd.CmdNum.Length > Convert.ToInt32(DalleDexParserConstants.MAX_CMD_PROG_LEN)))
                                         throw new NotSupportedException();
                                     if ((cmd.CmdParams != null) && (cmd.CmdParams.Count > 0))
                                         foreach (var cmdPar in cmd.CmdParams)
