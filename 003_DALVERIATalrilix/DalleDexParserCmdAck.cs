@@ -48,20 +48,20 @@ namespace DALVERIA.Talrilix
             {
                 if (Regex.Match(_receivedMsgString, _receivedMsgRegex).Success)
                 {
-                    var splitteds = System.Text.RegularExpressions.Regex.Split(_receivedMsgString, _receivedMsgRegex);
+                    var fields = Regex.Split(_receivedMsgString, _receivedMsgRegex);
                     int i = 1;
-                    _deviceIdCode = splitteds[i++];
-                    _bodyLength = Convert.ToInt32(splitteds[i++]);
-                    if (splitteds[i] != "|")
-                        _timeStamp = Convert.ToInt32(splitteds[i++]);
+                    _deviceIdCode = fields[i++];
+                    _bodyLength = Convert.ToInt32(fields[i++]);
+                    if (fields[i] != "|")
+                        _timeStamp = Convert.ToInt32(fields[i++]);
                     i++;
-                    _slaveIdDest = splitteds[i++];
+                    _slaveIdDest = fields[i++];
                     i += 1;
-                    _cmdId = splitteds[i++];
+                    _cmdId = fields[i++];
                     i += 1;
-                    _cmdNum = splitteds[i++];
+                    _cmdNum = fields[i++];
                     i += 1;
-                    _cmdResult = splitteds[i];
+                    _cmdResult = fields[i];
                     rcvdMessageCmdAck.TimeStamp = _timeStamp;
                     rcvdMessageCmdAck.DeviceIdCode = _deviceIdCode;
                     rcvdMessageCmdAck.BodyLength = _bodyLength;

@@ -54,18 +54,18 @@ namespace DALVERIA.Talrilix
             {
                 if (Regex.Match(_receivedMsgString, _receivedMsgRegex).Success)
                 {
-                    var splitteds = System.Text.RegularExpressions.Regex.Split(_receivedMsgString, _receivedMsgRegex);
+                    var fields = Regex.Split(_receivedMsgString, _receivedMsgRegex);
                     int i = 1;
-                    _deviceIdCode = splitteds[i++];
-                    _bodyLength = Convert.ToInt32(splitteds[i++]);
-                    if (splitteds[i] != "|")
-                        _timeStamp = Convert.ToInt32(splitteds[i++]);
+                    _deviceIdCode = fields[i++];
+                    _bodyLength = Convert.ToInt32(fields[i++]);
+                    if (fields[i] != "|")
+                        _timeStamp = Convert.ToInt32(fields[i++]);
                     i++;
-                    _deviceType = splitteds[i++];
-                    _numOfSlaves = Convert.ToInt32(splitteds[i++]);
+                    _deviceType = fields[i++];
+                    _numOfSlaves = Convert.ToInt32(fields[i++]);
                     _slavesType = new List<string>();
-                    for(int j = 0; j < splitteds[i].Length; j += 3)
-                        _slavesType.Add(splitteds[i].Substring(j, 3));
+                    for(int j = 0; j < fields[i].Length; j += 3)
+                        _slavesType.Add(fields[i].Substring(j, 3));
                     rcvdMessageConfig.DeviceType = _deviceType;
                     rcvdMessageConfig.DeviceIdCode = _deviceIdCode;
                     rcvdMessageConfig.NumOfSlaves = _numOfSlaves;

@@ -48,16 +48,16 @@ namespace DALVERIA.Talrilix
             {
                 if (Regex.Match(_receivedMsgString, _receivedMsgRegex).Success)
                 {
-                    var splitteds = System.Text.RegularExpressions.Regex.Split(_receivedMsgString, _receivedMsgRegex);
+                    var fields = Regex.Split(_receivedMsgString, _receivedMsgRegex);
                     int i = 1;
-                    _deviceIdCode = splitteds[i++];
+                    _deviceIdCode = fields[i++];
                     _numOfSlaves = 0;
-                    _bodyLength = Convert.ToInt32(splitteds[i++]);
-                    if (splitteds[i] != "|")
-                        _timeStamp = Convert.ToInt32(splitteds[i++]);
+                    _bodyLength = Convert.ToInt32(fields[i++]);
+                    if (fields[i] != "|")
+                        _timeStamp = Convert.ToInt32(fields[i++]);
                     i++;
-                    _diagnosticByte = splitteds[i++];
-                    _slaveStatusStrings = splitteds[i].Split('|');
+                    _diagnosticByte = fields[i++];
+                    _slaveStatusStrings = fields[i].Split('|');
                     _slavesStatus = new SlaveStatus[_slaveStatusStrings.Length - 1];
                     _numOfSlaves = _slavesStatus.Length;
                     for (int j = 1; j < _slaveStatusStrings.Length; j++)

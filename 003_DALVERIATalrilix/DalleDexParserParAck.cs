@@ -39,34 +39,34 @@ namespace DALVERIA.Talrilix
             {
                 if (Regex.Match(_receivedMsgString, _receivedMsgRegex).Success)
                 {
-                    var splitteds = System.Text.RegularExpressions.Regex.Split(_receivedMsgString, _receivedMsgRegex);
+                    var fields = Regex.Split(_receivedMsgString, _receivedMsgRegex);
                     int i = 1;
-                    _deviceIdCode = splitteds[i++];
+                    _deviceIdCode = fields[i++];
                     _numOfSlaves = 0;
-                    _bodyLength = Convert.ToInt32(splitteds[i++]);
-                    if (splitteds[i][0] != '|')
+                    _bodyLength = Convert.ToInt32(fields[i++]);
+                    if (fields[i][0] != '|')
                     {
-                        _timeStamp = Convert.ToInt32(splitteds[i++]);
+                        _timeStamp = Convert.ToInt32(fields[i++]);
                     }
                     //No timestamp?
                     {
-                        string[] slaveParStrings = splitteds[i].Split('|');
+                        string[] slaveParStrings = fields[i].Split('|');
 
                         SlaveParameters[] slavePars = new SlaveParameters[slaveParStrings.Length - 1];
                         for (int j = 1; j < slaveParStrings.Length; j++)
                         {
                             try
                             {
-                                string[] variableStrings = slaveParStrings[j].Split(';');
-                                Param[] variables = new Param[variableStrings.Length - 1];
-                                slavePars[j - 1].slaveId = variableStrings[0];
-                                for (int k = 1; k < variableStrings.Length; k++)
+                                string[] parameterStrings = slaveParStrings[j].Split(';');
+                                Param[] parameters = new Param[parameterStrings.Length - 1];
+                                slavePars[j - 1].slaveId = parameterStrings[0];
+                                for (int k = 1; k < parameterStrings.Length; k++)
                                 {
-                                    string[] varIdValue = variableStrings[k].Split('=');
-                                    variables[k - 1].parId = varIdValue[0];
-                                    variables[k - 1].parValue = varIdValue[1];
+                                    string[] parIdValue = parameterStrings[k].Split('=');
+                                    parameters[k - 1].parId = parIdValue[0];
+                                    parameters[k - 1].parValue = parIdValue[1];
                                 }
-                                slavePars[j - 1].parameters = variables;
+                                slavePars[j - 1].parameters = parameters;
                                 rcvdMessageParAck.SlavePars = slavePars;
                             }
                             catch (Exception ex)

@@ -45,19 +45,19 @@ namespace DALVERIA.Talrilix
             {
                 if (Regex.Match(_receivedMsgString, _receivedMsgRegex).Success)
                 {
-                    var splitteds = System.Text.RegularExpressions.Regex.Split(_receivedMsgString, _receivedMsgRegex);
+                    var fields = Regex.Split(_receivedMsgString, _receivedMsgRegex);
                     int i = 1;
-                    _deviceIdCode = splitteds[i++];
+                    _deviceIdCode = fields[i++];
                     _numOfSlaves = 0;
-                    _bodyLength = Convert.ToInt32(splitteds[i++]);
+                    _bodyLength = Convert.ToInt32(fields[i++]);
                     SlaveVariables[] slaveVars = new SlaveVariables[_numOfSlaves + 1];
-                    if (splitteds[i][0] != '|')
+                    if (fields[i][0] != '|')
                     {
-                        _timeStamp = Convert.ToInt32(splitteds[i++]);
+                        _timeStamp = Convert.ToInt32(fields[i++]);
                     }
                     //No timestamp?
                     {
-                        string[] slaveVarStrings = splitteds[i].Split('|');
+                        string[] slaveVarStrings = fields[i].Split('|');
 
                         slaveVars = new SlaveVariables[slaveVarStrings.Length - 1];
                         _numOfSlaves = slaveVars.Length;
