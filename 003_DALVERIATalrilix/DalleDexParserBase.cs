@@ -9,12 +9,12 @@ namespace DALVERIA.Talrilix
     public class DalleDexParserBase
     {
         protected NLogLogger _log;
-        protected string _receivedMsgString { get; set; }
-        protected string _receivedMsgRegex { get; set; }
-        protected string _deviceIdCode { get; set; }
-        protected int _bodyLength { get; set; }
-        protected int _timeStamp { get; set; }
-        protected int _numOfSlaves { get; set; }
+        protected string _receivedMsgString;
+        protected string _receivedMsgRegex;
+        protected string _deviceIdCode;
+        protected int _bodyLength;
+        protected int _timeStamp;
+        protected int _numOfSlaves;
         public string ReceivedMsgString
         {
             get { return _receivedMsgString; }

@@ -11,8 +11,8 @@ namespace DALVERIA.Talrilix
     /// </summary>
     public class DalleDexParserConfig : DalleDexParserBase
     {
-        string _deviceType { get; set; }
-        List<string> _slavesType { get; set; }
+        string _deviceType;
+        List<string> _slavesType;
 
         public string DeviceType
         {

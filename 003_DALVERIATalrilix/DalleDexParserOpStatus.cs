@@ -10,9 +10,9 @@ namespace DALVERIA.Talrilix
     /// </summary>
     public class DalleDexParserOpStatus : DalleDexParserBase
     {
-        string _diagnosticByte { get; set; }
-        string[] _slaveStatusStrings { get; set; }
-        SlaveStatus[] _slavesStatus { get; set; }
+        string _diagnosticByte;
+        string[] _slaveStatusStrings;
+        SlaveStatus[] _slavesStatus;
 
         public DalleDexParserOpStatus() : base()
         {

@@ -5,12 +5,12 @@ using FenriRio.Core.Logging;
 namespace DALVERIA.Talrilix
 {
     public class TalrilixConfiguration{
-        string _deviceIdCode { get; set; }
-        int _bodyLength { get; set; }
-        int _timeStamp{ get; set; }
-        int _numOfSlaves { get; set; }
-        string _deviceType { get; set; }
-        string[] _slavesType { get; set; }
+        string _deviceIdCode;
+        int _bodyLength;
+        int _timeStamp;
+        int _numOfSlaves;
+        string _deviceType;
+        string[] _slavesType;
 
         public string DeviceIdCode
         {
