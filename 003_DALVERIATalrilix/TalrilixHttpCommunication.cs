@@ -17,7 +17,7 @@ namespace DALVERIA.Talrilix
         string _dalveriaCommandsEndPoint;
         string _dalveriaParamsEndPoint;
         string _dalveriaVersionEndPoint;
-        JsonDeserializer _jsonDes;
+        JsonDeserializer _jsonDeserializer;
 
         //ctor
         public TalrilixHttpCommunication(int port,
@@ -26,7 +26,7 @@ namespace DALVERIA.Talrilix
             _dalveriaCommandsEndPoint = dalveriaCommandsEndPoint;
             _dalveriaParamsEndPoint = dalveriaParamsEndPoint;
             _dalveriaVersionEndPoint = dalveriaVersionEndPoint;
-            _jsonDes = new JsonDeserializer();
+            _jsonDeserializer = new JsonDeserializer();
         }
 
         protected override Task<object> ManageRequest(HttpListenerRequestEventArgs e)
@@ -55,7 +55,7 @@ namespace DALVERIA.Talrilix
                                         response.Content = await sr.ReadToEndAsync();
                                     }
                                     _log.Debug("Received JSON string: " + response.Content);
-                                    cmd = _jsonDes.Deserialize<LanneTo>(response);
+                                    cmd = _jsonDeserializer.Deserialize<LanneTo>(response);
                                     if ((cmd.CmdId == null) || (cmd.UserIdCode == null) || (cmd.CmdNum == null) || (cmd.DeviceIdCode == null) ||
                                         (cmd.SlaveIdDest == null) || (cmd.CmdId.Length < 1) || (cmd.CmdId.Length > Convert.ToInt32(DalleDexParserConstants.MAX_CMD_ID_LEN))
                                         || (cmd.CmdNum.Length < 1) || (cmd.CmdNum.Length > Convert.ToInt32(DalleDexParserConstants.MAX_CMD_PROG_LEN)))
@@ -95,7 +95,7 @@ namespace DALVERIA.Talrilix
                                     _log.Debug("Received JSON string: " + response.Content);
                                     
                                     response.ContentType = "application/json";
-                                    prm = _jsonDes.Deserialize<NorleVia>(response);
+                                    prm = _jsonDeserializer.Deserialize<NorleVia>(response);
                                     if ((prm.DeviceIdCode == null) || (prm.SlaveIdDest == null))
                                         throw new NotSupportedException();
                                     if (prm.Params != null)
