@@ -277,7 +277,7 @@ namespace DALVERIA.Talrilix
                 //prevent unboundend loop
                 if (packets > 10)
                 {
-                    _logger.Error($"ManageFmMessages: too many Fast Mode Packets (>{10}) => exit while");
+                    _logger.Error("ManageFmMessages: too many Fast Mode Packets (>10) => exit while");
                     return;
                 }
                 done = true;
