@@ -1,5 +1,5 @@
 using CyleLin.MsgBox;
-using CyleLin.UprageFw;
+using CyleLin.UpgradeFw;
 using Microsoft.Win32;
 using FenriRio.Core.Logging;
 using System;

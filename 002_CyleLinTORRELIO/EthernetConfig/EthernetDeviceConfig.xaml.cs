@@ -1642,7 +1642,7 @@ namespace EthernetConfig
 
                                 if (await WaitForDeviceReadyAsync(clientTcp, clientTcp.SerialNumber))
                                 {
-                                    CyleLin.UprageFw.UpgradeFwTransferTcp fileTransfer = new CyleLin.UprageFw.UpgradeFwTransferTcp(_tcpServer, clientTcp.EndPoint, _log);
+                                    CyleLin.UpgradeFw.UpgradeFwTransferTcp fileTransfer = new CyleLin.UpgradeFw.UpgradeFwTransferTcp(_tcpServer, clientTcp.EndPoint, _log);
                                     fileTransfer.UpdateUIFwProgress += Transfer_UpdateUIFwProgress;
 
                                     string boardId = clientTcp.SerialNumber.Substring(0, 4);
@@ -1717,7 +1717,7 @@ namespace EthernetConfig
             _fwUpgradeRunning = false;
         }
 
-        private void Transfer_UpdateUIFwProgress(object sender, CyleLin.UprageFw.UiProgressEventArgs e)
+        private void Transfer_UpdateUIFwProgress(object sender, CyleLin.UpgradeFw.UiProgressEventArgs e)
         {
             if (e.CurrentChunk % 5 == 0 || e.CurrentChunk == e.TotalChunks)
             {

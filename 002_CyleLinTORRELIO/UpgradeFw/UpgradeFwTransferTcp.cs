@@ -2,7 +2,7 @@ using FenriRio.Core.Logging;
 using ServerSocketComm;
 using System.Net;
 
-namespace CyleLin.UprageFw
+namespace CyleLin.UpgradeFw
 {
     public class UpgradeFwTransferTcp : UpgradeFwTransferTemplate
     {

@@ -3,7 +3,7 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 
-namespace CyleLin.UprageFw
+namespace CyleLin.UpgradeFw
 {
     public class UiProgressEventArgs
     {

@@ -1,6 +1,6 @@
 using FenriRio.Core.Logging;
 
-namespace CyleLin.UprageFw
+namespace CyleLin.UpgradeFw
 {
     public class UpgradeFwTransferUsb : UpgradeFwTransferTemplate
     {

@@ -1,4 +1,4 @@
-using CyleLin.UprageFw;
+using CyleLin.UpgradeFw;
 using FenriRio.Core.Logging;
 using ServerSocketComm;
 using System;

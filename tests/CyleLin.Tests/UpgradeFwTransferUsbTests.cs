@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using CyleLin.UprageFw;
+using CyleLin.UpgradeFw;
 using FenriRio.Core.Logging;
 using UpgradeFwManager;
 using Xunit;
