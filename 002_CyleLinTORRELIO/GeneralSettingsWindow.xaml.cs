@@ -91,8 +91,8 @@ namespace CyleLin
             {
                 if(addressDalveria.AddressFamily == AddressFamily.InterNetwork)
                 {
-                    string[] ip = DalveriaAddressSetting.Split('.');
-                    if (ip.Length == 4)
+                    string[] ip = DalveriaAddressSetting.Split(Const.ADDRESS_PARTS_SEPARATOR);
+                    if (ip.Length == Const.ADDRESS_PARTS_NUM)
                     {
                         DalveriaAddressSettingPart1 = ip[0];
                         DalveriaAddressSettingPart2 = ip[1];
@@ -105,8 +105,8 @@ namespace CyleLin
             {
                 if (addressBroker.AddressFamily == AddressFamily.InterNetwork)
                 {
-                    string[] ip = MqttAddressSetting.Split('.');
-                    if (ip.Length == 4)
+                    string[] ip = MqttAddressSetting.Split(Const.ADDRESS_PARTS_SEPARATOR);
+                    if (ip.Length == Const.ADDRESS_PARTS_NUM)
                     {
                         MqttAddressSettingPart1 = ip[0];
                         MqttAddressSettingPart2 = ip[1];
@@ -119,15 +119,15 @@ namespace CyleLin
 
         private void btnSetLocalhost_Click(object sender, RoutedEventArgs e)
         {
-            tBoxDalveriaAddress1.Text = "127";
-            tBoxDalveriaAddress2.Text = "0";
-            tBoxDalveriaAddress3.Text = "0";
-            tBoxDalveriaAddress4.Text = "1";
+            tBoxDalveriaAddress1.Text = Const.DEF_DALVERIA_ADDRESS_PART_1;
+            tBoxDalveriaAddress2.Text = Const.DEF_DALVERIA_ADDRESS_PART_2;
+            tBoxDalveriaAddress3.Text = Const.DEF_DALVERIA_ADDRESS_PART_3;
+            tBoxDalveriaAddress4.Text = Const.DEF_DALVERIA_ADDRESS_PART_4;
         }
 
         private void btnSetDefaultUri_Click(object sender, RoutedEventArgs e)
         {
-            tBoxUvixUri.Text = "http://127.0.0.1:8080";
+            tBoxUvixUri.Text = Const.DEF_UVIX_URI;
         }
 
         private void btnOK_Click(object sender, RoutedEventArgs e)
@@ -138,7 +138,7 @@ namespace CyleLin
             {
                 if (address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork)
                 {
-                    MessageBox.Show("Dalveria Address not in the correct format", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning); 
+                    MessageBox.Show(Const.MSGBOX_TEXT_DALVERIA_ADDRESS_FORMAT_NOT_OK, Const.MSGBOX_CAPTION_WARNING, MessageBoxButton.OK, MessageBoxImage.Warning); 
                     return;
                 }
                 else
@@ -147,7 +147,7 @@ namespace CyleLin
                     && (uriResult.Scheme == Uri.UriSchemeHttp || uriResult.Scheme == Uri.UriSchemeHttps);
                     if(!dalveriaUriOk)
                     {
-                        MessageBox.Show("Wrong format for UVIX URI", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        MessageBox.Show(Const.MSGBOX_TEXT_UVIX_URI_WRONG_FORMAT, Const.MSGBOX_CAPTION_WARNING, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return;
                     }
 
@@ -156,7 +156,7 @@ namespace CyleLin
                     {
                         if (mqttaddress.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork)
                         {
-                            MessageBox.Show("Mqtt Address Not in the correct format", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
+                            MessageBox.Show(Const.MSGBOX_TEXT_MQTT_ADDRESS_FORMAT_NOT_OK, Const.MSGBOX_CAPTION_WARNING, MessageBoxButton.OK, MessageBoxImage.Warning);
                             return;
                         }
                         if(int.TryParse(MqttPortSetting, out mqttPort))
@@ -166,20 +166,20 @@ namespace CyleLin
                         }
                         else
                         {
-                            MessageBox.Show("Mqtt Port Not in the correct format", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
+                            MessageBox.Show(Const.MSGBOX_TEXT_MQTT_PORT_FORMAT_NOT_OK, Const.MSGBOX_CAPTION_WARNING, MessageBoxButton.OK, MessageBoxImage.Warning);
                             return;
                         }
                     }
                     else
                     {
-                        MessageBox.Show("Mqtt Address Not in the correct format", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        MessageBox.Show(Const.MSGBOX_TEXT_MQTT_ADDRESS_FORMAT_NOT_OK, Const.MSGBOX_CAPTION_WARNING, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return;
                     }
                 }
             }
             else
             {
-                MessageBox.Show("Dalveria Address not in the correct format", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show(Const.MSGBOX_TEXT_DALVERIA_ADDRESS_FORMAT_NOT_OK, Const.MSGBOX_CAPTION_WARNING, MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
 
@@ -198,7 +198,7 @@ namespace CyleLin
             {
                 if (mqttaddress.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork)
                 {
-                    MessageBox.Show("Mqtt Address Not in the correct format", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    MessageBox.Show(Const.MSGBOX_TEXT_MQTT_ADDRESS_FORMAT_NOT_OK, Const.MSGBOX_CAPTION_WARNING, MessageBoxButton.OK, MessageBoxImage.Warning);
                     
                 }
                 else
@@ -220,13 +220,13 @@ namespace CyleLin
                     }
                     else
                     {
-                        MessageBox.Show("Mqtt Port Not in the correct format", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        MessageBox.Show(Const.MSGBOX_TEXT_MQTT_PORT_FORMAT_NOT_OK, Const.MSGBOX_CAPTION_WARNING, MessageBoxButton.OK, MessageBoxImage.Warning);
                     }
                 }
             }
             else
             {
-                MessageBox.Show("Mqtt Address Not in the correct format", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show(Const.MSGBOX_TEXT_MQTT_ADDRESS_FORMAT_NOT_OK, Const.MSGBOX_CAPTION_WARNING, MessageBoxButton.OK, MessageBoxImage.Warning);
             }
             btnTestMqtt.IsEnabled = true;
         }

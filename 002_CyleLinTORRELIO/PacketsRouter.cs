@@ -1,4 +1,5 @@
 using CalraLio;
+using CyleLin.Drvi;
 using FenriRio.Core.Logging;
 using RJCP.IO.Ports;
 using System;
@@ -136,10 +137,10 @@ namespace CyleLin
                 if (this._sp.IsOpen)
                 {
                     _recvUSBTimestamp = GetCurrentTimestamp();
-                    string msgFrame = "|000;USB;1;1";
+                    string msgFrame = Const.MSG_BODY_USB_ON;
                     int msgFrameLen = msgFrame.Length;
-                    string msgFrameLenStr = msgFrameLen.ToString().PadLeft(4, '0');
-                    string msg = string.Format("$I{0}{1}{2}#", "00000000000000000", msgFrameLenStr, msgFrame);
+                    string msgFrameLenStr = msgFrameLen.ToString().PadLeft(Const.MSG_LEN_BODY_LENGTH, '0');
+                    string msg = string.Format(Const.MSG_BASE_CMD_TO_SEND, Const.MSG_DEFAULT_DEVICE_ID, msgFrameLenStr, msgFrame);
                     this._sp.Write(msg);
                     logMsg = string.Format("StartRouting> Port {0} ===> Message sent on USB: {1}", _devicePort, msg);
                     WriteToLog(logMsg, LogLevel.Debug);
@@ -197,10 +198,10 @@ namespace CyleLin
 
                 if ((_sp != null) && (IsVirtualComOpen()))
                 {
-                    string msgFrame = "|000;USB;1;0";
+                    string msgFrame = Const.MSG_BODY_USB_OFF;
                     int msgFrameLen = msgFrame.Length;
-                    string msgFrameLenStr = msgFrameLen.ToString().PadLeft(4, '0');
-                    string msg = string.Format("$I{0}{1}{2}#", "00000000000000000", msgFrameLenStr, msgFrame);
+                    string msgFrameLenStr = msgFrameLen.ToString().PadLeft(Const.MSG_LEN_BODY_LENGTH, '0');
+                    string msg = string.Format(Const.MSG_BASE_CMD_TO_SEND, Const.MSG_DEFAULT_DEVICE_ID, msgFrameLenStr, msgFrame);
                     try
                     {
                         if (!_skipUsbDisactivation)
@@ -249,10 +250,10 @@ namespace CyleLin
                     if (IsVirtualComOpen())
                     {
                         _recvUSBTimestamp = GetCurrentTimestamp();
-                        string msgFrame = "|000;USB;1;1";
+                        string msgFrame = Const.MSG_BODY_USB_ON;
                         int msgFrameLen = msgFrame.Length;
-                        string msgFrameLenStr = msgFrameLen.ToString().PadLeft(4, '0');
-                        string msg = string.Format("$I{0}{1}{2}#", "00000000000000000", msgFrameLenStr, msgFrame);
+                        string msgFrameLenStr = msgFrameLen.ToString().PadLeft(Const.MSG_LEN_BODY_LENGTH, '0');
+                        string msg = string.Format(Const.MSG_BASE_CMD_TO_SEND, Const.MSG_DEFAULT_DEVICE_ID, msgFrameLenStr, msgFrame);
                         _sp.Write(msg);
                         logMsg = string.Format("CheckUSBOpening> Port {0} ===> Message sent on USB: {1}", _devicePort, msg);
                         WriteToLog(logMsg, LogLevel.Debug);
@@ -268,7 +269,7 @@ namespace CyleLin
                 }
                 else
                 {
-                    if (_recvUSBTimestamp + 30 < GetCurrentTimestamp())
+                    if (_recvUSBTimestamp + Const.SECS_RCV_USB_TIMER < GetCurrentTimestamp())
                     {
                         _sp.Close();
                         logMsg = string.Format("CheckUSBOpening> Port {0} ===> Timeout expected packets receiving. COM closed", _devicePort);
@@ -390,10 +391,10 @@ namespace CyleLin
                 try
                 {
                     // Build packet TestComm write to be sent to board
-                    string msgFrame = string.Format("|000;WNS;1;{0};{1};{2};{3}", WifiSsid, WifiPwd, WifiDalveriaIp, WifiDalveriaPort);
+                    string msgFrame = string.Format(Const.MSG_BASE_BODY_TO_SET_USB_WIFI_PARAM, WifiSsid, WifiPwd, WifiDalveriaIp, WifiDalveriaPort);
                     int msgFrameLen = msgFrame.Length;
-                    string msgFrameLenStr = msgFrameLen.ToString().PadLeft(4, '0');
-                    string msg = string.Format("$I{0}{1}{2}#", _deviceId, msgFrameLenStr, msgFrame);
+                    string msgFrameLenStr = msgFrameLen.ToString().PadLeft(Const.MSG_LEN_BODY_LENGTH, '0');
+                    string msg = string.Format(Const.MSG_BASE_CMD_TO_SEND, _deviceId, msgFrameLenStr, msgFrame);
                     _sp.Write(msg);
                     string msgForLog = string.Format("$I{0}{1}|000;WNS;1;{2};****;{3};{4}#", _deviceId, msgFrameLenStr, WifiSsid, WifiDalveriaIp, WifiDalveriaPort);
                     logMsg = string.Format("SendUsbWifiParamsSet> Port {0} ===> Message sent on USB: {1}", _devicePort, msgForLog);
@@ -414,10 +415,10 @@ namespace CyleLin
                 try
                 {
                     // Build packet to be sent to board
-                    string msgFrame = string.Format("|000;DSS;1;{0}", DacSource); //  3 for [SS] sensor pressure
+                    string msgFrame = string.Format(Const.MSG_BASE_BODY_TO_SET_USB_DAC_SOURCE, DacSource); //  3 for [SS] sensor pressure
                     int msgFrameLen = msgFrame.Length;
-                    string msgFrameLenStr = msgFrameLen.ToString().PadLeft(4, '0');
-                    string msg = string.Format("$I{0}{1}{2}#", _deviceId, msgFrameLenStr, msgFrame);
+                    string msgFrameLenStr = msgFrameLen.ToString().PadLeft(Const.MSG_LEN_BODY_LENGTH, '0');
+                    string msg = string.Format(Const.MSG_BASE_CMD_TO_SEND, _deviceId, msgFrameLenStr, msgFrame);
                     _sp.Write(msg);
                     logMsg = string.Format("SendUsbDacSourceSet> Port {0} ===> Message sent on USB: {1}", _devicePort, msg);
                     WriteToLog(logMsg, LogLevel.Debug);
@@ -438,10 +439,10 @@ namespace CyleLin
                 {
                     ResetWifiParams();
                     // Build packet TestComm read to be sent to board
-                    string msgFrame = "|000;WNR;1";
+                    string msgFrame = Const.MSG_BODY_TO_GET_USB_WIFI_PARAM;
                     int msgFrameLen = msgFrame.Length;
-                    string msgFrameLenStr = msgFrameLen.ToString().PadLeft(4, '0');
-                    string msg = string.Format("$I{0}{1}{2}#", _deviceId, msgFrameLenStr, msgFrame);
+                    string msgFrameLenStr = msgFrameLen.ToString().PadLeft(Const.MSG_LEN_BODY_LENGTH, '0');
+                    string msg = string.Format(Const.MSG_BASE_CMD_TO_SEND, _deviceId, msgFrameLenStr, msgFrame);
                     _sp.Write(msg);
                     logMsg = string.Format("SendUsbWifiParamsRead> Port {0} ===> Message sent on USB: {1}", _devicePort, msg);
                     WriteToLog(logMsg, LogLevel.Debug);
@@ -462,10 +463,10 @@ namespace CyleLin
                 {
                     ResetTestingCommands();
                     // Build packet TestComm read to be sent to board
-                    string msgFrame = "|000;PSR;1";
+                    string msgFrame = Const.MSG_BODY_TO_GET_USB_SENSOR_PRESSURE;
                     int msgFrameLen = msgFrame.Length;
-                    string msgFrameLenStr = msgFrameLen.ToString().PadLeft(4, '0');
-                    string msg = string.Format("$I{0}{1}{2}#", _deviceId, msgFrameLenStr, msgFrame);
+                    string msgFrameLenStr = msgFrameLen.ToString().PadLeft(Const.MSG_LEN_BODY_LENGTH, '0');
+                    string msg = string.Format(Const.MSG_BASE_CMD_TO_SEND, _deviceId, msgFrameLenStr, msgFrame);
                     _sp.Write(msg);
                     logMsg = string.Format("SendUsbSensorPressureRead> Port {0} ===> Message sent on USB: {1}", _devicePort, msg);
                     WriteToLog(logMsg, LogLevel.Debug);
@@ -486,10 +487,10 @@ namespace CyleLin
                 {
                     ResetTestingCommands();
                     // Build packet TestComm read to be sent to board
-                    string msgFrame = "|000;AOR;1";
+                    string msgFrame = Const.MSG_BODY_TO_GET_USB_ADC_OUTPUT;
                     int msgFrameLen = msgFrame.Length;
-                    string msgFrameLenStr = msgFrameLen.ToString().PadLeft(4, '0');
-                    string msg = string.Format("$I{0}{1}{2}#", _deviceId, msgFrameLenStr, msgFrame);
+                    string msgFrameLenStr = msgFrameLen.ToString().PadLeft(Const.MSG_LEN_BODY_LENGTH, '0');
+                    string msg = string.Format(Const.MSG_BASE_CMD_TO_SEND, _deviceId, msgFrameLenStr, msgFrame);
                     _sp.Write(msg);
                     logMsg = string.Format("SendUsbAdcOutputRead> Port {0} ===> Message sent on USB: {1}", _devicePort, msg);
                     WriteToLog(logMsg, LogLevel.Debug);
@@ -527,7 +528,7 @@ namespace CyleLin
                 try
                 {
                     // Build packet Numeration for Stand Alone board
-                    string strToSend = "$I|000;FSE;1#";
+                    string strToSend = Const.MSG_NUMBERING_PROCEDURE;
                     _sp.Write(strToSend);
                     logMsg = string.Format("SendUsbNumberingProcedure> Port {0} ===> Message sent on USB: {1}", _devicePort, strToSend);
                     WriteToLog(logMsg, LogLevel.Debug);
@@ -547,7 +548,7 @@ namespace CyleLin
                 try
                 {
                     // Build packet BOOTMODE for Stand Alone board
-                    string strToSend = "$TBT#";
+                    string strToSend = Const.MSG_BOOTMODE_COMMAND;
                     _sp.Write(strToSend);
                     logMsg = string.Format("SendUsbBootmodeCommand> Port {0} ===> Message sent on USB: {1}", _devicePort, strToSend);
                     WriteToLog(logMsg, LogLevel.Debug);
@@ -594,8 +595,8 @@ namespace CyleLin
         {
             bool result = false;
 
-            List<string> list = strNumberingDevTypes.Split('|').ToList();
-            if (list.Contains("ALL")) result = true;
+            List<string> list = strNumberingDevTypes.Split(Const.NUMBERING_DEV_TYPES_SEPARATOR).ToList();
+            if (list.Contains(Const.NUMBERING_DEV_TYPES_ALL)) result = true;
             else
             {
                 if (_deviceType != null)
@@ -620,7 +621,7 @@ namespace CyleLin
 
         private void tcpReceive()
         {
-            byte[] msgNetRecv = new byte[2048];
+            byte[] msgNetRecv = new byte[Const.MAX_DIM_RCV_BUFF];
             int resCode = -1;
 
             while (!Terminated)
@@ -648,8 +649,8 @@ namespace CyleLin
                     {
                         resCode = -1;
                         NetworkStream ns = tcpClient.GetStream();
-                        ns.ReadTimeout = 200;
-                        resCode = ns.Read(msgNetRecv, 0, 2048);
+                        ns.ReadTimeout = Const.MSECS_RCV_READ_TIMEOUT;
+                        resCode = ns.Read(msgNetRecv, 0, Const.MAX_DIM_RCV_BUFF);
                     }
                     catch (IOException)
                     {
@@ -836,7 +837,7 @@ namespace CyleLin
                         if (string.IsNullOrEmpty(_deviceFwVersion))
                         {
                             // Parse available info out of earch arguments ;; separated
-                            string[] parsedUvix = msg.Split('|');
+                            string[] parsedUvix = msg.Split(Const.MSG_HEADER_BODY_SEPARATOR);
                             string strArgArrayProcV = string.Empty;
                             foreach (string uArg in parsedUvix)
                             {
@@ -878,9 +879,9 @@ namespace CyleLin
                         break;
                     case 'C':
                         result = BoardMsgType.CONFIG;
-                        string[] msgArgs = msg.Split('|');
-                        if ((msgArgs.Length > 1) && (msgArgs[1].Length >= 4))
-                            _deviceType = msgArgs[1].Substring(0, 4);
+                        string[] msgArgs = msg.Split(Const.MSG_HEADER_BODY_SEPARATOR);
+                        if ((msgArgs.Length > 1) && (msgArgs[1].Length >= Const.MSG_LEN_DEVICE_TYPE))
+                            _deviceType = msgArgs[1].Substring(0, Const.MSG_LEN_DEVICE_TYPE);
                         break;
                     case 'A':
                         result = BoardMsgType.COMMAND_ECHO;
@@ -890,7 +891,7 @@ namespace CyleLin
                         break;
                     case 'U':
                         result = BoardMsgType.TESTING_COMMAND_RESP;
-                        string[] parsedMsg = msg.Split('|');
+                        string[] parsedMsg = msg.Split(Const.MSG_HEADER_BODY_SEPARATOR);
                         // take first part of uvix frame with tag 0
                         string strArgArray = string.Empty;
                         foreach (string arg in parsedMsg)
@@ -962,7 +963,7 @@ namespace CyleLin
                 } // switch(cmdName)
 
                 // any valid UVIX msg should have length greater th .. chars
-                if (msg.Length >= 23)
+                if (msg.Length >= Const.MSG_LEN_HEADER)
                 {
                     switch (result)
                     {
@@ -972,11 +973,11 @@ namespace CyleLin
                             // Virtual device Id; it's set only in these messages
                             if (string.IsNullOrEmpty(_deviceId))
                             {
-                                _deviceId = msg.Substring(2, 17);
+                                _deviceId = msg.Substring(Const.MSG_LEN_PRE_DEV_ID_PART, Const.MSG_LEN_DEV_ID);
                             }
                             if (string.IsNullOrEmpty(_boardId))
                             {
-                                _boardId = _deviceId.Substring(0, 4);
+                                _boardId = _deviceId.Substring(0, Const.MSG_LEN_BOARD_ID);
                             }
                             break;
                     }
@@ -1050,17 +1051,17 @@ namespace CyleLin
 
                 _spFwUp?.Dispose();
                 _spFwUp = new SerialPortStream(_devicePort);
-                _spFwUp.ReadTimeout = 10000;
+                _spFwUp.ReadTimeout = DrviConstants.CMD_WAIT_RESP_TIMEOUT;
                 var bufferSize = _spFwUp.WriteBufferSize;
                 _spFwUp.WriteBufferSize *= 10;
                 _spFwUp.OpenDirect();
                 Thread.Sleep(100);
                 if (this._spFwUp.IsOpen)
                 {
-                    string msgFrame = "|000;USB;1;1";
+                    string msgFrame = Const.MSG_BODY_USB_ON;
                     int msgFrameLen = msgFrame.Length;
-                    string msgFrameLenStr = msgFrameLen.ToString().PadLeft(4, '0');
-                    string msg = string.Format("$I{0}{1}{2}#", "00000000000000000", msgFrameLenStr, msgFrame);
+                    string msgFrameLenStr = msgFrameLen.ToString().PadLeft(Const.MSG_LEN_BODY_LENGTH, '0');
+                    string msg = string.Format(Const.MSG_BASE_CMD_TO_SEND, Const.MSG_DEFAULT_DEVICE_ID, msgFrameLenStr, msgFrame);
                     logMsg = string.Format("StartUsbFwUpgrade> Port {0} ===> COM opened", _devicePort);
                     WriteToLog(logMsg, LogLevel.Info);
                     this._spFwUp.Write(msg);
@@ -1434,7 +1435,7 @@ namespace CyleLin
                 try
                 {
                     // $I001|000;REB;001#
-                    string strToSend = "$I001|000;REB;001#";
+                    string strToSend = Const.MSG_RESTART_DEVICE_COMMAND;
                     _spFwUp.Write(strToSend);
                     _spFwUp.Flush();
                     logMsg = string.Format("SendDeviceReboot> Port {0} ===> Message sent on USB: {1}", _devicePort, strToSend);

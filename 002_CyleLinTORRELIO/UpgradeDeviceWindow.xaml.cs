@@ -34,7 +34,7 @@ namespace CyleLin {
             InitializeComponent();
             m_log = new NLogLogger(LOGGER);
 
-            SetStatusTBox("No device selected");
+            SetStatusTBox(Const.MSGBOX_TEXT_MSG_WARN_NO_SEL_DEVICE);
             InitializeCallBack();
             WrapperDLL.Init();
 
@@ -84,7 +84,7 @@ namespace CyleLin {
             _mapfileFilter.Clear();
 
             try {
-                _mapDevTypes = XDocument.Load("DevsUpgrade.xml").Descendants("devType").ToDictionary(d => (string)d.Attribute("key"), d => (string)d);
+                _mapDevTypes = XDocument.Load(Const.DEVS_UPGRADE_FILE_XML).Descendants(Const.DEVS_UPGRADE_FILE_SECTION_DEV_TYPE).ToDictionary(d => (string)d.Attribute(Const.DEVS_UPGRADE_FILE_SECTION_ELEMENTS_KEY), d => (string)d);
             } catch {
                 WriteToLog("InitDevTypesMaps> Errors retrieving list of device types from XML file, default will be used", LogLevel.Warn);
                 // Loading default device types
@@ -97,7 +97,7 @@ namespace CyleLin {
             }
 
             try {
-                _mapDevTypesToShow = XDocument.Load("DevsUpgrade.xml").Descendants("devTypeToShow").ToDictionary(d => (string)d.Attribute("key"), d => (string)d);
+                _mapDevTypesToShow = XDocument.Load(Const.DEVS_UPGRADE_FILE_XML).Descendants(Const.DEVS_UPGRADE_FILE_SECTION_DEV_TYPE_TO_SHOW).ToDictionary(d => (string)d.Attribute(Const.DEVS_UPGRADE_FILE_SECTION_ELEMENTS_KEY), d => (string)d);
             } catch {
                 WriteToLog("InitDevTypesMaps> Errors retrieving list of device types to show from XML file, default will be used", LogLevel.Warn);
                 // Loading default device types to show
@@ -109,7 +109,7 @@ namespace CyleLin {
             }
 
             try {
-                _mapfileFilter = XDocument.Load("DevsUpgrade.xml").Descendants("fileFilter").ToDictionary(d => (string)d.Attribute("key"), d => (string)d);
+                _mapfileFilter = XDocument.Load(Const.DEVS_UPGRADE_FILE_XML).Descendants(Const.DEVS_UPGRADE_FILE_SECTION_FILE_FILTER).ToDictionary(d => (string)d.Attribute(Const.DEVS_UPGRADE_FILE_SECTION_ELEMENTS_KEY), d => (string)d);
             } catch {
                 WriteToLog("InitDevTypesMaps> Errors retrieving list of update file filters from XML file, default will be used", LogLevel.Warn);
                 // Loading default filter types
@@ -169,7 +169,7 @@ namespace CyleLin {
                     string fileDialogTitle;
                     switch(_selDeviceStatus) {
                         case SelDeviceStatus.SEL_NONE:
-                            fileDialogTitle = "Select firmware file";
+                            fileDialogTitle = Const.MSGBOX_TEXT_SELECT_FILE_TITLE;
                             break;
                         case SelDeviceStatus.SEL_RUNNING:
                             fileDialogTitle = "Select firmware file for running device";
@@ -178,7 +178,7 @@ namespace CyleLin {
                             fileDialogTitle = "Select firmware file for DFU device";
                             break;
                         default:
-                            fileDialogTitle = "Select firmware file";
+                            fileDialogTitle = Const.MSGBOX_TEXT_SELECT_FILE_TITLE;
                             break;
                     }
 
@@ -189,7 +189,7 @@ namespace CyleLin {
                     if (string.IsNullOrEmpty(fileFilter)) {
                         string sDbg = string.Format("SelFwFile> Not found element in map of file filters (for devType '{0}'). Default is used", _selDevType);
                         WriteToLog(sDbg, LogLevel.Info);
-                        fileFilter = "Hex files (*.hex)|*.hex";
+                        fileFilter = Const.DEF_FIRMWARE_FILE_FILTER;
                     }
 
                     OpenFileDialog open = new OpenFileDialog() {
@@ -224,7 +224,7 @@ namespace CyleLin {
             uint address = 0x08000000;                                      // Start download address for non executable files
             await Task.Run(() => {                                            // Run the update
                 _fwUpdateResult = WrapperDLL.DownloadFileFirmware(_firmwareUpdateFilename, binPath, skipErase, checkVerify, address);
-                System.Threading.Thread.Sleep(2000);
+                System.Threading.Thread.Sleep(Const.MSECS_WAIT_AFTER_FW_UPDATE);
             });
         }
 
@@ -254,14 +254,14 @@ namespace CyleLin {
         // 55 - ID Product Category (55 = Hardware Devices)
         // 11 - ID Product Type (11 = Open communication)
         private void GetSerNumInfos(string serNumber, out string strDevType, out string strFwVersion) {
-            strDevType = "unknown";
-            strFwVersion = "unknown";
+            strDevType = Const.DEV_INFO_UNKNOWN;
+            strFwVersion = Const.DEV_INFO_UNKNOWN;
 
-            if (serNumber.Length >= 12) {
-                if (serNumber.Substring(0, 6).Equals("AA5511")) {
-                    strFwVersion = serNumber.Substring(6, 2);
+            if (serNumber.Length >= Const.SER_NUM_TOT_LEN) {
+                if (serNumber.Substring(0, Const.SER_NUM_TYPE_LEN).Equals(Const.SER_NUM_TYPE_EXPECTED)) {
+                    strFwVersion = serNumber.Substring(Const.SER_NUM_TYPE_LEN, Const.SER_NUM_VER_LEN);
 
-                    string hexDevType = serNumber.Substring(8, 4);
+                    string hexDevType = serNumber.Substring(Const.SER_NUM_TYPE_LEN + Const.SER_NUM_VER_LEN, Const.SER_NUM_ID_LEN);
 
                     _mapDevTypes.TryGetValue(hexDevType, out _selDevType);
 
@@ -314,7 +314,7 @@ namespace CyleLin {
                     if (_mapBootModeDev.TryGetValue(selUsbIndex, out DeviceInfoConnected connectedDevInfo)) {
                         dfuVersion = connectedDevInfo.GetDFUVer().ToString();
                         GetSerNumInfos(connectedDevInfo.GetSerialNumber().ToString(), out devType, out fwVersion);
-                        if (fwVersion.Equals("unknown") == false)
+                        if (fwVersion.Equals(Const.DEV_INFO_UNKNOWN) == false)
                             fwVersion = int.Parse(fwVersion, System.Globalization.NumberStyles.HexNumber).ToString();
                     }
                 } else {
@@ -356,26 +356,26 @@ namespace CyleLin {
                 
                 // Device selected is a running connection. Send USB boot mode activation to selected device
                 if (lboxProgOpenComs.SelectedItems.Count == 0) {
-                    CustomMessageBox.Show("No running device selected", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    CustomMessageBox.Show(Const.MSGBOX_TEXT_MSG_WARN_NO_SEL_RUNNING_DEVICE, Const.MSGBOX_CAPTION_WARNING, MessageBoxButton.OK, MessageBoxImage.Warning);
                 } else {
                     string selCom = lboxProgOpenComs.SelectedItem.ToString();
                     if (SelFwFile(true)) {
                         // Selected file firmware to update related selected running device
-                        if(CustomMessageBox.Show("This procedure will send DFU mode command to selected board. Go on anyway?", "Question", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes) {
+                        if(CustomMessageBox.Show(Const.MSGBOX_TEXT_MSG_SEND_BOOTMODE_COMMAND, Const.MSGBOX_CAPTION_QUESTION, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes) {
 
                             if (_mainForm.SendUsbBootmodeCommandForCom(selCom)) {
                                 SetStatusTBox("DFU mode command sending OK", TBoxBackground.TBOX_BG_OK);
-                                CustomMessageBox.Show("Msg sent to board unit", "Info", MessageBoxButton.OK, MessageBoxImage.Information);
+                                CustomMessageBox.Show(Const.MSGBOX_TEXT_MSG_SENT_TO_BOARD, Const.MSGBOX_CAPTION_INFORMATION, MessageBoxButton.OK, MessageBoxImage.Information);
                                 btnBootmodeCommand.IsEnabled = false;
                             } else {
                                 SetStatusTBox("DFU mode command sending failed", TBoxBackground.TBOX_BG_ERR);
-                                CustomMessageBox.Show("Error sending DFU mode command", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
+                                CustomMessageBox.Show(Const.MSGBOX_TEXT_MSG_WARN_SEND_DFU_MODE_COMMAND, Const.MSGBOX_CAPTION_WARNING, MessageBoxButton.OK, MessageBoxImage.Warning);
                             }
 
                             RefreshLists();
                         }
                     } else {
-                        CustomMessageBox.Show("No firmware file selected", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        CustomMessageBox.Show(Const.MSGBOX_TEXT_MSG_WARN_NO_SEL_FIRMWARE_FILE, Const.MSGBOX_CAPTION_WARNING, MessageBoxButton.OK, MessageBoxImage.Warning);
                     }
                 }
 
@@ -383,7 +383,7 @@ namespace CyleLin {
                 
                 // Device selected is a DFU device
                 if (lboxProgDevices.SelectedItems.Count == 0) {
-                    CustomMessageBox.Show("No DFU device selected", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    CustomMessageBox.Show(Const.MSGBOX_TEXT_MSG_WARN_NO_SEL_DFU_DEVICE, Const.MSGBOX_CAPTION_WARNING, MessageBoxButton.OK, MessageBoxImage.Warning);
                 } else {
                     // Selected file firmware to update related selected DFU device
                     string selDevice = lboxProgDevices.SelectedItem.ToString();
@@ -393,7 +393,7 @@ namespace CyleLin {
                             SetStatusTBox("Connected successfully to " + selDevice);
 
                             // Update the firmware
-                            if (CustomMessageBox.Show($"Update device using firmware file {_firmwareUpdateFilename}?", "Question", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes) {
+                            if (CustomMessageBox.Show(string.Format(Const.MSGBOX_TEXT_MSG_QSTN_UPDATE_DEVICE_BASE, _firmwareUpdateFilename), Const.MSGBOX_CAPTION_QUESTION, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes) {
                                 SetStatusTBox("Updating...");
                                 StartStopUpdtProgressBar(true);
 
@@ -403,13 +403,13 @@ namespace CyleLin {
 
                                 if (_fwUpdateResult == WrapperDLL.DLLError.CUBEPROGRAMMER_NO_ERROR) {
                                     WriteToLog("btnBootmodeCommand_Click> Firmware update completed successfully", LogLevel.Info);
-                                    SetStatusTBox("Firmware update completed successfully", TBoxBackground.TBOX_BG_OK);
-                                    CustomMessageBox.Show("Firmware update completed successfully", "Info", MessageBoxButton.OK, MessageBoxImage.Information);
+                                    SetStatusTBox(Const.MSGBOX_TEXT_MSG_UPDATE_OK, TBoxBackground.TBOX_BG_OK);
+                                    CustomMessageBox.Show(Const.MSGBOX_TEXT_MSG_UPDATE_OK, Const.MSGBOX_CAPTION_INFORMATION, MessageBoxButton.OK, MessageBoxImage.Information);
 
                                 } else {
                                     WriteToLog("btnBootmodeCommand_Click> Update failed. Error: " + _fwUpdateResult.ToString(), LogLevel.Error);
                                     SetStatusTBox("Update failed", TBoxBackground.TBOX_BG_ERR);
-                                    CustomMessageBox.Show($"Firmware update failed. Error: {_fwUpdateResult}", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
+                                    CustomMessageBox.Show(string.Format(Const.MSGBOX_TEXT_MSG_WARN_UPDATE_PROBLEM_BASE, _fwUpdateResult), Const.MSGBOX_CAPTION_WARNING, MessageBoxButton.OK, MessageBoxImage.Warning);
                                 }
                             }
 
@@ -419,16 +419,16 @@ namespace CyleLin {
                             WrapperDLL.DeleteInterfaceList();
                         } else {
                             SetStatusTBox("Unable to connect to " + selDevice, TBoxBackground.TBOX_BG_DEF);
-                            CustomMessageBox.Show("Unable to connect to DFU device", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
+                            CustomMessageBox.Show(Const.MSGBOX_TEXT_MSG_WARN_DFU_CONNECT_PROBLEM, Const.MSGBOX_CAPTION_WARNING, MessageBoxButton.OK, MessageBoxImage.Warning);
                             WrapperDLL.Disconnect();
                         }
                     } else {
-                        CustomMessageBox.Show("No firmware file selected", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        CustomMessageBox.Show(Const.MSGBOX_TEXT_MSG_WARN_NO_SEL_FIRMWARE_FILE, Const.MSGBOX_CAPTION_WARNING, MessageBoxButton.OK, MessageBoxImage.Warning);
                     }
                 }
 
             } else {
-                CustomMessageBox.Show("No device selected", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
+                CustomMessageBox.Show(Const.MSGBOX_TEXT_MSG_WARN_NO_SEL_DEVICE, Const.MSGBOX_CAPTION_WARNING, MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
 
@@ -474,7 +474,7 @@ namespace CyleLin {
             } else {
                 // If nothing selected in the list below, set idle operation
                 if (lboxProgDevices.SelectedItems.Count == 0) {
-                    SetStatusTBox("No device selected");
+                    SetStatusTBox(Const.MSGBOX_TEXT_MSG_WARN_NO_SEL_DEVICE);
                     _selDeviceStatus = SelDeviceStatus.SEL_NONE;
                 }
             }
@@ -508,7 +508,7 @@ namespace CyleLin {
             } else {
                 // If nothing selected in the list up, set idle operation
                 if (lboxProgOpenComs.SelectedItems.Count == 0) {
-                    SetStatusTBox("No device selected");
+                    SetStatusTBox(Const.MSGBOX_TEXT_MSG_WARN_NO_SEL_DEVICE);
                     _selDeviceStatus = SelDeviceStatus.SEL_NONE;
                 }
             }
@@ -629,7 +629,7 @@ namespace CyleLin {
             // Don't close window until the end of uploading
             if (ProgressUpload.Visibility == System.Windows.Visibility.Visible) {
                 e.Cancel = true;
-                CustomMessageBox.Show("Firmware update is running, please wait for the end of the operation", "Info", MessageBoxButton.OK, MessageBoxImage.Information);
+                CustomMessageBox.Show(Const.MSGBOX_TEXT_FIRMWARE_UPGRADE_RUNNING, Const.MSGBOX_CAPTION_INFORMATION, MessageBoxButton.OK, MessageBoxImage.Information);
             }
         }
     }

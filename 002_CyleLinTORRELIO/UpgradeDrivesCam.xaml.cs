@@ -27,7 +27,7 @@ namespace CyleLin
         private string _firmwareUpdateFilename;
 
         private const string LOGGER = "UpgradeDrivesCamLogger";
-        private NLogLogger _log = new NLogLogger("UpgradeDrivesCamLogger");
+        private NLogLogger _log = new NLogLogger(LOGGER);
 
         DispatcherTimer _timerRefreshOpenComs = new System.Windows.Threading.DispatcherTimer();
 
@@ -105,8 +105,8 @@ namespace CyleLin
                 {
                     if (lboxProgOpenComs.Items.Count == 0)
                     {
-                        CustomMessageBox.Show("No Open COM selected",
-                            "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        CustomMessageBox.Show(Const.MSGBOX_TEXT_NO_SEL_COM,
+                            Const.MSGBOX_CAPTION_WARNING, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return;
                     }
                     else if (lboxProgOpenComs.Items.Count == 1)
@@ -116,15 +116,15 @@ namespace CyleLin
 
                     if (lboxProgOpenComs.SelectedItems.Count == 0)
                     {
-                        CustomMessageBox.Show("No Open COM selected",
-                            "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        CustomMessageBox.Show(Const.MSGBOX_TEXT_NO_SEL_COM,
+                            Const.MSGBOX_CAPTION_WARNING, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return;
                     }
 
                     string portNameAndInfos = lboxProgOpenComs.SelectedItem.ToString();
                     string portName = _mainForm.ExtractPortNameFromOpenCOMDescr(portNameAndInfos);
 
-                    if (CustomMessageBox.Show($@"Would you like to update the selected device ({portName}) with fw {_firmwareUpdateFilename} ?", "Question",
+                    if (CustomMessageBox.Show($@"Would you like to update the selected device ({portName}) with fw {_firmwareUpdateFilename} ?", Const.MSGBOX_CAPTION_QUESTION,
                         MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                     {
                         await ExecuteUsbFwUpgrade(portNameAndInfos, portName);
@@ -132,8 +132,8 @@ namespace CyleLin
                 }
                 else
                 {
-                    CustomMessageBox.Show($@"Please select a file for update",
-                        "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    CustomMessageBox.Show(Const.MSGBOX_TEXT_SELECT_FILE,
+                        Const.MSGBOX_CAPTION_WARNING, MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
             }
             catch (Exception ex)
@@ -175,24 +175,24 @@ namespace CyleLin
 
                         if (await transfer.TransferFirmwareAsync(_firmwareUpdateFilename) == true)
                         {
-                            if (CustomMessageBox.Show($@"Firmware update completed successfully. Would you like to restart the device?", "Info",
+                            if (CustomMessageBox.Show(Const.MSGBOX_TEXT_FIRMWARE_UPGRADE_COMPLETE, Const.MSGBOX_CAPTION_INFORMATION,
                                         MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
                             {
                                 pr.SendDeviceReboot();
 
-                                CustomMessageBox.Show($@"Restart sent to the device", "Info",
+                                CustomMessageBox.Show(Const.MSGBOX_TEXT_RESTART_SENT, Const.MSGBOX_CAPTION_INFORMATION,
                                     MessageBoxButton.OK, MessageBoxImage.Information);
                             }
                         }
                         else
                         {
-                            CustomMessageBox.Show($@"Firmware update failed. See logs for details", "Error",
+                            CustomMessageBox.Show(Const.MSGBOX_TEXT_FIRMWARE_UPGRADE_FAILURE, Const.MSGBOX_CAPTION_ERROR,
                                     MessageBoxButton.OK, MessageBoxImage.Error);
                         }
                     }
                     else
                     {
-                        CustomMessageBox.Show($@"Device not ready", "Error",
+                        CustomMessageBox.Show(Const.MSGBOX_TEXT_DEVICE_NOT_READY, Const.MSGBOX_CAPTION_ERROR,
                                         MessageBoxButton.OK, MessageBoxImage.Error);
                     }
                 }
@@ -260,8 +260,8 @@ namespace CyleLin
             bool result = false;
             try
             {
-                string filter = $@"Bin files (*.bin)|*.bin";
-                string strCaption = $@"Select firmware file";
+                string filter = Const.DEF_FIRMWARE_MOTORDRIVES_FILE_FILTER;
+                string strCaption = Const.MSGBOX_TEXT_SELECT_FILE_TITLE;
 
                 OpenFileDialog saveDialogUploadFirmwareFile = new OpenFileDialog
                 {
@@ -315,8 +315,8 @@ namespace CyleLin
             {
                 e.Cancel = true;
                 CustomMessageBox.Show(
-                    "Firmware update is running, please wait for the end of the operation",
-                    "Info", MessageBoxButton.OK, MessageBoxImage.Information);
+                    Const.MSGBOX_TEXT_FIRMWARE_UPGRADE_RUNNING,
+                    Const.MSGBOX_CAPTION_INFORMATION, MessageBoxButton.OK, MessageBoxImage.Information);
             }
             else
             {

@@ -16,6 +16,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using System.Windows.Input;
 using NetIdentConfiguration;
+using CyleLin;
 using CyleLin.MsgBox;
 using FenriRio.Core.Logging;
 using System.Diagnostics;
@@ -127,7 +128,7 @@ namespace EthernetConfig
 
         private void LoadBootLoaderBoardIds()
         {
-            _bootLoaderBoardIdList.Add("0271");
+            _bootLoaderBoardIdList.Add(Const.BOARDID_FLOWMETER);
         }
 
         private void LoadTcpCommands()
@@ -1576,8 +1577,8 @@ namespace EthernetConfig
 
             try
             {
-                string strFilter = @"Bin files (*.bin)|*.bin";
-                string strDialogTitle = "Select firmware file";
+                string strFilter = Const.DEF_FIRMWARE_MOTORDRIVES_FILE_FILTER;
+                string strDialogTitle = Const.MSGBOX_TEXT_SELECT_FILE_TITLE;
                 var fileDialog = new Microsoft.Win32.OpenFileDialog
                 {
                     Filter = strFilter,
@@ -1926,7 +1927,7 @@ namespace EthernetConfig
 
         private void SendBroadcastRebootToDevices(string network)
         {
-            string strPktToSend = @"$I001|000;REB;001#";
+            string strPktToSend = Const.MSG_RESTART_DEVICE_COMMAND;
 
             try
             {
@@ -1954,7 +1955,7 @@ namespace EthernetConfig
 
         private void SendUnicastRebootToDevices(string deviceIpAddress)
         {
-            string strPktToSend = @"$I001|000;REB;001#";
+            string strPktToSend = Const.MSG_RESTART_DEVICE_COMMAND;
 
             try
             {
@@ -2004,7 +2005,7 @@ namespace EthernetConfig
                                 try
                                 {
                                     // send restart packet to device
-                                    string packetToSend = @"$I001|000;REB;001#";
+                                    string packetToSend = Const.MSG_RESTART_DEVICE_COMMAND;
                                     _tcpServer.SendASCIIPacket(packetToSend, firstClient.EndPoint);
                                 }
 
@@ -2110,7 +2111,7 @@ namespace EthernetConfig
 
 			try
             {
-                if (Convert.ToBoolean(System.Configuration.ConfigurationManager.AppSettings["Show_Panel_Settable_Device_Ip"]))
+                if (Convert.ToBoolean(System.Configuration.ConfigurationManager.AppSettings[Const.CONF_PARAM_NAME_SHOW_PANEL_SETTABLE_DEVICE_IP]))
                 {
                     panelGatewayUsb.Visibility = Visibility.Visible;
                 }
@@ -2148,7 +2149,7 @@ namespace EthernetConfig
         {
             try
             {
-                string strFilter = @"Exe files (*.exe)|*.exe";
+                string strFilter = Const.EXECUTABLE_FILE_FILTER;
                 string strDialogTitle = dialogTitle;
                 var fileDialog = new Microsoft.Win32.OpenFileDialog
                 {
@@ -2241,7 +2242,7 @@ namespace EthernetConfig
                         {
                             try
                             {
-                                string packetToSend = @"$TBT#";
+                                string packetToSend = Const.MSG_BOOTMODE_COMMAND;
 
                                 _tcpServer.SendASCIIPacket(packetToSend, clientTcp.EndPoint);
 

@@ -31,13 +31,13 @@ namespace CyleLin.LogPicker
 
                     if(startDateTime.Date > endDateTime.Date)
                     {
-                        CustomMessageBox.Show("Start date can't be greater than end date!", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        CustomMessageBox.Show("Start date can't be greater than end date!", Const.MSGBOX_CAPTION_WARNING, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return;
                     }
 
                     if (startDateTime.Date > DateTime.Now.Date)
                     {
-                        CustomMessageBox.Show("Start date can't be in the future!", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        CustomMessageBox.Show("Start date can't be in the future!", Const.MSGBOX_CAPTION_WARNING, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return;
                     }
 
@@ -69,37 +69,37 @@ namespace CyleLin.LogPicker
                                 {
                                     // Scrive l'array di byte sul file selezionato
                                     File.WriteAllBytes(saveFileDialog.FileName, zipBytes);
-                                    CustomMessageBox.Show("Operation terminated", "Info", MessageBoxButton.OK, MessageBoxImage.Information);
+                                    CustomMessageBox.Show("Operation terminated", Const.MSGBOX_CAPTION_INFORMATION, MessageBoxButton.OK, MessageBoxImage.Information);
                                 }
                                 catch (Exception ex)
                                 {
-                                    CustomMessageBox.Show("Some problems happened during zip creation: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                                    CustomMessageBox.Show("Some problems happened during zip creation: " + ex.Message, Const.MSGBOX_CAPTION_ERROR, MessageBoxButton.OK, MessageBoxImage.Error);
                                 }
                             }
                         }
                         else if (ret == LogSearchResult.LogsNotFound)
                         {
-                            CustomMessageBox.Show("Logs not found", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
+                            CustomMessageBox.Show("Logs not found", Const.MSGBOX_CAPTION_WARNING, MessageBoxButton.OK, MessageBoxImage.Warning);
                         }
                         else
                         {
-                            CustomMessageBox.Show("Errors while getting logs", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                            CustomMessageBox.Show("Errors while getting logs", Const.MSGBOX_CAPTION_ERROR, MessageBoxButton.OK, MessageBoxImage.Error);
                         }
                     }
                     catch (Exception ex)
                     {
-                        CustomMessageBox.Show("Some problems happened: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                        CustomMessageBox.Show("Some problems happened: " + ex.Message, Const.MSGBOX_CAPTION_ERROR, MessageBoxButton.OK, MessageBoxImage.Error);
                     }
                 }
 
                 else
                 {
-                    CustomMessageBox.Show("Please select an end date!", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    CustomMessageBox.Show("Please select an end date!", Const.MSGBOX_CAPTION_WARNING, MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
             }
             else
             {
-                CustomMessageBox.Show("Please select a start date!", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
+                CustomMessageBox.Show("Please select a start date!", Const.MSGBOX_CAPTION_WARNING, MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
 
