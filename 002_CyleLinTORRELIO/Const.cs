@@ -144,7 +144,7 @@ namespace CyleLin
         public const string BOARDID_FLOWMETER = "0271";
 
 
-        public const string BOOT_LOADER_ACTIVATION_REQEUST_VAR_ID = "999";
+        public const string BOOT_LOADER_ACTIVATION_REQUEST_VAR_ID = "999";
 
         public const string MSG_REQUIRE_MAPPING_WAITING = "Wait..";
         public const string MSG_REQUIRE_MAPPING_DONE = "";

@@ -143,9 +143,9 @@ namespace CyleLin
                 }
                 else
                 {
-                    bool dalveriaUriOk = Uri.TryCreate(UvixUriSetting, UriKind.Absolute, out Uri uriResult)
+                    bool uvixUriOk = Uri.TryCreate(UvixUriSetting, UriKind.Absolute, out Uri uriResult)
                     && (uriResult.Scheme == Uri.UriSchemeHttp || uriResult.Scheme == Uri.UriSchemeHttps);
-                    if(!dalveriaUriOk)
+                    if(!uvixUriOk)
                     {
                         MessageBox.Show(Const.MSGBOX_TEXT_UVIX_URI_WRONG_FORMAT, Const.MSGBOX_CAPTION_WARNING, MessageBoxButton.OK, MessageBoxImage.Warning);
                         return;

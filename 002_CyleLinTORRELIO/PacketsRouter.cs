@@ -1176,7 +1176,7 @@ namespace CyleLin
             return SendReceiveSimpleCmd(USB_CMD_TEST_UNLOCK, CMD_RESP);
         }
 
-        public bool SendReceivSetManualModeCmd()
+        public bool SendReceiveSetManualModeCmd()
         {
             string USB_CMD_TEST_SET_MANUAL = "$TDM1#";
             string CMD_RESP = "$TDM;1#";
@@ -1323,7 +1323,7 @@ namespace CyleLin
             {
                 await Task.Factory.StartNew(() =>
                 {
-                    retVal = SendReceivSetManualModeCmd();
+                    retVal = SendReceiveSetManualModeCmd();
                 });
             }
             if (retVal)

@@ -263,14 +263,14 @@ namespace CyleLin
                 string filter = Const.DEF_FIRMWARE_MOTORDRIVES_FILE_FILTER;
                 string strCaption = Const.MSGBOX_TEXT_SELECT_FILE_TITLE;
 
-                OpenFileDialog saveDialogUploadFirmwareFile = new OpenFileDialog
+                OpenFileDialog openDialogUploadFirmwareFile = new OpenFileDialog
                 {
                     Filter = filter,
                     Title = strCaption
                 };
-                if (saveDialogUploadFirmwareFile.ShowDialog().GetValueOrDefault())
+                if (openDialogUploadFirmwareFile.ShowDialog().GetValueOrDefault())
                 {
-                    _firmwareUpdateFilename = saveDialogUploadFirmwareFile.FileName;
+                    _firmwareUpdateFilename = openDialogUploadFirmwareFile.FileName;
                     tBoxNewFw.Text = Path.GetFileName(_firmwareUpdateFilename);
                 }
 

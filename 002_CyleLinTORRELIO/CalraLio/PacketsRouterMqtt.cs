@@ -326,15 +326,15 @@ namespace CalraLio
                     if (pr.ReasonCode == MqttClientPublishReasonCode.Success)
                     {
                         testResult = true;
-                        _logger.Info($"Test: Publish OK".ToString());
+                        _logger.Info("Test: Publish OK");
                     }
-                    else _logger.Error($"Test: Publish Failed".ToString());
+                    else _logger.Error("Test: Publish Failed");
 
 
                 }
                 else
                 {
-                    _logger.Error($"Test: Connection Failed".ToString());
+                    _logger.Error("Test: Connection Failed");
                 }
             }
             catch (Exception ex)
@@ -394,11 +394,11 @@ namespace CalraLio
 
             try
             {
-                UvixFastMode massage = new UvixFastMode();
+                UvixFastMode message = new UvixFastMode();
                 //get header of the message
-                massage.DeviceNumber = content.Substring(0, DEVICE_NUMBER_LENGTH);
-                massage.SystemTick = 0;
-                massage.SlaveID = 0;
+                message.DeviceNumber = content.Substring(0, DEVICE_NUMBER_LENGTH);
+                message.SystemTick = 0;
+                message.SlaveID = 0;
 
                 //get body length (variables multipacket)  
                 var lenBodyMsg = Convert.ToUInt16(content.Substring(DEVICE_NUMBER_LENGTH, UVIX_MSG_BODY_LENGTH));
@@ -414,10 +414,10 @@ namespace CalraLio
                 Array.Copy(contentBytes, offsetSysTck, msgData, 0, lenMsgHeaderdata);
 
                 //extract TICK
-                massage.SystemTick = BitConverter.ToUInt32(msgData, 0);
+                message.SystemTick = BitConverter.ToUInt32(msgData, 0);
 
                 //extract source/slaveid
-                massage.SlaveID = (ushort)msgData[lenMsgHeaderdata - 1];
+                message.SlaveID = msgData[lenMsgHeaderdata - 1];
 
                 //extract bodymsg: 
                 //this is a packet of Variables (id+value) at the end of the fast mode msg
@@ -439,7 +439,7 @@ namespace CalraLio
 
                         //get next
                         pos += 4;
-                        massage.VariablesList.Add(new OpenFrVariables { Id = id, Value = strValue });
+                        message.VariablesList.Add(new OpenFrVariables { Id = id, Value = strValue });
                     }
                     catch (Exception ex)
                     {
@@ -453,7 +453,7 @@ namespace CalraLio
                 }
 
                 // For FAST MODE: encapsulate the json in USB fast mode publisher
-                json = JsonConvert.SerializeObject(massage);
+                json = JsonConvert.SerializeObject(message);
             }
             catch (Exception ex)
             {
@@ -474,16 +474,16 @@ namespace CalraLio
             try
             {
                 int offsetMaxFm = DEVICE_NUMBER_LENGTH + UVIX_MSG_BODY_LENGTH + UVIX_MSG_TYPE_LENGTH;
-                int posInitDev = (int)cmdPos; // device number init
+                int posInitDev = cmdPos; // device number init
                 string strFm = uvixMsg.Substring(posInitDev - 1, offsetMaxFm);
                 int curlen = Convert.ToInt32(strFm.Substring(19, 4));
                 msg = uvixMsg.Substring(posInitDev - 1, offsetMaxFm + curlen + 1);
 
                 _logger.Warn("Rcv FM header: " + strFm);
-                var n = uvixMsg.Substring(posInitDev - 1 + offsetMaxFm, curlen);
+                var body = uvixMsg.Substring(posInitDev - 1 + offsetMaxFm, curlen);
                 var startBody = uvixMsg.Substring(posInitDev - 1 + offsetMaxFm, 4);
                 uint tick = BitConverter.ToUInt32(Encoding.GetEncoding(ASCII_EXTENDED_CODE_PAGE).GetBytes(startBody), 0);
-                _logger.Debug($"Rcv FM body:   Tick={tick} {GetHexString(n)}");
+                _logger.Debug($"Rcv FM body:   Tick={tick} {GetHexString(body)}");
 
             }
             catch (Exception ex)
@@ -562,7 +562,7 @@ namespace CalraLio
             try
             {
                 int offsetMaxFm = DEVICE_NUMBER_LENGTH + UVIX_MSG_BODY_LENGTH + UVIX_MSG_TYPE_LENGTH;
-                int posInitDev = (int)cmdPos; // device number init
+                int posInitDev = cmdPos; // device number init
                 string strFm = uvixMsg.Substring(posInitDev - 1, offsetMaxFm);
                 int curlen = Convert.ToInt32(strFm.Substring(19, 4));
 
@@ -578,9 +578,9 @@ namespace CalraLio
         }
     }
 
-    public static class MqttExenstions
+    public static class MqttExtensions
     {
-        public static string GeConnectionInfo(this MqttClientConnectResult cr)
+        public static string GetConnectionInfo(this MqttClientConnectResult cr)
         {
             return $"";
         }

@@ -19,8 +19,8 @@ namespace EthernetConfig
     public class UdpDevice : Notifier
     {
         private string ipaddress;
-        private string fepipaddress;
-        private string fepport;
+        private string dalveriaipaddress;
+        private string dalveriaport;
         private string ackreceived;
         private DateTime lastmsgreceived;
 
@@ -40,24 +40,24 @@ namespace EthernetConfig
         {
             set
             {
-                fepipaddress = value;
+                dalveriaipaddress = value;
                 OnPropertyChanged("DalveriaIpAddress");
             }
             get
             {
-                return fepipaddress;
+                return dalveriaipaddress;
             }
         }
         public string DalveriaPort
         {
             set
             {
-                fepport = value;
+                dalveriaport = value;
                 OnPropertyChanged("DalveriaPort");
             }
             get
             {
-                return fepport;
+                return dalveriaport;
             }
         }
         public string AckReceived

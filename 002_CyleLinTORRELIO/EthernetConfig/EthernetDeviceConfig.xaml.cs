@@ -174,13 +174,13 @@ namespace EthernetConfig
         private string[] LoadTcpCommandsFromFile()
         {
             string path = System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), @"TcpCommands\Antares_config_test_seq.txt");
-            string checkSumFile = "";
+            string fileContent = "";
             using (System.IO.StreamReader sr = new System.IO.StreamReader(path))
             {
-                checkSumFile = sr.ReadToEnd();
+                fileContent = sr.ReadToEnd();
             }
 
-            string[] lines = System.Text.RegularExpressions.Regex.Split(checkSumFile, "\r\n");
+            string[] lines = System.Text.RegularExpressions.Regex.Split(fileContent, "\r\n");
 
             return lines;
         }
@@ -824,7 +824,7 @@ namespace EthernetConfig
                     worker.WorkerReportsProgress = true;
                     worker.DoWork += new DoWorkEventHandler(worker_DoWork);
                     worker.ProgressChanged += new ProgressChangedEventHandler(worker_ProgressChanged);
-                    worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(Worker_RunWorkerCompleted2);
+                    worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(ChangeAddressWorker_RunWorkerCompleted);
                     worker.RunWorkerAsync(sleepTime);
 
                     cNetIdent.SendNetIdentSetIpAddressReqMessage(
@@ -849,7 +849,7 @@ namespace EthernetConfig
 
         }
 
-        private void Worker_RunWorkerCompleted2(object sender, RunWorkerCompletedEventArgs e)
+        private void ChangeAddressWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             lblScanInProgress.Visibility = Visibility.Hidden;
             tblockScanPercentage.Visibility = Visibility.Hidden;
@@ -1146,7 +1146,7 @@ namespace EthernetConfig
 
                 else
                 {
-                    _log.Error(string.Format("UDP Listener is not listening on port {0}", UdpClientServerForDevices.s.e.Port));
+                    _log.Error(string.Format("UDP Listener is not listening on port {0}", UdpClientServerForDevices.State.EndPoint.Port));
                     CustomMessageBox.Show("Listener not started", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
@@ -1175,7 +1175,7 @@ namespace EthernetConfig
 
                 else
                 {
-                    _log.Error(string.Format("UDP Listener is not listening on port {0}", UdpClientServerForDevices.s.e.Port));
+                    _log.Error(string.Format("UDP Listener is not listening on port {0}", UdpClientServerForDevices.State.EndPoint.Port));
                     CustomMessageBox.Show("Listener not started", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
@@ -1204,7 +1204,7 @@ namespace EthernetConfig
 
                 else
                 {
-                    _log.Error(string.Format("UDP Listener is not listening on port {0}", UdpClientServerForDevices.s.e.Port));
+                    _log.Error(string.Format("UDP Listener is not listening on port {0}", UdpClientServerForDevices.State.EndPoint.Port));
                     CustomMessageBox.Show("Listener not started", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
@@ -1232,7 +1232,7 @@ namespace EthernetConfig
 
                 else
                 {
-                    _log.Error(string.Format("UDP Listener is not listening on port {0}", UdpClientServerForDevices.s.e.Port));
+                    _log.Error(string.Format("UDP Listener is not listening on port {0}", UdpClientServerForDevices.State.EndPoint.Port));
                     CustomMessageBox.Show("Listener not started", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
@@ -1498,7 +1498,7 @@ namespace EthernetConfig
 
         private void OnNotifyUIBootloaderRequestActivation(object sender, ServerSocketComm.UiBootCmdEventArgs e)
         {
-            string boardId = e.serialNumber.Substring(0, 4);
+            string boardId = e.SerialNumber.Substring(0, 4);
 
             if (_bootLoaderBoardIdList.Contains(boardId))
             {
@@ -1781,7 +1781,7 @@ namespace EthernetConfig
                 {
                     await Task.Factory.StartNew(() =>
                     {
-                        result = _tcpServer.SendReceivSetManualModeCmd(clientTcp.EndPoint);
+                        result = _tcpServer.SendReceiveSetManualModeCmd(clientTcp.EndPoint);
                     });
                 }
 
@@ -1941,7 +1941,7 @@ namespace EthernetConfig
 
                 else
                 {
-                    _log.Error(string.Format("UDP Listener is not listening on port {0}", UdpClientServerForDevices.s.e.Port));
+                    _log.Error(string.Format("UDP Listener is not listening on port {0}", UdpClientServerForDevices.State.EndPoint.Port));
                     CustomMessageBox.Show("Listener not started", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
@@ -1969,7 +1969,7 @@ namespace EthernetConfig
 
                 else
                 {
-                    _log.Error(string.Format("UDP Listener is not listening on port {0}", UdpClientServerForDevices.s.e.Port));
+                    _log.Error(string.Format("UDP Listener is not listening on port {0}", UdpClientServerForDevices.State.EndPoint.Port));
                     CustomMessageBox.Show("Listener not started", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }

@@ -10,8 +10,8 @@ namespace EthernetConfig
     /// </summary>
     public struct UdpState
     {
-        public UdpClient u;
-        public IPEndPoint e;
+        public UdpClient Client;
+        public IPEndPoint EndPoint;
     }
 
     /// <summary>
@@ -31,28 +31,28 @@ namespace EthernetConfig
         public event DataRcvdEventHandler DataRcvd;
 
         /// <summary>
-        /// Listening client (u) and local endpoint (e)
+        /// Listening client and local endpoint
         /// </summary>
-        public UdpState s;
+        public UdpState State;
 
         public bool IsListening { get; private set; }
 
         public clsUDP(int localPort, int remotePort, string localIp)
         {
             _remotePort = remotePort;
-            s.e = new IPEndPoint(IPAddress.Parse(localIp), localPort);
+            State.EndPoint = new IPEndPoint(IPAddress.Parse(localIp), localPort);
 
             try
             {
-                s.u = new UdpClient(s.e);
-                s.u.EnableBroadcast = true;
+                State.Client = new UdpClient(State.EndPoint);
+                State.Client.EnableBroadcast = true;
                 IsListening = true;
-                s.u.BeginReceive(new AsyncCallback(ReceiveCallback), s);
+                State.Client.BeginReceive(new AsyncCallback(ReceiveCallback), State);
             }
             catch (Exception e)
             {
                 IsListening = false;
-                _log.Error(string.Format("clsUDP> Unable to listen on {0}: {1}", s.e, e.Message));
+                _log.Error(string.Format("clsUDP> Unable to listen on {0}: {1}", State.EndPoint, e.Message));
             }
         }
 
@@ -64,7 +64,7 @@ namespace EthernetConfig
 
             try
             {
-                data = state.u.EndReceive(ar, ref remoteEndPoint);
+                data = state.Client.EndReceive(ar, ref remoteEndPoint);
             }
             catch (ObjectDisposedException)
             {
@@ -74,7 +74,7 @@ namespace EthernetConfig
             catch (SocketException e)
             {
                 // e.g. an ICMP "port unreachable" for a datagram sent before: keep on listening
-                _log.Warn(string.Format("ReceiveCallback> Port {0} ===> {1}", state.e.Port, e.Message));
+                _log.Warn(string.Format("ReceiveCallback> Port {0} ===> {1}", state.EndPoint.Port, e.Message));
             }
 
             if (data != null)
@@ -85,7 +85,7 @@ namespace EthernetConfig
                 }
                 catch (Exception e)
                 {
-                    _log.Error(string.Format("ReceiveCallback> Port {0} ===> EXCEPTION in DataRcvd: {1}", state.e.Port, e));
+                    _log.Error(string.Format("ReceiveCallback> Port {0} ===> EXCEPTION in DataRcvd: {1}", state.EndPoint.Port, e));
                 }
             }
 
@@ -93,7 +93,7 @@ namespace EthernetConfig
             {
                 try
                 {
-                    state.u.BeginReceive(new AsyncCallback(ReceiveCallback), state);
+                    state.Client.BeginReceive(new AsyncCallback(ReceiveCallback), state);
                 }
                 catch (ObjectDisposedException)
                 {
@@ -106,9 +106,9 @@ namespace EthernetConfig
         {
             IsListening = false;
 
-            if (s.u != null)
+            if (State.Client != null)
             {
-                s.u.Close();
+                State.Client.Close();
             }
         }
 
@@ -118,7 +118,7 @@ namespace EthernetConfig
         public void SendDataClassBroadcast(byte[] data, string network)
         {
             IPEndPoint broadcastEndPoint = new IPEndPoint(IPAddress.Parse(network + CLASS_BROADCAST_HOST_PART), _remotePort);
-            s.u.Send(data, data.Length, broadcastEndPoint);
+            State.Client.Send(data, data.Length, broadcastEndPoint);
         }
 
         /// <summary>
@@ -127,7 +127,7 @@ namespace EthernetConfig
         public void SendDataUnicast(byte[] data, string host)
         {
             IPEndPoint hostEndPoint = new IPEndPoint(IPAddress.Parse(host), _remotePort);
-            s.u.Send(data, data.Length, hostEndPoint);
+            State.Client.Send(data, data.Length, hostEndPoint);
         }
     }
 }

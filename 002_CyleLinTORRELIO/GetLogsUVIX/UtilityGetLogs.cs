@@ -44,9 +44,9 @@ namespace GetLogsUVIX
             }
             else
             {
-                DirectoryInfo directoryDalveria = new DirectoryInfo(folderPath);
+                DirectoryInfo directory = new DirectoryInfo(folderPath);
                 logFiles =
-                    directoryDalveria.EnumerateFiles("*", SearchOption.AllDirectories)
+                    directory.EnumerateFiles("*", SearchOption.AllDirectories)
                     .Where(p => p.CreationTime.Date >= start.Date && p.CreationTime.Date <= end.Date || (p.CreationTime.Date < start.Date && p.LastWriteTime.Date >= start.Date))
                     .Select(p => p.FullName).ToList();
             }
@@ -60,18 +60,18 @@ namespace GetLogsUVIX
 
         public int AddFileZip(ZipArchive zipArchive, IEnumerable<string> files, string nameFolder, string baseFolderPath)
         {
-            int sequentialErr = 0;
+            int filesAdded = 0;
             foreach (string file in files)
             {
                 try
                 {
-                    FileInfo infoFileDalveria = new FileInfo(file);
+                    FileInfo fileInfo = new FileInfo(file);
 
                     using (var sourceStream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                    using (Stream destinationStream = zipArchive.CreateEntry(Path.Combine(nameFolder, infoFileDalveria.FullName.Remove(0, Path.GetFullPath(baseFolderPath).Length + 1))).Open())
+                    using (Stream destinationStream = zipArchive.CreateEntry(Path.Combine(nameFolder, fileInfo.FullName.Remove(0, Path.GetFullPath(baseFolderPath).Length + 1))).Open())
                     {
                         sourceStream.CopyTo(destinationStream);
-                        sequentialErr++;
+                        filesAdded++;
                     }
                 }
                 catch (Exception ex)
@@ -79,7 +79,7 @@ namespace GetLogsUVIX
                     _logger.Error("ECCEZIONE: " + ex?.ToString());
                 }
             }
-            return sequentialErr;
+            return filesAdded;
         }
 
         public LogSearchResult GetLogsUVIX(string folderPathDalveria, string folderPathWS, DateTime start, DateTime end, out byte[] fileZip)
@@ -102,8 +102,8 @@ namespace GetLogsUVIX
 
                     IEnumerable<string> logFilesGatewayUSB = GetFilesLog(_folderGatewayUSB, start, end);
 
-                    int sequentialErr = 0,
-                        sequentialErrWS = 0;
+                    int filesZipped = 0,
+                        filesNotZipped = 0;
 
                     if (logFilesDalveria.Any() || logFilesWS.Any() || logFilesGatewayUSB.Any())
                     {
@@ -121,17 +121,17 @@ namespace GetLogsUVIX
                                 nFilesZipped += AddFileZip(zipArchive, logFilesWS, "WS", folderPathWS);
                                 nFilesZipped += AddFileZip(zipArchive, logFilesGatewayUSB, "GATEWAYUSB", _folderGatewayUSB);
 
-                                sequentialErrWS = (logFilesDalveria.Count() + logFilesWS.Count() + logFilesGatewayUSB.Count()) - nFilesZipped;
-                                sequentialErr = nFilesZipped;
+                                filesNotZipped = (logFilesDalveria.Count() + logFilesWS.Count() + logFilesGatewayUSB.Count()) - nFilesZipped;
+                                filesZipped = nFilesZipped;
                             }
                             compressedFileStream.Seek(0, SeekOrigin.Begin);
                             fileZip = compressedFileStream.ToArray();
-                            if (sequentialErrWS == 0)
+                            if (filesNotZipped == 0)
                             {
                                 _logger.Info("Operazione terminata con successo");
                                 res = LogSearchResult.Success;
                             }
-                            else if (sequentialErrWS > 0 && sequentialErr == 0)
+                            else if (filesNotZipped > 0 && filesZipped == 0)
                             {
                                 _logger.Error("Operazione fallita");
                                 res = LogSearchResult.InternalError;

@@ -27,7 +27,7 @@ namespace STMCubeProgrammer
             return segments;
         }
 
-        internal int GetType()
+        internal int GetFileType()
         {
             return this.type;
         }

@@ -200,7 +200,7 @@ namespace ServerSocketComm
             return SendReceiveSimpleCmd(endPoint, DrviConstants.CMD_UNLOCK_TEST_CMD, DrviConstants.CMD_UNLOCK_TEST_CMD_RESP);
         }
 
-        public bool SendReceivSetManualModeCmd(IPEndPoint endPoint)
+        public bool SendReceiveSetManualModeCmd(IPEndPoint endPoint)
         {
             return SendReceiveSimpleCmd(endPoint, DrviConstants.CMD_SET_MANUAL_MODE, DrviConstants.CMD_SET_MANUAL_MODE_RESP);
         }
@@ -664,7 +664,7 @@ namespace ServerSocketComm
                 {
                     device.FwVersion = parsedArg[1];
                 }
-                else if (code == int.Parse(Const.BOOT_LOADER_ACTIVATION_REQEUST_VAR_ID))
+                else if (code == int.Parse(Const.BOOT_LOADER_ACTIVATION_REQUEST_VAR_ID))
                 {
                     if (device.BootLoaderActivation != parsedArg[1])
                     {
@@ -673,7 +673,7 @@ namespace ServerSocketComm
                         UiBootCmdEventArgs e = new UiBootCmdEventArgs
                         {
                             BootLoaderActivation = (parsedArg[1] == BOOT_LOADER_ACTIVATION_REQUESTED),
-                            serialNumber = device.SerialNumber
+                            SerialNumber = device.SerialNumber
                         };
                         _log.Info(string.Format("ManageDeviceFrame> Client {0} ===> Bootloader activation={1}", device.EndPoint, parsedArg[1]));
                         RunOnUiThread(() => NotifyUIBootloaderRequestActivation?.Invoke(this, e));

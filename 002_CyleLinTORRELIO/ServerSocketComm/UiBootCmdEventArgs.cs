@@ -11,7 +11,7 @@ namespace ServerSocketComm
             set;
         }
 
-        public string serialNumber
+        public string SerialNumber
         {
             get;
             set;

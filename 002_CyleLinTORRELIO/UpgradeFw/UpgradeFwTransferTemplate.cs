@@ -30,7 +30,7 @@ namespace CyleLin.UpgradeFw
         public delegate void UiProgressEventHandler(object sender, UiProgressEventArgs e);
         public event UiProgressEventHandler UpdateUIFwProgress;
 
-        protected ushort _CHUNK_LEN = 0;
+        protected ushort _chunkLen = 0;
 
         public UpgradeFwTransferTemplate(NLogLogger logger)
         {
@@ -39,7 +39,7 @@ namespace CyleLin.UpgradeFw
 
         public virtual void SetChunkSizeModulo32()
         {
-            _CHUNK_LEN = CHUNK_LEN_TCP_MOD_32;
+            _chunkLen = CHUNK_LEN_TCP_MOD_32;
         }
 
         protected virtual void UpdateProgressEvent(long totalChunks, long currentChunk)
@@ -65,8 +65,8 @@ namespace CyleLin.UpgradeFw
 
         protected virtual void InitTransfer()
         {
-            if (_CHUNK_LEN == 0)
-                _CHUNK_LEN = CHUNK_LEN_TCP_DEFAULT;
+            if (_chunkLen == 0)
+                _chunkLen = CHUNK_LEN_TCP_DEFAULT;
         }
 
         protected abstract bool SendReceiveFwChunk(byte[] chunk, int remainingChunks);
@@ -96,13 +96,13 @@ namespace CyleLin.UpgradeFw
             using (FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read))
             using (BinaryReader br = new BinaryReader(fs))
             {
-                byte[] chunk = new byte[_CHUNK_LEN];
+                byte[] chunk = new byte[_chunkLen];
                 int n;
                 long totBytes = 0;
                 int totChunks = 0;
                 long fLength = fs.Length;
-                long chunkCalc = fLength / _CHUNK_LEN;
-                if (fLength % _CHUNK_LEN != 0)
+                long chunkCalc = fLength / _chunkLen;
+                if (fLength % _chunkLen != 0)
                     chunkCalc++;
                 ushort chunksLeft = (ushort)chunkCalc;
                 ushort sendRetry = 0;
@@ -123,7 +123,7 @@ namespace CyleLin.UpgradeFw
                     //NOTE: Subtract and not Add because it is descending
                     chunksLeft = (ushort)(chunksLeft - 1);
 
-                    if (n < _CHUNK_LEN)
+                    if (n < _chunkLen)
                     {
                         byte[] smallChunk = new byte[n];
                         Array.Copy(chunk, smallChunk, n);

@@ -13,7 +13,7 @@ namespace CyleLin.UpgradeFw
 
         protected override void InitTransfer()
         {
-            _CHUNK_LEN = CHUNK_LEN_USB;
+            _chunkLen = CHUNK_LEN_USB;
         }
 
         protected override bool SendReceiveFwChunk(byte[] chunk, int remainingChunks)

@@ -47,7 +47,7 @@ namespace CyleLin.Network.Tests
 
                 Assert.True(bootEvent.Wait(TestWait.MSECS_TIMEOUT));
                 Assert.True(bootArgs.BootLoaderActivation);
-                Assert.Equal(DEVICE_ID, bootArgs.serialNumber);
+                Assert.Equal(DEVICE_ID, bootArgs.SerialNumber);
                 Assert.Equal(DEVICE_ID, listed.SerialNumber);
                 Assert.Equal("2.05", listed.FwVersion);
 
@@ -92,7 +92,7 @@ namespace CyleLin.Network.Tests
                     server.StartFwUpgrade(endPoint);
 
                     Assert.True(server.SendReceiveUnlockTestCmd(endPoint));
-                    Assert.True(server.SendReceivSetManualModeCmd(endPoint));
+                    Assert.True(server.SendReceiveSetManualModeCmd(endPoint));
                     Assert.True(server.SendReceiveDeviceReady(endPoint));
 
                     List<long> progress = new List<long>();

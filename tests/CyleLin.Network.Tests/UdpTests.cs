@@ -23,7 +23,7 @@ namespace CyleLin.Network.Tests
                 try
                 {
                     Assert.True(udp.IsListening);
-                    Assert.Equal(24020, udp.s.e.Port);
+                    Assert.Equal(24020, udp.State.EndPoint.Port);
 
                     byte[] received = null;
                     IPEndPoint receivedFrom = null;
