@@ -453,7 +453,7 @@ namespace EthernetConfig
 		{
 			Application.Current.Dispatcher.CheckAccess();
 
-			progrBar.Value = (double)e.ProgressPercentage;
+			progrBar.Value = e.ProgressPercentage;
 		}
 
 
@@ -1498,7 +1498,7 @@ namespace EthernetConfig
 
         private void OnNotifyUIBootloaderRequestActivation(object sender, ServerSocketComm.UiBootCmdEventArgs e)
         {
-            string boardId = e.SerialNumber.Substring(0, 4);
+            string boardId = e.SerialNumber.Substring(0, Const.MSG_LEN_BOARD_ID);
 
             if (_bootLoaderBoardIdList.Contains(boardId))
             {
@@ -1646,7 +1646,7 @@ namespace EthernetConfig
                                     CyleLin.UpgradeFw.UpgradeFwTransferTcp fileTransfer = new CyleLin.UpgradeFw.UpgradeFwTransferTcp(_tcpServer, clientTcp.EndPoint, _log);
                                     fileTransfer.UpdateUIFwProgress += Transfer_UpdateUIFwProgress;
 
-                                    string boardId = clientTcp.SerialNumber.Substring(0, 4);
+                                    string boardId = clientTcp.SerialNumber.Substring(0, Const.MSG_LEN_BOARD_ID);
                                     if (_bootLoaderBoardIdList.Contains(boardId))
                                     {
                                         fileTransfer.SetChunkSizeModulo32();
@@ -1766,7 +1766,7 @@ namespace EthernetConfig
         private async Task<bool> WaitForDeviceReadyAsync(ServerSocketComm.TcpDevice clientTcp, string serialNumber)
         {
             bool result = false;
-            string boardId = serialNumber.Substring(0, 4);
+            string boardId = serialNumber.Substring(0, Const.MSG_LEN_BOARD_ID);
 
             // unlock test sw commands
             await Task.Factory.StartNew(() =>
