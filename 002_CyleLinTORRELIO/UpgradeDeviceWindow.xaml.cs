@@ -339,9 +339,7 @@ namespace CyleLin {
 
         private string GetFilenameFromPath(string filePath) {
             string[] arrStrPath = filePath.Split('\\');
-            string fileName = arrStrPath[arrStrPath.Length - 1];
-
-            return fileName;
+            return arrStrPath[arrStrPath.Length - 1];
         }
 
         // Refresh lists button click

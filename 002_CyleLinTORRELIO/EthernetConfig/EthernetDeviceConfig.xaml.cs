@@ -180,9 +180,7 @@ namespace EthernetConfig
                 fileContent = sr.ReadToEnd();
             }
 
-            string[] lines = System.Text.RegularExpressions.Regex.Split(fileContent, "\r\n");
-
-            return lines;
+            return System.Text.RegularExpressions.Regex.Split(fileContent, "\r\n");
         }
 
         private void InitializesTimers()
