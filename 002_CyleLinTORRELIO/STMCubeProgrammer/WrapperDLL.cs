@@ -138,15 +138,15 @@ namespace STMCubeProgrammer
 
         public static DLLError ConnectToDevice(string usbIndex)
         {
-            char[] charMachine = usbIndex.ToCharArray();
+            char[] usbIndexChars = usbIndex.ToCharArray();
             StringBuilder str = new StringBuilder();
-            for (int i = 0; i < charMachine.Length; i++)
+            for (int i = 0; i < usbIndexChars.Length; i++)
             {
-                if (charMachine[i] == '\0')
+                if (usbIndexChars[i] == '\0')
                 {
                     break;
                 }
-                str.Append(charMachine[i]);
+                str.Append(usbIndexChars[i]);
             }
 
             IntPtr usbIndexPtr = Marshal.StringToHGlobalAnsi(str.ToString());
