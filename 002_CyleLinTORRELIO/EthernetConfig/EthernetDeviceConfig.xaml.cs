@@ -16,6 +16,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using System.Windows.Input;
 using NetIdentConfiguration;
+using CyleLin;
 using CyleLin.MsgBox;
 using FenriRio.Core.Logging;
 using System.Diagnostics;
@@ -127,7 +128,7 @@ namespace EthernetConfig
 
         private void LoadBootLoaderBoardIds()
         {
-            _bootLoaderBoardIdList.Add("0271");
+            _bootLoaderBoardIdList.Add(Const.BOARDID_FLOWMETER);
         }
 
         private void LoadTcpCommands()
@@ -173,15 +174,13 @@ namespace EthernetConfig
         private string[] LoadTcpCommandsFromFile()
         {
             string path = System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), @"TcpCommands\Antares_config_test_seq.txt");
-            string checkSumFile = "";
+            string fileContent = "";
             using (System.IO.StreamReader sr = new System.IO.StreamReader(path))
             {
-                checkSumFile = sr.ReadToEnd();
+                fileContent = sr.ReadToEnd();
             }
 
-            string[] lines = System.Text.RegularExpressions.Regex.Split(checkSumFile, "\r\n");
-
-            return lines;
+            return System.Text.RegularExpressions.Regex.Split(fileContent, "\r\n");
         }
 
         private void InitializesTimers()
@@ -452,7 +451,7 @@ namespace EthernetConfig
 		{
 			Application.Current.Dispatcher.CheckAccess();
 
-			progrBar.Value = (double)e.ProgressPercentage;
+			progrBar.Value = e.ProgressPercentage;
 		}
 
 
@@ -823,7 +822,7 @@ namespace EthernetConfig
                     worker.WorkerReportsProgress = true;
                     worker.DoWork += new DoWorkEventHandler(worker_DoWork);
                     worker.ProgressChanged += new ProgressChangedEventHandler(worker_ProgressChanged);
-                    worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(Worker_RunWorkerCompleted2);
+                    worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(ChangeAddressWorker_RunWorkerCompleted);
                     worker.RunWorkerAsync(sleepTime);
 
                     cNetIdent.SendNetIdentSetIpAddressReqMessage(
@@ -848,7 +847,7 @@ namespace EthernetConfig
 
         }
 
-        private void Worker_RunWorkerCompleted2(object sender, RunWorkerCompletedEventArgs e)
+        private void ChangeAddressWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             lblScanInProgress.Visibility = Visibility.Hidden;
             tblockScanPercentage.Visibility = Visibility.Hidden;
@@ -1145,7 +1144,7 @@ namespace EthernetConfig
 
                 else
                 {
-                    _log.Error(string.Format("UDP Listener is not listening on port {0}", UdpClientServerForDevices.s.e.Port));
+                    _log.Error(string.Format("UDP Listener is not listening on port {0}", UdpClientServerForDevices.State.EndPoint.Port));
                     CustomMessageBox.Show("Listener not started", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
@@ -1174,7 +1173,7 @@ namespace EthernetConfig
 
                 else
                 {
-                    _log.Error(string.Format("UDP Listener is not listening on port {0}", UdpClientServerForDevices.s.e.Port));
+                    _log.Error(string.Format("UDP Listener is not listening on port {0}", UdpClientServerForDevices.State.EndPoint.Port));
                     CustomMessageBox.Show("Listener not started", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
@@ -1203,7 +1202,7 @@ namespace EthernetConfig
 
                 else
                 {
-                    _log.Error(string.Format("UDP Listener is not listening on port {0}", UdpClientServerForDevices.s.e.Port));
+                    _log.Error(string.Format("UDP Listener is not listening on port {0}", UdpClientServerForDevices.State.EndPoint.Port));
                     CustomMessageBox.Show("Listener not started", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
@@ -1231,7 +1230,7 @@ namespace EthernetConfig
 
                 else
                 {
-                    _log.Error(string.Format("UDP Listener is not listening on port {0}", UdpClientServerForDevices.s.e.Port));
+                    _log.Error(string.Format("UDP Listener is not listening on port {0}", UdpClientServerForDevices.State.EndPoint.Port));
                     CustomMessageBox.Show("Listener not started", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
@@ -1497,7 +1496,7 @@ namespace EthernetConfig
 
         private void OnNotifyUIBootloaderRequestActivation(object sender, ServerSocketComm.UiBootCmdEventArgs e)
         {
-            string boardId = e.serialNumber.Substring(0, 4);
+            string boardId = e.SerialNumber.Substring(0, Const.MSG_LEN_BOARD_ID);
 
             if (_bootLoaderBoardIdList.Contains(boardId))
             {
@@ -1576,8 +1575,8 @@ namespace EthernetConfig
 
             try
             {
-                string strFilter = @"Bin files (*.bin)|*.bin";
-                string strDialogTitle = "Select firmware file";
+                string strFilter = Const.DEF_FIRMWARE_MOTORDRIVES_FILE_FILTER;
+                string strDialogTitle = Const.MSGBOX_TEXT_SELECT_FILE_TITLE;
                 var fileDialog = new Microsoft.Win32.OpenFileDialog
                 {
                     Filter = strFilter,
@@ -1642,10 +1641,10 @@ namespace EthernetConfig
 
                                 if (await WaitForDeviceReadyAsync(clientTcp, clientTcp.SerialNumber))
                                 {
-                                    CyleLin.UprageFw.UpgradeFwTransferTcp fileTransfer = new CyleLin.UprageFw.UpgradeFwTransferTcp(_tcpServer, clientTcp.EndPoint, _log);
+                                    CyleLin.UpgradeFw.UpgradeFwTransferTcp fileTransfer = new CyleLin.UpgradeFw.UpgradeFwTransferTcp(_tcpServer, clientTcp.EndPoint, _log);
                                     fileTransfer.UpdateUIFwProgress += Transfer_UpdateUIFwProgress;
 
-                                    string boardId = clientTcp.SerialNumber.Substring(0, 4);
+                                    string boardId = clientTcp.SerialNumber.Substring(0, Const.MSG_LEN_BOARD_ID);
                                     if (_bootLoaderBoardIdList.Contains(boardId))
                                     {
                                         fileTransfer.SetChunkSizeModulo32();
@@ -1717,7 +1716,7 @@ namespace EthernetConfig
             _fwUpgradeRunning = false;
         }
 
-        private void Transfer_UpdateUIFwProgress(object sender, CyleLin.UprageFw.UiProgressEventArgs e)
+        private void Transfer_UpdateUIFwProgress(object sender, CyleLin.UpgradeFw.UiProgressEventArgs e)
         {
             if (e.CurrentChunk % 5 == 0 || e.CurrentChunk == e.TotalChunks)
             {
@@ -1765,7 +1764,7 @@ namespace EthernetConfig
         private async Task<bool> WaitForDeviceReadyAsync(ServerSocketComm.TcpDevice clientTcp, string serialNumber)
         {
             bool result = false;
-            string boardId = serialNumber.Substring(0, 4);
+            string boardId = serialNumber.Substring(0, Const.MSG_LEN_BOARD_ID);
 
             // unlock test sw commands
             await Task.Factory.StartNew(() =>
@@ -1780,7 +1779,7 @@ namespace EthernetConfig
                 {
                     await Task.Factory.StartNew(() =>
                     {
-                        result = _tcpServer.SendReceivSetManualModeCmd(clientTcp.EndPoint);
+                        result = _tcpServer.SendReceiveSetManualModeCmd(clientTcp.EndPoint);
                     });
                 }
 
@@ -1926,7 +1925,7 @@ namespace EthernetConfig
 
         private void SendBroadcastRebootToDevices(string network)
         {
-            string strPktToSend = @"$I001|000;REB;001#";
+            string strPktToSend = Const.MSG_RESTART_DEVICE_COMMAND;
 
             try
             {
@@ -1940,7 +1939,7 @@ namespace EthernetConfig
 
                 else
                 {
-                    _log.Error(string.Format("UDP Listener is not listening on port {0}", UdpClientServerForDevices.s.e.Port));
+                    _log.Error(string.Format("UDP Listener is not listening on port {0}", UdpClientServerForDevices.State.EndPoint.Port));
                     CustomMessageBox.Show("Listener not started", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
@@ -1954,7 +1953,7 @@ namespace EthernetConfig
 
         private void SendUnicastRebootToDevices(string deviceIpAddress)
         {
-            string strPktToSend = @"$I001|000;REB;001#";
+            string strPktToSend = Const.MSG_RESTART_DEVICE_COMMAND;
 
             try
             {
@@ -1968,7 +1967,7 @@ namespace EthernetConfig
 
                 else
                 {
-                    _log.Error(string.Format("UDP Listener is not listening on port {0}", UdpClientServerForDevices.s.e.Port));
+                    _log.Error(string.Format("UDP Listener is not listening on port {0}", UdpClientServerForDevices.State.EndPoint.Port));
                     CustomMessageBox.Show("Listener not started", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
@@ -2004,7 +2003,7 @@ namespace EthernetConfig
                                 try
                                 {
                                     // send restart packet to device
-                                    string packetToSend = @"$I001|000;REB;001#";
+                                    string packetToSend = Const.MSG_RESTART_DEVICE_COMMAND;
                                     _tcpServer.SendASCIIPacket(packetToSend, firstClient.EndPoint);
                                 }
 
@@ -2110,7 +2109,7 @@ namespace EthernetConfig
 
 			try
             {
-                if (Convert.ToBoolean(System.Configuration.ConfigurationManager.AppSettings["Show_Panel_Settable_Device_Ip"]))
+                if (Convert.ToBoolean(System.Configuration.ConfigurationManager.AppSettings[Const.CONF_PARAM_NAME_SHOW_PANEL_SETTABLE_DEVICE_IP]))
                 {
                     panelGatewayUsb.Visibility = Visibility.Visible;
                 }
@@ -2148,7 +2147,7 @@ namespace EthernetConfig
         {
             try
             {
-                string strFilter = @"Exe files (*.exe)|*.exe";
+                string strFilter = Const.EXECUTABLE_FILE_FILTER;
                 string strDialogTitle = dialogTitle;
                 var fileDialog = new Microsoft.Win32.OpenFileDialog
                 {
@@ -2241,7 +2240,7 @@ namespace EthernetConfig
                         {
                             try
                             {
-                                string packetToSend = @"$TBT#";
+                                string packetToSend = Const.MSG_BOOTMODE_COMMAND;
 
                                 _tcpServer.SendASCIIPacket(packetToSend, clientTcp.EndPoint);
 

@@ -1,6 +1,6 @@
 using FenriRio.Core.Logging;
 
-namespace CyleLin.UprageFw
+namespace CyleLin.UpgradeFw
 {
     public class UpgradeFwTransferUsb : UpgradeFwTransferTemplate
     {
@@ -13,7 +13,7 @@ namespace CyleLin.UprageFw
 
         protected override void InitTransfer()
         {
-            _CHUNK_LEN = CHUNK_LEN_USB;
+            _chunkLen = CHUNK_LEN_USB;
         }
 
         protected override bool SendReceiveFwChunk(byte[] chunk, int remainingChunks)
