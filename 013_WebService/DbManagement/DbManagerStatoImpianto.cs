@@ -5,9 +5,8 @@ using System.Linq;
 using FenriRio.DataAccess;
 using WebService.DbManagement;
 using WebService.DbManagement.SelectResults;
-using WebServiceTalrilix.DbManagement.SelectResults;
-using WebServiceTalrilix.Models.WebClient;
-using WebServiceTalrilix.Models.WebClient.ClonaDispositivo;
+using WebService.Models.WebClient;
+using WebService.Models.WebClient.ClonaDispositivo;
 
 namespace WebService.DbManagement
 {

@@ -13,7 +13,6 @@ using System.Threading.Tasks;
 using WebService.DbManagement;
 using WebService.DbManagement.SelectResults;
 using WebService.Utilities;
-using WebServiceTalrilix.DbManagement.SelectResults;
 
 namespace WebService.Tasks
 {

@@ -8,10 +8,10 @@ using FenriRio.Core.Logging;
 using FenriRio.DataAccess;
 using WebService.DbManagement;
 using WebService.DbManagement.SelectResults;
-using WebServiceTalrilix.Models.WebClient.CheckCompatibilitaConfigurazione;
-using WebServiceTalrilix.Models.WebClient.ConfigurazioneManage;
-using WebServiceTalrilix.Models.WebClient.GetParametriDaInviareSlavesCompatibili;
-using WebServiceTalrilix.Models.WebClient.GetSlavesCompatibili;
+using WebService.Models.WebClient.CheckCompatibilitaConfigurazione;
+using WebService.Models.WebClient.ConfigurazioneManage;
+using WebService.Models.WebClient.GetParametriDaInviareSlavesCompatibili;
+using WebService.Models.WebClient.GetSlavesCompatibili;
 
 namespace WebService.Utilities
 {

@@ -7,10 +7,10 @@ using System.Threading.Tasks;
 using DALVERIA.Talrilix;
 using Newtonsoft.Json;
 using WebService.Models.WebClient.GetConfigurazioneByDisp;
-using WebServiceTalrilix.Models.WebClient.CheckCompatibilitaConfigurazione;
-using WebServiceTalrilix.Models.WebClient.ConfigurazioneManage;
-using WebServiceTalrilix.Models.WebClient.GetParametriDaInviareSlavesCompatibili;
-using WebServiceTalrilix.Models.WebClient.GetSlavesCompatibili;
+using WebService.Models.WebClient.CheckCompatibilitaConfigurazione;
+using WebService.Models.WebClient.ConfigurazioneManage;
+using WebService.Models.WebClient.GetParametriDaInviareSlavesCompatibili;
+using WebService.Models.WebClient.GetSlavesCompatibili;
 using Xunit;
 using static WebService.Utilities.UtilsConfigurations;
 

@@ -2,7 +2,7 @@ using System;
 using Microsoft.AspNetCore.Mvc;
 
 using WebService.DbManagement;
-using WebService.Models.WebClient.CleanPatametriSetup;
+using WebService.Models.WebClient.CleanParametriSetup;
 using WebService.Utilities;
 using FenriRio.Core.Logging;
 using FenriRio.DataAccess;
@@ -40,7 +40,7 @@ namespace WebService.Controllers.Web
         /// </summary>
         /// <param name="jsonReq">Oggetto JSON in input.</param>
         [HttpPost("/api/web/[controller]")]
-        public void PostCleanParametriSetup([FromBody]CleanPatametriSetupReq jsonReq)
+        public void PostCleanParametriSetup([FromBody]CleanParametriSetupReq jsonReq)
         {
             DbManagerStatoImpianto dbManagerS = null;
 
@@ -58,13 +58,13 @@ namespace WebService.Controllers.Web
                     // Errore lettura parametri JSON di input
                     base.HttpContext.Response.StatusCode = 406;
                     lRes = -1;
-                    strOut = String.Format(" > Errore in JSON ricevuto: {0}", Utils.ObjectToJsonString(typeof(CleanPatametriSetupReq), jsonReq));
+                    strOut = String.Format(" > Errore in JSON ricevuto: {0}", Utils.ObjectToJsonString(typeof(CleanParametriSetupReq), jsonReq));
                     _logger.Error("CleanParametriSetup" + strOut);
                     return;
                 }
 
                 // Lettura OK
-                strOut = String.Format(" > JSON NorleVia ricevuto: {0}", Utils.ObjectToJsonString(typeof(CleanPatametriSetupReq), jsonReq));
+                strOut = String.Format(" > JSON NorleVia ricevuto: {0}", Utils.ObjectToJsonString(typeof(CleanParametriSetupReq), jsonReq));
                 _logger.Info("CleanParametriSetup" + strOut);
                 strOut = String.Format(" > Dati significativi ricevuti: matricola_dispositivo={0}, slave_id={1}",
                                        jsonReq.DeviceIdCode, jsonReq.SlaveIdDest);

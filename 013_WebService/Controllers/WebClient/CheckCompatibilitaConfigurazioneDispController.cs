@@ -1,10 +1,10 @@
 using System;
 using Microsoft.AspNetCore.Mvc;
 
-using WebServiceTalrilix.Models;
+using WebService.Models;
 using WebService.DbManagement;
 using WebService.Utilities;
-using WebServiceTalrilix.Models.WebClient.CheckCompatibilitaConfigurazione;
+using WebService.Models.WebClient.CheckCompatibilitaConfigurazione;
 using FenriRio.Core.Logging;
 using FenriRio.DataAccess;
 

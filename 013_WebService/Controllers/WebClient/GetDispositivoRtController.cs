@@ -4,7 +4,7 @@ using Microsoft.AspNetCore.Mvc;
 using WebService.DbManagement;
 using FenriRio.DataAccess;
 using Newtonsoft.Json;
-using WebServiceTalrilix.Models.WebClient.ClonaDispositivo;
+using WebService.Models.WebClient.ClonaDispositivo;
 using FenriRio.Core.Logging;
 
 namespace WebService.Controllers.WebClient

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Microsoft.AspNetCore.Mvc;
-using WebService.Models.WebClient.GetDalveriaLogReq;
+using WebService.Models.WebClient.GetLogDalveria;
 using WebService.Utilities;
 using FenriRio.Core.Logging;
 using System.IO.Compression;
@@ -30,7 +30,7 @@ namespace WebService.Controllers.WebClient
         }
 
         [HttpPost("/api/web/[controller]")]
-        public IActionResult PostGetLogDalveria([FromBody] GetDalveriaLogReq req)
+        public IActionResult PostGetLogDalveria([FromBody] GetLogDalveriaReq req)
         {
             string infoMessage = "";
 

@@ -2,7 +2,7 @@ using Microsoft.AspNetCore.Mvc;
 using WebService.Utilities;
 using System;
 using FenriRio.Core.Logging;
-using WebServiceTalrilix.Models.WebClient.GetParametriDaInviareSlavesCompatibili;
+using WebService.Models.WebClient.GetParametriDaInviareSlavesCompatibili;
 
 namespace WebService.Controllers.WebClient
 {

@@ -1,7 +1,7 @@
 using Microsoft.AspNetCore.Mvc;
 using System;
 using FenriRio.Core.Logging;
-using WebServiceTalrilix.Models.WebClient.GetSlavesCompatibili;
+using WebService.Models.WebClient.GetSlavesCompatibili;
 using WebService.Utilities;
 
 namespace WebService.Controllers.WebClient

@@ -15,7 +15,7 @@ using WebService.Utilities;
 using FenriRio.DataAccess;
 using WebService.DbManagement.SelectResults;
 
-using WebServiceTalrilix.Models.WebClient.ClonaDispositivo;
+using WebService.Models.WebClient.ClonaDispositivo;
 
 namespace WebService.Controllers.WebClient
 {

@@ -37,9 +37,9 @@ namespace WebService.Controllers.WebClient
         }
 
         [HttpPost("/api/web/[controller]")]
-        public WebService.Models.WebClient.InsUpdtConfiguarzione.InsUpdtConfigurazioneResp PostInsUpdtConfigurazione([FromBody]WebService.Models.WebClient.InsUpdtConfigurazione.InsUpdtConfigurazioneReq jsonReq)
+        public WebService.Models.WebClient.InsUpdtConfigurazione.InsUpdtConfigurazioneResp PostInsUpdtConfigurazione([FromBody]WebService.Models.WebClient.InsUpdtConfigurazione.InsUpdtConfigurazioneReq jsonReq)
         {
-            WebService.Models.WebClient.InsUpdtConfiguarzione.InsUpdtConfigurazioneResp ret = new WebService.Models.WebClient.InsUpdtConfiguarzione.InsUpdtConfigurazioneResp();
+            WebService.Models.WebClient.InsUpdtConfigurazione.InsUpdtConfigurazioneResp ret = new WebService.Models.WebClient.InsUpdtConfigurazione.InsUpdtConfigurazioneResp();
             DbManagerStatoImpianto db = null;
             string strLog = "";
             Int64 qRet = -1;

@@ -1,6 +1,6 @@
 using FenriRio.DataAccess;
 
-namespace WebServiceTalrilix.DbManagement.SelectResults
+namespace WebService.DbManagement.SelectResults
 {
     public class SelMatricoleTimeout:DataObject
     {

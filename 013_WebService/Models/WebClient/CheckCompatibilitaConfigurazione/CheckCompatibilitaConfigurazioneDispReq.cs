@@ -1,6 +1,6 @@
-using WebServiceTalrilix.Models.WebClient.ConfigurazioneManage;
+using WebService.Models.WebClient.ConfigurazioneManage;
 
-namespace WebServiceTalrilix.Models.WebClient.CheckCompatibilitaConfigurazione
+namespace WebService.Models.WebClient.CheckCompatibilitaConfigurazione
 {
 	public class CheckCompatibilitaConfigurazioneDispReq
 	{

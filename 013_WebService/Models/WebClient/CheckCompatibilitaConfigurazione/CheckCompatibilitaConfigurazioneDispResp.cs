@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 using WebService.Utilities;
-using WebServiceTalrilix.Models.WebClient.ConfigurazioneManage;
+using WebService.Models.WebClient.ConfigurazioneManage;
 using DALVERIA.Talrilix;
 
-namespace WebServiceTalrilix.Models.WebClient.CheckCompatibilitaConfigurazione
+namespace WebService.Models.WebClient.CheckCompatibilitaConfigurazione
 {
 	public class CheckCompatibilitaConfigurazioneDispResp
     {

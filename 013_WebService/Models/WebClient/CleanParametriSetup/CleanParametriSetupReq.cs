@@ -1,8 +1,8 @@
 using System.ComponentModel.DataAnnotations;
 
-namespace WebService.Models.WebClient.CleanPatametriSetup
+namespace WebService.Models.WebClient.CleanParametriSetup
 {
-    public class CleanPatametriSetupReq
+    public class CleanParametriSetupReq
     {
         public string DeviceIdCode { get; set; }
         public string SlaveIdDest { get; set; }

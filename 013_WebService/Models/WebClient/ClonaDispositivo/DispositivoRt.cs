@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using WebService.DbManagement.SelectResults;
 using Newtonsoft.Json;
 
-namespace WebServiceTalrilix.Models.WebClient.ClonaDispositivo
+namespace WebService.Models.WebClient.ClonaDispositivo
 {
 	[JsonObject]
 	public class DispositivoRt

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace WebServiceTalrilix.Models.WebClient.ConfigurazioneManage
+namespace WebService.Models.WebClient.ConfigurazioneManage
 {
 	public class Configurazione
 	{

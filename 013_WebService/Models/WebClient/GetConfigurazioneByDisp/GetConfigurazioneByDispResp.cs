@@ -1,4 +1,4 @@
-using WebServiceTalrilix.Models.WebClient.ConfigurazioneManage;
+using WebService.Models.WebClient.ConfigurazioneManage;
 
 namespace WebService.Models.WebClient.GetConfigurazioneByDisp
 {

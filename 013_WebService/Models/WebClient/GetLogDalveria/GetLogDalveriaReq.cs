@@ -1,10 +1,10 @@
 using System;
 using Newtonsoft.Json;
 
-namespace WebService.Models.WebClient.GetDalveriaLogReq
+namespace WebService.Models.WebClient.GetLogDalveria
 {
     [JsonObject]
-    public class GetDalveriaLogReq
+    public class GetLogDalveriaReq
     {
         public DateTime start { get; set; }
         public DateTime end { get; set; }

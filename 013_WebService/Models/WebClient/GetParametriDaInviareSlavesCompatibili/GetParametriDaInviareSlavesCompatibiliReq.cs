@@ -1,4 +1,4 @@
-namespace WebServiceTalrilix.Models.WebClient.GetParametriDaInviareSlavesCompatibili
+namespace WebService.Models.WebClient.GetParametriDaInviareSlavesCompatibili
 {
 	public class GetParametriDaInviareSlavesCompatibiliReq
 	{

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using DALVERIA.Talrilix;
 
-namespace WebServiceTalrilix.Models.WebClient.GetParametriDaInviareSlavesCompatibili
+namespace WebService.Models.WebClient.GetParametriDaInviareSlavesCompatibili
 {
 	public class GetParametriDaInviareSlavesCompatibiliResp
 	{

@@ -1,4 +1,4 @@
-namespace WebServiceTalrilix.Models.WebClient.GetSlavesCompatibili
+namespace WebService.Models.WebClient.GetSlavesCompatibili
 {
 	public class GetSlavesCompatibiliReq
 	{

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
-using WebServiceTalrilix.Models.WebClient.GetParametriDaInviareSlavesCompatibili;
+using WebService.Models.WebClient.GetParametriDaInviareSlavesCompatibili;
 
-namespace WebServiceTalrilix.Models.WebClient.GetSlavesCompatibili
+namespace WebService.Models.WebClient.GetSlavesCompatibili
 {
 	public class GetSlavesCompatibiliResp
 	{

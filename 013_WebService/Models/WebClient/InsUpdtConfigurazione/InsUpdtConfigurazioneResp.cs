@@ -1,6 +1,6 @@
 using System;
 
-namespace WebService.Models.WebClient.InsUpdtConfiguarzione
+namespace WebService.Models.WebClient.InsUpdtConfigurazione
 {
     public class InsUpdtConfigurazioneResp
     {
