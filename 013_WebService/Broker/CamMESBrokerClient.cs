@@ -90,7 +90,7 @@ namespace WebService.Broker
 
 			_mqttClient = new MqttClientFactory().CreateMqttClient();
 			_mqttClient.ConnectedAsync += ClientConnected;
-			_mqttClient.DisconnectedAsync += ClienDisconnected;
+			_mqttClient.DisconnectedAsync += ClientDisconnected;
 			_mqttClient.ApplicationMessageReceivedAsync += ClientApplicationMessageReceived;
 		}
 
@@ -121,7 +121,7 @@ namespace WebService.Broker
 			}
 		}
 
-		private Task ClienDisconnected(MqttClientDisconnectedEventArgs e)
+		private Task ClientDisconnected(MqttClientDisconnectedEventArgs e)
 		{
 			_logger.Debug("Client disconnected. ClientWasConnected:" + e.ClientWasConnected);
 			return Task.CompletedTask;

@@ -444,8 +444,8 @@ namespace WebService.DbManagement
             try
             {
                 dispositivoRt = new DispositivoRt();
-                var dispostivi = m_dataAccess.QueryByName("SelDispositivoByMatricola").GetData<SelDispositivo>(arrayParam);
-                dispositivoRt.Dispositivo = dispostivi.First();
+                var dispositivi = m_dataAccess.QueryByName("SelDispositivoByMatricola").GetData<SelDispositivo>(arrayParam);
+                dispositivoRt.Dispositivo = dispositivi.First();
                 dispositivoRt.Dispositivo.id_macchina = 0;
                 dispositivoRt.Slaves =
                     m_dataAccess.QueryByName("SelSlavesDispositivo").GetData<SelSlave>(arrayParam)?.ToList();

@@ -5,6 +5,7 @@ using System;
 using System.Globalization;
 using System.Threading;
 using WebService.Broker;
+using WebService.Utilities;
 
 namespace WebService.Tasks
 {
@@ -130,7 +131,7 @@ namespace WebService.Tasks
                                             logDetails = $" > variabile={key_for_mapVar}, tipo_variabile={mqttVariabile.descrizione_variabile}, var_value={dalveriaMessage.SlaveVars[i].variables[v].varValue}";
                                             _logger.Trace("Process" + logDetails);
 
-                                            if (mqttVariabile.flag_invio_mqtt == 1)
+                                            if (mqttVariabile.flag_invio_mqtt == Utils.DB_FLAG_TRUE)
                                             {
                                                 MsgMqttCustomer mqttMsg = new MsgMqttCustomer();
                                                 mqttMsg.PrepareMsg(

@@ -4,6 +4,7 @@ using FenriRio.Core.Logging;
 using System;
 using System.Globalization;
 using WebService.Broker;
+using WebService.Utilities;
 
 namespace WebService.Tasks
 {
@@ -144,7 +145,7 @@ namespace WebService.Tasks
                                             MsgMqttDigital mqttMsg = new MsgMqttDigital();
 
                                             //var con formato stringa
-                                            if (mqttVariabile.id_rappresentazione == 1)
+                                            if (mqttVariabile.id_rappresentazione == Utils.VAR_ID_RAPPRESENTAZIONE_STRING)
                                             {
                                                 mqttMsg.PrepareMsg(
                                                     dalveriaMessage.TimeStamp,

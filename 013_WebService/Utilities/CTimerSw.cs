@@ -38,7 +38,7 @@ namespace WebService.Utilities
 		public bool Start(Int64 nMSec)
 		{
 			timer.stat		= T_TMR_STAT.TS_RUN;
-			timer.nMSecTout	= (long)Environment.TickCount + nMSec;
+			timer.nMSecTout	= Environment.TickCount + nMSec;
 
 			return true;
 		}
@@ -59,12 +59,12 @@ namespace WebService.Utilities
 		/// </summary>
 		public bool TstTimeOut()
 		{
-			if ((Int64)Environment.TickCount > timer.nMSecTout)
+			if (Environment.TickCount > timer.nMSecTout)
 			{
 				timer.stat = T_TMR_STAT.TS_TO;
 				return true;
 			}
-			else if((timer.nMSecTout - (Int64)Environment.TickCount) > TWO_DAYS)
+			else if((timer.nMSecTout - Environment.TickCount) > TWO_DAYS)
 			{
 				timer.stat = T_TMR_STAT.TS_TO;
                 return true;

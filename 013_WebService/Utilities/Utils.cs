@@ -69,7 +69,7 @@ namespace WebService.Utilities
 
             try
             {
-                string[] parseFormats2 = {"dd/MM/yy",
+                string[] parseFormats = {"dd/MM/yy",
                                         "dd/MM/yyyy",
                                         "MM/dd/yyyy",
                                         "MM/dd/yy",
@@ -78,7 +78,7 @@ namespace WebService.Utilities
                                         "ddMMyyyy"
                                        };
 
-                refResult_P = DateTime.ParseExact( inDate_P.Trim(), parseFormats2, System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None );
+                refResult_P = DateTime.ParseExact( inDate_P.Trim(), parseFormats, System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None );
                 bRes = true;
             }
             catch( Exception ex_l )
@@ -98,12 +98,12 @@ namespace WebService.Utilities
 
             try
             {
-                string[] parseFormats2 = {"HH.mm.ss",
+                string[] parseFormats = {"HH.mm.ss",
                                           "H.mm.ss",
                                           "HHmmss",
                                           "HH:mm:ss"};
 
-                DateTime dtRes = DateTime.ParseExact( inTime_P.Trim(), parseFormats2, System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None );
+                DateTime dtRes = DateTime.ParseExact( inTime_P.Trim(), parseFormats, System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None );
                 refResult_P = dtRes - dtRes.Date;
                 bRes = true;
             }
@@ -123,10 +123,10 @@ namespace WebService.Utilities
 
             try
             {
-                string[] parseFormats2 = {"yyyy-MM-dd HH:mm:ss",
+                string[] parseFormats = {"yyyy-MM-dd HH:mm:ss",
                                        };
 
-                refResult_P = DateTime.ParseExact( inDate_P.Trim(), parseFormats2, System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None );
+                refResult_P = DateTime.ParseExact( inDate_P.Trim(), parseFormats, System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None );
                 bRes = true;
             }
             catch( Exception ex_l )
@@ -143,9 +143,9 @@ namespace WebService.Utilities
             DateTime? retVal = new DateTime( 1970, 1, 1 );
             try
             {
-                string[] parseFormats2 = { "yyyy-MM-dd HH:mm:ss" };
+                string[] parseFormats = { "yyyy-MM-dd HH:mm:ss" };
 
-                retVal = ( DateTime.ParseExact( inDate_P.Trim(), parseFormats2, 
+                retVal = ( DateTime.ParseExact( inDate_P.Trim(), parseFormats, 
                            System.Globalization.CultureInfo.CurrentCulture, 
                            System.Globalization.DateTimeStyles.None ) );
 
@@ -207,8 +207,7 @@ namespace WebService.Utilities
         // Trasforma stringa hex in stringa binaria
         public static string HexToBinaryString( string hexstring )
         {
-            string res = string.Join( string.Empty, hexstring.Select( c => Convert.ToString( Convert.ToInt32( c.ToString(), 16 ), 2 ).PadLeft( 4, '0' ) ) );
-            return (res);
+            return string.Join( string.Empty, hexstring.Select( c => Convert.ToString( Convert.ToInt32( c.ToString(), 16 ), 2 ).PadLeft( 4, '0' ) ) );
         }
 
         //  Applica MD5 hash
@@ -239,10 +238,10 @@ namespace WebService.Utilities
         }
 
         // Ritorna true se la versione da controllare è maggiore o uguale a quella di riferimento 
-        public static bool IsVersionEqualOrGrater( string vsToCheck, string vsForComparison )
+        public static bool IsVersionEqualOrGreater( string vsToCheck, string vsForComparison )
         {
             bool retVal = true;
-            bool bIsEvalueated = true;
+            bool bIsEvaluated = true;
             if( string.IsNullOrEmpty( vsToCheck ) ) vsToCheck = "0";
             if( string.IsNullOrEmpty( vsForComparison ) ) vsForComparison = "0";
             string[] arrVersionToCheck = vsToCheck.Split( VERSION_ITEMS_SEPARATOR );
@@ -260,25 +259,25 @@ namespace WebService.Utilities
                 if( !int.TryParse( arrVersionToCheck[i], out arVersionToCheck[i] ) )
                 {
                     retVal = false;
-                    bIsEvalueated = false;
+                    bIsEvaluated = false;
                     break;
                 }
             }
 
-            if( bIsEvalueated )
+            if( bIsEvaluated )
             {
                 for( int i = 0; i < arrVersionForComparison.Length; i++ )
                 {
                     if( !int.TryParse( arrVersionForComparison[i], out arVersionForComparison[i] ) )
                     {
                         retVal = true;
-                        bIsEvalueated = false;
+                        bIsEvaluated = false;
                         break;
                     }
                 }
             }
 
-            if( bIsEvalueated )
+            if( bIsEvaluated )
             {
                 for( int s = 0; s < arraysLength; s++ )
                 {
@@ -308,9 +307,9 @@ namespace WebService.Utilities
         {
             List<string> files = new List<string>();
 
-            var files0 = Directory.EnumerateFiles( folderPath );
+            var folderFiles = Directory.EnumerateFiles( folderPath );
 
-            foreach( var file in files0 )
+            foreach( var file in folderFiles )
             {
                 //-----potrebbe esserci il file di oggi non compresso
                 if( file.EndsWith(".txt", StringComparison.InvariantCultureIgnoreCase))

@@ -68,7 +68,7 @@ namespace WebService.Controllers.Dalveria
                         dbCmnd.BeginTransaction();
                         string[] par = new[] { "", "", "", "", "" };
                         if (jsonReq.CmdParams != null)
-                            for (int i = 0; i < 5; i++)
+                            for (int i = 0; i < Utils.MAX_CMD_PARAMETERS; i++)
                             {
                                 if (i < jsonReq.CmdParams.Count)
                                     par[i] = jsonReq.CmdParams.ElementAt(i);

@@ -40,7 +40,7 @@ namespace WebService.Controllers.WebClient
         {
             
 
-            System.Collections.Generic.IEnumerable<SelAnagValoreParametroCondizionante> anagValoriParametrosi = null;
+            System.Collections.Generic.IEnumerable<SelAnagValoreParametroCondizionante> anagValoriParametri = null;
             GetAnagValoriParametriCondizionantiResp resp = new GetAnagValoriParametriCondizionantiResp();
             DbManagerSetup dbManager = null;
             string strMsg = "";
@@ -53,15 +53,15 @@ namespace WebService.Controllers.WebClient
                 dbManager = new DbManagerSetup();
                 if (dbManager.Connect())
                 {
-                    anagValoriParametrosi = dbManager.SelAnagValoriParametriCondizionantiQuery("SelAnagValoriParametriCondizionanti");
+                    anagValoriParametri = dbManager.SelAnagValoriParametriCondizionantiQuery("SelAnagValoriParametriCondizionanti");
 
-                    System.Collections.Generic.List<ValoreParametroCondizionante> valoriParametrosi = new System.Collections.Generic.List<ValoreParametroCondizionante>();
+                    System.Collections.Generic.List<ValoreParametroCondizionante> valoriParametri = new System.Collections.Generic.List<ValoreParametroCondizionante>();
 
-                    if (anagValoriParametrosi != null)
+                    if (anagValoriParametri != null)
                     {
-                        if (anagValoriParametrosi.Any())
+                        if (anagValoriParametri.Any())
                         {
-                            foreach (var ad in anagValoriParametrosi)
+                            foreach (var ad in anagValoriParametri)
                             {
                                 strMsg = String.Format(" > PARAMETRO CONDIZIONANTE: id_tipo_dispositivo_o_slave={0}, id_parametro={1}, valore_parametro={2}, fattore_divisione={3}, numero_decimali={4}, unita_misura={5}, val_min={6}, val_max={7}",
                                     ad.id_tipo_dispositivo_o_slave, ad.id_parametro, ad.valore_parametro, 
@@ -78,7 +78,7 @@ namespace WebService.Controllers.WebClient
                                 vpc.val_min = ad.val_min;
                                 vpc.val_max = ad.val_max;
                                 
-                                valoriParametrosi.Add(vpc);
+                                valoriParametri.Add(vpc);
                             }
                         }
                         else
@@ -86,7 +86,7 @@ namespace WebService.Controllers.WebClient
                             strMsg = String.Format(" > Nessuna VALORE PARAMETRO CONDIZIONANTE trovato in anagrafica");
                             _logger.Warn(nameof(PostGetAnagValoriParametriCondizionanti) + strMsg);
                         }
-                        resp.valori = valoriParametrosi.ToArray();
+                        resp.valori = valoriParametri.ToArray();
                     }
                     else
                     {

@@ -38,7 +38,7 @@ namespace WebService.Controllers.WebClient
         [HttpPost("/api/web/[controller]")]
         public GetAnagVariabiliResp PostGetAnagVariabili()
         {
-            System.Collections.Generic.IEnumerable<SelAnagVariabile> anagVaribili = null;
+            System.Collections.Generic.IEnumerable<SelAnagVariabile> anagVariabili = null;
             GetAnagVariabiliResp resp = new GetAnagVariabiliResp();
             DbManagerSetup dbManager = null;
             string strMsg = "";
@@ -51,15 +51,15 @@ namespace WebService.Controllers.WebClient
                 dbManager = new DbManagerSetup();
                 if (dbManager.Connect())
                 {
-                    anagVaribili = dbManager.SelAnagVariabiliQuery("SelAnagVariabili");
+                    anagVariabili = dbManager.SelAnagVariabiliQuery("SelAnagVariabili");
 
                     System.Collections.Generic.List<Variabile> variabili = new System.Collections.Generic.List<Variabile>();
 
-                    if (anagVaribili != null)
+                    if (anagVariabili != null)
                     {
-                        if (anagVaribili.Any())
+                        if (anagVariabili.Any())
                         {
-                            foreach (var ad in anagVaribili)
+                            foreach (var ad in anagVariabili)
                             {
                                 strMsg = String.Format(" > VARIABILE: id_tipo_dispositivo_o_slave={0}, id_variabile={1}, descrizione={2}, unita_misura={3}, id_rappresentazione={4}, fattore_divisione={5}, numero_decimali={6}, livello_profilo={7}, ordine_visualizzazione={8}, mod_visualizzazione={9}, val_min={10}, val_max={11}, id_categoria={12}, mask_sottotipi={13}, id_variabile_condizionante={14}",
                                     ad.id_tipo_dispositivo_o_slave, ad.id_variabile, ad.descrizione, ad.unita_misura, 

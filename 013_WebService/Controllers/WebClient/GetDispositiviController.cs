@@ -19,14 +19,14 @@ namespace WebService.Controllers.WebClient
 
         public GetDispositiviController() //costruttore
         {
-            string tAG = "GetDispositiviController";
+            string tag = "GetDispositiviController";
             try
             {
-                _logger.Trace($"{tAG} > Costruttore");
+                _logger.Trace($"{tag} > Costruttore");
             }
             catch (Exception e)
             {
-                _logger.Error($"{tAG} > ECCEZIONE: {e.ToString()}");
+                _logger.Error($"{tag} > ECCEZIONE: {e.ToString()}");
             }
         }
 

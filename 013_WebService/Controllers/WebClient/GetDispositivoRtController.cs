@@ -17,14 +17,14 @@ namespace WebService.Controllers.WebClient
 
         public GetDispositivoRtController() //costruttore
         {
-            string tAG = "GetDispositivoRtController";
+            string tag = "GetDispositivoRtController";
             try
             {
-                _logger.Trace($"{tAG} > Costruttore");
+                _logger.Trace($"{tag} > Costruttore");
             }
             catch (Exception e)
             {
-                _logger.Error($"{tAG} > ECCEZIONE: {e.ToString()}");
+                _logger.Error($"{tag} > ECCEZIONE: {e.ToString()}");
             }
         }
 

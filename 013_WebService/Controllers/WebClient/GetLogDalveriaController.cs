@@ -17,15 +17,15 @@ namespace WebService.Controllers.WebClient
   
         public GetLogDalveriaController() //costruttore
         {
-            string tAG = "GetLogDalveriaController";
+            string tag = "GetLogDalveriaController";
             folderPath = Configuration.Instance.GetValue<string>("DalveriaLogPath", folderPath);
             try
             {
-                _logger.Trace($"{tAG} > Costruttore");
+                _logger.Trace($"{tag} > Costruttore");
             }
             catch (Exception e)
             {
-                _logger.Error($"{tAG} > ECCEZIONE: {e.ToString()}");
+                _logger.Error($"{tag} > ECCEZIONE: {e.ToString()}");
             }
         }
 

@@ -110,17 +110,17 @@ namespace WebService.Controllers.WebClient
                                     $"flag_disabilitato={utente.flag_disabilitato}";
                                 _logger.Trace(nameof(PostGetUtenti) + debugMessage);
 
-                                Utente utente1 = new Utente();
-                                utente1.id = utente.id;
-                                utente1.username = utente.username;
-                                utente1.nome = utente.nome;
-                                utente1.cognome = utente.cognome;
-                                utente1.email = utente.email;
-                                utente1.id_livello_profilo = utente.id_livello_profilo;
-                                utente1.flag_gest_anagrafiche = utente.flag_gest_anagrafiche;
-                                utente1.flag_gest_comandi = utente.flag_gest_comandi;
-                                utente1.flag_gest_parametri_setup = utente.flag_gest_parametri_setup;
-                                utente1.flag_disabilitato = utente.flag_disabilitato;
+                                Utente utenteResp = new Utente();
+                                utenteResp.id = utente.id;
+                                utenteResp.username = utente.username;
+                                utenteResp.nome = utente.nome;
+                                utenteResp.cognome = utente.cognome;
+                                utenteResp.email = utente.email;
+                                utenteResp.id_livello_profilo = utente.id_livello_profilo;
+                                utenteResp.flag_gest_anagrafiche = utente.flag_gest_anagrafiche;
+                                utenteResp.flag_gest_comandi = utente.flag_gest_comandi;
+                                utenteResp.flag_gest_parametri_setup = utente.flag_gest_parametri_setup;
+                                utenteResp.flag_disabilitato = utente.flag_disabilitato;
 
                                 // Controllo di integrità dati
                                 string integrita = Utils.MD5Hash(utente.username + utente.password + utente.id_livello_profilo.ToString() +
@@ -129,17 +129,17 @@ namespace WebService.Controllers.WebClient
                                 // Se l'integrità è stata rispettata, mette l'apposito flag
                                 if (integrita.Equals(utente.cod_integrita))
                                 {
-                                    utente1.flag_integrita_dati = 1;
+                                    utenteResp.flag_integrita_dati = Utils.JSON_FIELD_FLAG_TRUE;
                                 }
                                 // Se l'integrità non è stata rispettata, mette l'apposito flag
                                 else
                                 {
                                     debugMessage = $" > Controllo di integrita' fallito per utente {utente.username}";
                                     _logger.Warn(nameof(PostGetUtenti) + debugMessage);
-                                    utente1.flag_integrita_dati = 0;
+                                    utenteResp.flag_integrita_dati = Utils.JSON_FIELD_FLAG_FALSE;
                                 }
 
-                                utenti.Add(utente1);
+                                utenti.Add(utenteResp);
 
                             }
                         }

@@ -85,7 +85,7 @@ namespace WebService.Controllers.WebClient
                                 _logger.Trace(nameof(PostGetVersioneDb) + debugMessage);
 
                                 // Tiene la versione piu' recente del DB come versione attuale
-                                if (!Utils.IsVersionEqualOrGrater(previous_version_db, version.versione_db))
+                                if (!Utils.IsVersionEqualOrGreater(previous_version_db, version.versione_db))
                                 {
                                     previous_version_db = version.versione_db;
                                     versioneDbResp.versione_db = version.versione_db;

@@ -71,14 +71,14 @@ namespace WebService.Controllers.WebClient
 
                     if (disp != null)
 					{ 
-						if (disp.flag_disconnesso == 1 && !req.forceInsert)
+						if (disp.flag_disconnesso == Utils.DB_FLAG_TRUE && !req.forceInsert)
 						{
 							_logger.Error($"PostInsDispositivoRt > bad request: matricola:{req.dispositivo.Dispositivo.matricola_dispositivo}" +
 								$"  già presente nel database e flag_disconnesso == 1 && ForceInsert==false" );
 							ret = this.BadRequest("DispExists"); //dispositivo già presente
 							proseguiElaborazione = false;
 						}
-						else if (disp.flag_disconnesso == 0)
+						else if (disp.flag_disconnesso == Utils.DB_FLAG_FALSE)
 						{
 							_logger.Error($"PostInsDispositivoRt > bad request: matricola:{req.dispositivo.Dispositivo.matricola_dispositivo}" +
 								$"  già presente nel database e flag_disconnesso==0" );

@@ -125,10 +125,10 @@ namespace WebService.Controllers.WebClient
                             var selResults = (System.Collections.Generic.IEnumerable<SelUtente>)null;
 
                             //cerchiamo the trovare l'utente sul DB
-                            var queryParameteres2 = new[]{
+                            var selByIdParameters = new[]{
                                 new FenriRio.DataAccess.Parameter("param_id", jsonReq.id, System.Data.ParameterDirection.Input)
                             };
-                            selResults = dbManStatoImp.SelUtentiQuery("SelUtenteById", queryParameteres2);
+                            selResults = dbManStatoImp.SelUtentiQuery("SelUtenteById", selByIdParameters);
                             if (selResults != null)
                             {
                                 if (selResults.Any())
@@ -221,10 +221,10 @@ namespace WebService.Controllers.WebClient
                                 var selResults = (System.Collections.Generic.IEnumerable<SelUtente>)null;
 
                                 //verifichiamo se l'errore e' causato da un'altro utente che si e' registrato nel frattempo usando quel username
-                                var queryParameteres = new[]{
+                                var selByUsernameParameters = new[]{
                                     new FenriRio.DataAccess.Parameter("param_username", jsonReq.username, System.Data.ParameterDirection.Input)
                                 };
-                                selResults = dbManStatoImp.SelUtentiQuery("SelUtenteByUsername", queryParameteres);
+                                selResults = dbManStatoImp.SelUtentiQuery("SelUtenteByUsername", selByUsernameParameters);
                                 if (selResults != null)
                                 {
                                     if (selResults.Any())

@@ -71,12 +71,12 @@ namespace WebService.Controllers.WebClient
                     dbManStatoImp = new DbManagerStatoImpianto();
                     if (dbManStatoImp.Connect())
                     {
-                        var queryParameteres = new[]{
+                        var queryParameters = new[]{
                             new FenriRio.DataAccess.Parameter("param_username", jsonReq.username, System.Data.ParameterDirection.Input),
                             new FenriRio.DataAccess.Parameter("param_password", jsonReq.password, System.Data.ParameterDirection.Input)
                         };
 
-                        selResults = dbManStatoImp.SelUtentiQuery("SelUtenteByUsernamePasswd", queryParameteres);
+                        selResults = dbManStatoImp.SelUtentiQuery("SelUtenteByUsernamePasswd", queryParameters);
                         if (selResults != null)
                         {
                             if (selResults.Any())
@@ -91,7 +91,7 @@ namespace WebService.Controllers.WebClient
                                     + selectResult.flag_gest_comandi.ToString() + selectResult.flag_gest_parametri_setup.ToString() + selectResult.flag_disabilitato.ToString());
                                 if (cod_integrita.Equals(selectResult.cod_integrita))
                                 {
-                                    if (selectResult.flag_disabilitato != 1)
+                                    if (selectResult.flag_disabilitato != Utils.DB_FLAG_TRUE)
                                     {
                                         resp.id = selectResult.id;
                                         resp.nome = selectResult.nome;

@@ -80,7 +80,7 @@ namespace WebService.Controllers.WebClient
                 
                     if (dbMgrStatoImpianto.Connect())
                     {
-                        if (jsonReq.flag_chiudi == 1)
+                        if (jsonReq.flag_chiudi == Utils.JSON_FIELD_FLAG_TRUE)
                         {
                             dbMgrStatoImpianto.BeginTransaction();
 
@@ -223,13 +223,13 @@ namespace WebService.Controllers.WebClient
                         {
                             dbMgrStatoImpianto.CommitTransaction();
                             
-                            jsonResp.flag_esito = 1;
+                            jsonResp.flag_esito = Utils.JSON_FIELD_FLAG_TRUE;
                         }
                         else
                         {
                             dbMgrStatoImpianto.RollbackTransaction();
 
-                            jsonResp.flag_esito = 0;
+                            jsonResp.flag_esito = Utils.JSON_FIELD_FLAG_FALSE;
                         }
                     }
                     else
@@ -267,7 +267,7 @@ namespace WebService.Controllers.WebClient
             bool bIsExpired = false;
 
             DateTime dtNow = DateTime.Now;
-            DateTime dtExpiredKeepalive = dtKeepalive.AddSeconds(120);
+            DateTime dtExpiredKeepalive = dtKeepalive.AddSeconds(Utils.DEVICE_LOCK_MAX_SECS);
 
             if (dtNow.CompareTo(dtExpiredKeepalive) > 0)
             { 
