@@ -78,9 +78,7 @@ namespace WebService.Utilities
 		/// </summary>
 		public bool IsRunning()
 		{
-			bool bRet = (timer.stat == T_TMR_STAT.TS_RUN);
-
-			return bRet;
+			return timer.stat == T_TMR_STAT.TS_RUN;
 		}
 
 		/// <summary>
@@ -88,9 +86,7 @@ namespace WebService.Utilities
 		/// </summary>
 		public bool IsStopped()
 		{
-			bool bRet = (timer.stat == T_TMR_STAT.TS_STOP);
-
-			return bRet;
+			return timer.stat == T_TMR_STAT.TS_STOP;
 		}
 	}
 }

@@ -20,14 +20,14 @@ namespace WebService.Utilities
             {
                 if (_instance == null)
                 {
-					FileInfo fileConfig = new FileInfo("./Config/config.xml");
+					FileInfo fileConfig = new FileInfo(Utils.CONFIG_FILE);
 					if(fileConfig.Exists)
 					{
-                        _instance = new Configuration("./Config/config.xml");
+                        _instance = new Configuration(Utils.CONFIG_FILE);
 					}
 					else
 					{
-                        _instance = new Configuration("config.xml");
+                        _instance = new Configuration(Utils.CONFIG_DEF_FILE);
 					}
                 }
                 return _instance;
@@ -47,19 +47,19 @@ namespace WebService.Utilities
 
         public T GetValue<T>(string key, T defaultValue)
         {
-            T strTemp = defaultValue;
+            T value = defaultValue;
 
             string strValue = this[key].Value;
             try
             {
-                strTemp = (T)Convert.ChangeType(strValue, typeof(T));
+                value = (T)Convert.ChangeType(strValue, typeof(T));
             }
             catch
             {
 
             }
 
-            return strTemp;
+            return value;
         }
     }
 }
