@@ -73,7 +73,7 @@ namespace WebService.Utilities
         /// </summary>
         /// <returns>Compatibilità di dispositivo e slaves e pacchetti dei parametri da inviare a quanto compatibile,
         /// null se il dispositivo non esiste o in caso di errore</returns>
-        public static CheckCompatibilitaConfigurazioneDispResp CheckCompatibilitàConfigurazioneDispositivo(Configurazione configurazione, string matricola)
+        public static CheckCompatibilitaConfigurazioneDispResp CheckCompatibilitaConfigurazioneDispositivo(Configurazione configurazione, string matricola)
         {
             CheckCompatibilitaConfigurazioneDispResp resp = null;
 
@@ -113,16 +113,16 @@ namespace WebService.Utilities
                         }
                     }
 
-                    _logger.Trace($"CheckCompatibilitàConfigurazioneDispositivo > Dispositivo {matricola}: compatibilità {resp.compatibilita_dispositivo}, pacchetti da inviare {resp.parametri_da_inviare.Count}");
+                    _logger.Trace($"CheckCompatibilitaConfigurazioneDispositivo > Dispositivo {matricola}: compatibilità {resp.compatibilita_dispositivo}, pacchetti da inviare {resp.parametri_da_inviare.Count}");
                 }
                 else
                 {
-                    _logger.Error($"CheckCompatibilitàConfigurazioneDispositivo > Configurazione assente o dispositivo {matricola} non trovato");
+                    _logger.Error($"CheckCompatibilitaConfigurazioneDispositivo > Configurazione assente o dispositivo {matricola} non trovato");
                 }
             }
             catch (Exception e)
             {
-                _logger.Error($"CheckCompatibilitàConfigurazioneDispositivo > ECCEZIONE: {e}");
+                _logger.Error($"CheckCompatibilitaConfigurazioneDispositivo > ECCEZIONE: {e}");
                 resp = null;
             }
 

@@ -73,7 +73,7 @@ namespace WebService.Controllers.WebClient
                     _logger.Info("PostCheckCompatibilitaConfigurazioneDisp" + strOut);
 
                     // Controllo la fattibilità della configurazione sul pannello
-                    jsonResp = UtilsConfigurations.CheckCompatibilitàConfigurazioneDispositivo(jsonReq.configurazione, jsonReq.matricola_dispositivo);
+                    jsonResp = UtilsConfigurations.CheckCompatibilitaConfigurazioneDispositivo(jsonReq.configurazione, jsonReq.matricola_dispositivo);
                     if (jsonResp != null)
                     {
                         strOut = String.Format(" > JSON CheckCompatibilitaConfigurazioneDisp risposta: {0}", Utils.ObjectToJsonString(typeof(CheckCompatibilitaConfigurazioneDispResp), jsonResp));
