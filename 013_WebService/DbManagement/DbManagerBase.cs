@@ -3,6 +3,7 @@ using FenriRio.DataAccess;
 using System;
 using System.Linq;
 using WebService.DbManagement.SelectResults;
+using WebService.Utilities;
 
 
 
@@ -123,7 +124,7 @@ namespace WebService.DbManagement
         public int UpdateQuery(string queryName, Parameter[] arrayParam)
         {
             string pMethod = "UpdateQuery";
-            int nRes = -1;
+            int nRes = Utils.RES_QUERY_ERROR;
 
             try
             {
@@ -142,7 +143,7 @@ namespace WebService.DbManagement
         public int DeleteQuery(string queryName, Parameter[] arrayParam)
         {
             string pMethod = "DeleteQuery";
-            int nRes = -1;
+            int nRes = Utils.RES_QUERY_ERROR;
 
             try
             {
@@ -162,7 +163,7 @@ namespace WebService.DbManagement
         {
             string pMethod = "SelCountQuery";
             System.Collections.Generic.IEnumerable<SelCount> res = null;
-            long lRet = -1;
+            long lRet = Utils.RES_QUERY_ERROR;
 
             try
             {
@@ -190,7 +191,7 @@ namespace WebService.DbManagement
             string pMethod = "SelLastInsertRowidQuery";
             string queryName = "SelLastInsertRowid";
             System.Collections.Generic.IEnumerable<SelRowid> res = null;
-            long lRet = -1;
+            long lRet = Utils.RES_QUERY_ERROR;
 
             try
             {

@@ -35,7 +35,7 @@ namespace WebService.Controllers.Dalveria
         {
             DbManagerStatoImpianto dbm = null;
             string concatMsg = "";
-            long dbResult = -1;
+            long dbResult = Utils.RES_QUERY_ERROR;
 
             try
             {
@@ -43,7 +43,7 @@ namespace WebService.Controllers.Dalveria
                 {
                     // Ritorna codice di stato 406 (Not Acceptable)
                     this.HttpContext.Response.StatusCode = 406;
-                    dbResult = -1;
+                    dbResult = Utils.RES_QUERY_ERROR;
                     concatMsg = " > Errore in JSON ricevuto: " + Utils.ObjectToJsonString(typeof(DalleDexCmdAck), jsonReq);
                     _logger.Error("PostAckComando" + concatMsg);
                 }
@@ -119,7 +119,7 @@ namespace WebService.Controllers.Dalveria
                 _logger.Error("PostAckComando > ECCEZIONE: " + e);
 
                 this.HttpContext.Response.StatusCode = 500;
-                dbResult = -1;
+                dbResult = Utils.RES_QUERY_ERROR;
 
                 if (dbm != null)
                 {

@@ -40,7 +40,7 @@ namespace WebService.Controllers.Dalveria
             IEnumerable<SelSlave> selSlaves = null;
             DbManagerStatoImpianto dbm = null;
             string concatMsg = "";
-            long dbResult = -1;
+            long dbResult = Utils.RES_QUERY_ERROR;
 
             try
             {
@@ -48,7 +48,7 @@ namespace WebService.Controllers.Dalveria
                 {
                     // Ritorna codice di stato 406 (Not Acceptable)
                     this.HttpContext.Response.StatusCode = 406;
-                    dbResult = -1;
+                    dbResult = Utils.RES_QUERY_ERROR;
                     concatMsg = " > Errore in JSON ricevuto: " + Utils.ObjectToJsonString(typeof(DalleDexConfig), jsonReq);
                     _logger.Error("PostConfDispositivo" + concatMsg);
                 }
@@ -181,7 +181,7 @@ namespace WebService.Controllers.Dalveria
                                 concatMsg = " > Problemi nell'esecuzione della INSERT dispositivo";
                                 _logger.Warn("PostConfDispositivo" + concatMsg);
 
-                                dbResult = -1;
+                                dbResult = Utils.RES_QUERY_ERROR;
                             }
                         }
                         else
@@ -263,7 +263,7 @@ namespace WebService.Controllers.Dalveria
                                     concatMsg = " > Problemi nell'esecuzione della INSERT slaves";
                                     _logger.Error("PostConfDispositivo" + concatMsg);
 
-                                    dbResult = -1;
+                                    dbResult = Utils.RES_QUERY_ERROR;
                                     break;
                                 }
                             }
@@ -299,7 +299,7 @@ namespace WebService.Controllers.Dalveria
                 _logger.Error("PostConfDispositivo > ECCEZIONE: " + e);
 
                 this.HttpContext.Response.StatusCode = 500;
-                dbResult = -1;
+                dbResult = Utils.RES_QUERY_ERROR;
 
                 if (dbm != null)
                 {

@@ -35,7 +35,7 @@ namespace WebService.Controllers.Dalveria
         {
             DbManagerStatoImpianto dbm = null;
             string concatMsg = "";
-            long dbResult = -1;
+            long dbResult = Utils.RES_QUERY_ERROR;
 
             try
             {
@@ -43,7 +43,7 @@ namespace WebService.Controllers.Dalveria
                 {
                     // Ritorna codice di stato 406 (Not Acceptable)
                     this.HttpContext.Response.StatusCode = 406;
-                    dbResult = -1;
+                    dbResult = Utils.RES_QUERY_ERROR;
                     concatMsg = " > Errore in JSON ricevuto: " + Utils.ObjectToJsonString(typeof(DalleDexParAck), jsonReq);
                     _logger.Error("PostEchoParametriSetup" + concatMsg);
                 }
@@ -102,7 +102,7 @@ namespace WebService.Controllers.Dalveria
                                         {
                                             concatMsg = " > Problemi nell'esecuzione della INSERT parametro setup " + parId + " slave " + slaveId + " dispositivo " + jsonReq.DeviceIdCode;
                                             _logger.Error("PostEchoParametriSetup" + concatMsg);
-                                            dbResult = -1;
+                                            dbResult = Utils.RES_QUERY_ERROR;
                                         }
                                     }
                                     else
@@ -144,7 +144,7 @@ namespace WebService.Controllers.Dalveria
                 _logger.Error("PostEchoParametriSetup > ECCEZIONE: " + e);
 
                 this.HttpContext.Response.StatusCode = 500;
-                dbResult = -1;
+                dbResult = Utils.RES_QUERY_ERROR;
 
                 if (dbm != null)
                 {

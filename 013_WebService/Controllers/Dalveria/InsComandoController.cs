@@ -45,13 +45,13 @@ namespace WebService.Controllers.Dalveria
         {
             DbManagerStatoImpianto dbCmnd = null;       // istanza classe gestione database
             string sMessage = "";                       // stringa messaggio
-            long lResRq = -1;                           // risultato richiesta
+            long lResRq = Utils.RES_QUERY_ERROR;                           // risultato richiesta
             try
             {
                 if (jsonReq == null)                                        // json request
                 {
                     HttpContext.Response.StatusCode = 406;                  // return Status Code
-                    lResRq = -1;
+                    lResRq = Utils.RES_QUERY_ERROR;
                     sMessage = $" > Errore in JSON ricevuto: {Utils.ObjectToJsonString(typeof(LanneTo), jsonReq)}";
                     _logger.Error($"PostInsComando{sMessage}");
                     return;
@@ -96,7 +96,7 @@ namespace WebService.Controllers.Dalveria
                         {
                             sMessage = $" > Problemi nell'esecuzione della INSERT comando {jsonReq.CmdId} (progressivo {jsonReq.CmdNum}) slave {jsonReq.SlaveIdDest} dispositivo {jsonReq.DeviceIdCode} (comando lanciato da utente {jsonReq.UserIdCode})";
                             _logger.Error($"PostInsComando{sMessage}");
-                            lResRq = -1;
+                            lResRq = Utils.RES_QUERY_ERROR;
                         }
                         if (lResRq >= 0)
                         {
@@ -124,7 +124,7 @@ namespace WebService.Controllers.Dalveria
             {
                 _logger.Error($"PostInsComando > ECCEZIONE: {exc}");
                 HttpContext.Response.StatusCode = 500;
-                lResRq = -1;
+                lResRq = Utils.RES_QUERY_ERROR;
                 if (dbCmnd != null)
                     dbCmnd.RollbackTransaction();
                 return;

@@ -44,13 +44,13 @@ namespace WebService.Controllers.Dalveria
         {
             DbManagerStatoImpianto dbCmnd = null;       // istanza classe gestione database
             string sMessage = "";                       // stringa messaggio
-            long lResRq = -1;                           // risultato richiesta
+            long lResRq = Utils.RES_QUERY_ERROR;                           // risultato richiesta
             try
             {
                 if (jsonReq == null)                                        // json request
                 {
                     HttpContext.Response.StatusCode = 406;                  // return Status Code
-                    lResRq = -1;
+                    lResRq = Utils.RES_QUERY_ERROR;
                     sMessage = $" > Errore in JSON ricevuto: {Utils.ObjectToJsonString(typeof(NorleVia), jsonReq)}";
                     _logger.Error($"PostSetParametriSetup{sMessage}");
                     return;
@@ -119,7 +119,7 @@ namespace WebService.Controllers.Dalveria
             {
                 _logger.Error($"PostSetParametriSetup > ECCEZIONE: {exc}");
                 HttpContext.Response.StatusCode = 500;
-                lResRq = -1;
+                lResRq = Utils.RES_QUERY_ERROR;
                 if (dbCmnd != null)
                     dbCmnd.RollbackTransaction();
                 return;

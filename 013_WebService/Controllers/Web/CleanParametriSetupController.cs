@@ -46,7 +46,7 @@ namespace WebService.Controllers.Web
 
             // Output
             string strOut = "";
-            long lRes = -1;
+            long lRes = Utils.RES_QUERY_ERROR;
 
             try
             {
@@ -57,7 +57,7 @@ namespace WebService.Controllers.Web
                 {
                     // Errore lettura parametri JSON di input
                     base.HttpContext.Response.StatusCode = 406;
-                    lRes = -1;
+                    lRes = Utils.RES_QUERY_ERROR;
                     strOut = String.Format(" > Errore in JSON ricevuto: {0}", Utils.ObjectToJsonString(typeof(CleanParametriSetupReq), jsonReq));
                     _logger.Error("CleanParametriSetup" + strOut);
                     return;
@@ -134,7 +134,7 @@ namespace WebService.Controllers.Web
                 _logger.Error("CleanParametriSetup > ECCEZIONE: " + ex);
                 // Eccezione
                 base.HttpContext.Response.StatusCode = 500;
-                lRes = -1;
+                lRes = Utils.RES_QUERY_ERROR;
 
                 // Termino transazione
                 if (dbManagerS != null)

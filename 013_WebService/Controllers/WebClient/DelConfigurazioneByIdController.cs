@@ -48,7 +48,7 @@ namespace WebService.Controllers.WebClient
 
             // Output
             string strOut = "";
-            long lRes = -1;
+            long lRes = Utils.RES_QUERY_ERROR;
 
             try
             {
@@ -97,7 +97,7 @@ namespace WebService.Controllers.WebClient
                         {
                             strOut = String.Format(" > Problemi nell'esecuzione della DELETE di una configurazione");
                             _logger.Error("PostDelConfigurazioneById" + strOut);
-                            lRes = -1;
+                            lRes = Utils.RES_QUERY_ERROR;
                         }
 
                         // Termino transazione

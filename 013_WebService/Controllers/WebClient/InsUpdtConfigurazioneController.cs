@@ -42,7 +42,7 @@ namespace WebService.Controllers.WebClient
             WebService.Models.WebClient.InsUpdtConfigurazione.InsUpdtConfigurazioneResp ret = new WebService.Models.WebClient.InsUpdtConfigurazione.InsUpdtConfigurazioneResp();
             DbManagerStatoImpianto db = null;
             string strLog = "";
-            Int64 qRet = -1;
+            Int64 qRet = Utils.RES_QUERY_ERROR;
 
             try
             {
@@ -97,7 +97,7 @@ namespace WebService.Controllers.WebClient
                             {
                                 strLog = $" > Problemi nell'esecuzione della INSERT nuova configurazione";
                                 _logger.Error("PostInsUpdtConfigurazione" + strLog);
-                                qRet = -1;
+                                qRet = Utils.RES_QUERY_ERROR;
                             }
                         }
                         else

@@ -42,7 +42,7 @@ namespace WebService.Controllers.WebClient
             InsUpdtMacchinaResp ret = new InsUpdtMacchinaResp();
             DbManagerStatoImpianto db = null;
             string strLog = "";
-            Int64 qRet = -1;
+            Int64 qRet = Utils.RES_QUERY_ERROR;
 
             try
             {
@@ -91,7 +91,7 @@ namespace WebService.Controllers.WebClient
                             {
                                 strLog = $" > Problemi nell'esecuzione della INSERT nuova macchina";
                                 _logger.Error("PostInsUpdtMacchina" + strLog);
-                                qRet = -1;
+                                qRet = Utils.RES_QUERY_ERROR;
                             }
                         }
                         else

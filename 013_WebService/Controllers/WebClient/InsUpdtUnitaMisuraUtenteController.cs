@@ -41,7 +41,7 @@ namespace WebService.Controllers.WebClient
         {
             DbManagerStatoImpianto db = null;
             string strLog = "";
-            Int64 qRet = -1;
+            Int64 qRet = Utils.RES_QUERY_ERROR;
 
             try
             {
@@ -99,7 +99,7 @@ namespace WebService.Controllers.WebClient
                                 {
                                     strLog = $" > Problemi nell'esecuzione della INSERT unità di misura ({jsonReq.preferenze[ii].id_unita_misura}) per categoria {jsonReq.preferenze[ii].id_categoria} di utente {jsonReq.id_utente}";
                                     _logger.Error("PostInsUpdtUnitaMisuraUtente" + strLog);
-                                    qRet = -1;
+                                    qRet = Utils.RES_QUERY_ERROR;
                                     break;
                                 }
                             }

@@ -43,7 +43,7 @@ namespace WebService.Controllers.WebClient
             InsUpdtUtenteResp resp = new InsUpdtUtenteResp();
             DbManagerStatoImpianto dbManStatoImp = null;
             string logStr = "";
-            long op_outcome = -1;
+            long op_outcome = Utils.RES_QUERY_ERROR;
             try
             {
                 logStr = string.Format(" > Ricevuta richiesta da IP {0}", HttpContext.Features.Get<IHttpConnectionFeature>()?.RemoteIpAddress);
@@ -114,7 +114,7 @@ namespace WebService.Controllers.WebClient
                             {
                                 logStr = string.Format(" > Problemi nell'esecuzione della INSERT nuovo utente");
                                 _logger.Error("PostInsUpdtUtente" + logStr);
-                                op_outcome = -1;
+                                op_outcome = Utils.RES_QUERY_ERROR;
                             }
                         }
                         //update utente esistente
@@ -216,7 +216,7 @@ namespace WebService.Controllers.WebClient
                             dbManStatoImp.RollbackTransaction();
                             HttpContext.Response.StatusCode = 500;
 
-                            if (op_outcome == -1)
+                            if (op_outcome == Utils.RES_QUERY_ERROR)
                             {
                                 var selResults = (System.Collections.Generic.IEnumerable<SelUtente>)null;
 

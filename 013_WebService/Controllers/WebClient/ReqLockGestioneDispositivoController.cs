@@ -52,7 +52,7 @@ namespace WebService.Controllers.WebClient
             DbManagerStatoImpianto dbMgrStatoImpianto = null;
             
             string logMsg = "";
-            long dbMgrRetCode = -1;
+            long dbMgrRetCode = Utils.RES_QUERY_ERROR;
             
             try
             {
@@ -207,7 +207,7 @@ namespace WebService.Controllers.WebClient
                                         logMsg = String.Format(" > Problemi nell'esecuzione della INSERT lock dispositivo");
                                         _logger.Warn("PostReqLockGestioneDispositivo" + logMsg);
 
-                                        dbMgrRetCode = -1;
+                                        dbMgrRetCode = Utils.RES_QUERY_ERROR;
                                     }
                                 }
                             }

@@ -43,7 +43,7 @@ namespace WebService.Controllers.WebClient
             DbManagerStatoImpianto dbMgrStatoImpianto = null;
             
             string logMsg = "";
-            long dbMgrRetCode = -1;
+            long dbMgrRetCode = Utils.RES_QUERY_ERROR;
             
             try
             {
