@@ -1,0 +1,9 @@
+using System;
+
+namespace WebService.Models.WebClient.InsUpdtConfigurazione
+{
+    public class InsUpdtConfigurazioneResp
+    {
+        public Nullable<Int64> id { get; set; }
+    }
+}

@@ -1,8 +1,0 @@
-namespace WebServiceTalrilix.Models.WebClient.GetParametriDaInviareSlavesCompatibili
-{
-	public class GetParametriDaInviareSlavesCompatibiliReq
-	{
-		public string matricola_dispositivo { get; set; }
-		public int slave_id { get; set; }
-    }
-}

@@ -1,8 +1,0 @@
-namespace WebServiceTalrilix.Models.WebClient.GetSlavesCompatibili
-{
-	public class GetSlavesCompatibiliReq
-	{
-		public string matricola_dispositivo { get; set; }
-		public int slave_id { get; set; }
-	}
-}
