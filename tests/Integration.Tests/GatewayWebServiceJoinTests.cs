@@ -18,7 +18,7 @@ using Xunit;
 namespace Integration.Tests
 {
 	// G2-G9 with W15/W16 end to end: the web service runs as its own program (a copy of its built output in a temp
-	// directory, Config/config.xml on 127.0.0.1:35000, fresh databases), the gateway runs as 001's start runs it
+	// directory, Config/config.xml on 127.0.0.1:35000, fresh databases), the gateway runs as DALVERIA.ServiceHost's start runs it
 	// (EngineThread -> Engine -> TalrilixProcessor) with ./Config/talrilix.config of this test (tcpPort 31555, HTTP
 	// 32345, webserviceUrl* on 127.0.0.1:35000). A TCP client plays the device; the outcome is read from the web
 	// service's StatoImpianto database.
