@@ -12,7 +12,7 @@ using Xunit;
 
 namespace WebService.Tests
 {
-	// W15: the gateway-ingestion endpoints (/api/dalveria/...) with the JSON types the gateway (003 TalrilixProcessor)
+	// W15: the gateway-ingestion endpoints (/api/dalveria/...) with the JSON types the gateway (DALVERIA.Talrilix TalrilixProcessor)
 	// posts, through the in-process host (WebServiceFixture); what they store is read back from the StatoImpianto database.
 	[Collection(WebServiceCollection.Name)]
 	public class DalveriaIngestionTests
