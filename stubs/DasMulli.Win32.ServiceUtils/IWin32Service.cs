@@ -1,5 +1,5 @@
 // Stand-in for DasMulli.Win32.ServiceUtils (Windows service host, not served): the service contract that
-// Win32ServiceHost runs. Only the members the web service (013) uses.
+// Win32ServiceHost runs. Only the members the web service uses.
 namespace DasMulli.Win32.ServiceUtils
 {
 	public delegate void ServiceStoppedCallback();

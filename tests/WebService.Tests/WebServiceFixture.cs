@@ -1,4 +1,4 @@
-// Shared fixture for every test of the Talrilix web service (013). HOW TO USE IT from a new test class:
+// Shared fixture for every test of the Talrilix web service. HOW TO USE IT from a new test class:
 //
 //     [Collection(WebServiceCollection.Name)]
 //     public class MyTests {
